@@ -1,0 +1,32 @@
+using SQLite;
+using System;
+
+namespace RalsaVel.Models
+{
+    /// <summary>
+    /// Property value of one asset at a location, tied to a definition by customer_group_id and
+    /// customer_group_asset_property_line_no.
+    /// </summary>
+    [Table("location_asset_property")]
+    public class location_asset_property
+    {
+        [PrimaryKeyAttribute]
+        [AutoIncrement]
+        public int id { get; set; }
+        public int location_id { get; set; }
+        public int location_asset_line_no { get; set; }
+        public int customer_group_asset_property_line_no { get; set; }
+        public string value { get; set; }
+        public DateTime? modified_time { get; set; }
+        public long last_mod_on_ms { get; set; }
+        public bool is_deleted { get; set; }
+        public int seq_num { get; set; }
+        public int customer_group_id { get; set; }
+
+        public location_asset_property()
+        {
+
+        }
+
+    }// end of class location_asset_property
+}// end of namespace RalsaVel.Models
