@@ -188,9 +188,9 @@ namespace RalsaVel
                     await ds.GetAllPOsAsync();
                     CurrentSync.current_status = download_sync_status.UPDATING_SURVEYS_ASSET_MAPPINGS;
                     MessagingCenter.Send(CurrentSync, "SyncStatusChanged");
-                    // The VPRO mode downloads the relationships with their assets; every other
+                    // The asset mode downloads the relationships with their assets; every other
                     // mode downloads them without assets.
-                    if (AppSingleton.Instance.AppMode == app_modes.VPRO)
+                    if (AppSingleton.Instance.AppMode == AppModeType.RalsaVel)
                     {
                         await ds.GetSurveyAssetRelationshipsAsync();
                     }

@@ -1,6 +1,4 @@
-using RalsaVel.Models.ExtensionMethods;
 using RalsaVel.Service;
-using RalsaVel.Service.Exceptions;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;

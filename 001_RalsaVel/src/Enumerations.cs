@@ -57,6 +57,22 @@ namespace RalsaVel
         BLACK,
         WHITE
     }
+    /// <summary>
+    /// The app this build is; the asset app syncs the relationships with their location assets.
+    /// </summary>
+    /// <summary>
+    /// The survey flyout's icon lines, by their IconMenuItem.Type.
+    /// </summary>
+    public enum IconMenuItemType
+    {
+        Call,
+        Email,
+        Cancel
+    }
+    public enum AppModeType
+    {
+        RalsaVel
+    }
     public enum AppMode
     {
         /// <summary>

@@ -6,28 +6,6 @@ using Xamarin.Forms;
 
 namespace RalsaVel
 {
-    public class FilterOption
-    {
-        public string Text { get; set; }
-        public bool IsChecked { get; set; }
-
-    }
-
-    public class FilterColumn
-    {
-        public int IntIdentifier { get; set; }
-        public List<FilterOption> Options { get; set; }
-        public string ColumnName { get; set; }
-        public bool HideSelectAllOption { get; set; }
-    }
-
-    public class FiltersSelectedEventArgs
-    {
-        public List<FilterColumn> Filters { get; set; }
-    }
-
-    public delegate void FiltersSelectedEventHandler(object sender, FiltersSelectedEventArgs args);
-
     public partial class FilterPage : ContentPage
     {
         public List<FilterColumn> FilterOptions;

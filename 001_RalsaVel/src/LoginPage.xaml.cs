@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using RalsaVel.Service;
-using RalsaVel.Resources;
 using RalsaVel.Util;
 using RalsaVel.Models;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
@@ -136,7 +135,7 @@ namespace RalsaVel
                 {
                     this.lblProgress.Text = "Retrieving updated site asset list";
                 });
-                if (AppSingleton.Instance.AppMode == AppModes.Inspection)
+                if (AppSingleton.Instance.AppMode == AppModeType.RalsaVel)
                 {
                     await downSrv.GetSurveyAssetRelationshipsAsync();
                 }

@@ -4,8 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace RalsaVel
 {
-    public delegate void MapPointMovedEventHandler(object sender, MapPointMovedEventArgs e);
-
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MapPointPage : ContentPage
     {

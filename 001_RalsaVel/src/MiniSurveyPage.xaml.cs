@@ -1,6 +1,5 @@
 using RalsaVel.Converters;
 using RalsaVel.Models;
-using RalsaVel.Results;
 using RalsaVel.Service;
 using RalsaVel.Util;
 using Newtonsoft.Json;

@@ -87,7 +87,7 @@ namespace RalsaVel
                 // before saving.
                 using (var data = SKImage.FromBitmap(bmpOut).Encode(SKEncodedImageFormat.Jpeg, 90))
                 using (var stream = data.AsStream())
-                    args.data = stream.ReadFully();
+                    args.data = StreamUtil.ReadFully(stream);
                 SketchSaved?.Invoke(this, args);
                 await Navigation.PopModalAsync();
             }

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using RalsaVel.Models;
-using RalsaVel.DB;
 using RalsaVel.Util;
 using TouchTracking;
 using SkiaSharp;
@@ -16,12 +15,6 @@ using Plugin.DeviceOrientation;
 
 namespace RalsaVel
 {
-    public class SketchSavedEventArgs : EventArgs
-    {
-        public byte[] data { get; set; }
-    }
-    public delegate void SketchSavedEventHandler(object sender, SketchSavedEventArgs e);
-
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SketchPage : ContentPage
     {
@@ -99,7 +92,7 @@ namespace RalsaVel
         #endregion
         #region Implement Undo Redo Save Titlebar Buttons
 
-        private SketchPage()
+        public SketchPage()
         {
             InitializeComponent();
         }

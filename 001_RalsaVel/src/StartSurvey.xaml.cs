@@ -32,6 +32,12 @@ namespace RalsaVel {
 
         public StartSurvey (POsPage root_page, int survey_po_id, double? distance_away) {
             InitializeComponent ();
+
+            // Each list gets its own template instance so taps in either orientation reach
+            // Handle_ItemTapped.
+            BindableLayout.SetItemTemplate(listOfChecklists_portrait, CreateChecklistTemplate());
+            BindableLayout.SetItemTemplate(listOfChecklists_landscape, CreateChecklistTemplate());
+
             lock (SQLiteRepository.DbLockObject) {
                 // First throws if no survey_po row has this id.
                 _survey_po = AppSingleton.Instance.SQLiteDB.conn.Table<survey_po>().Where(c => c.id == survey_po_id).First();
@@ -72,6 +78,33 @@ namespace RalsaVel {
             }
 
             this.SizeChanged += StartSurvey_SizeChanged;
+        }
+
+        private DataTemplate CreateChecklistTemplate() {
+            return new DataTemplate(() => {
+                object style;
+                // The page's own "blackText" style wins; the application-wide one is used only
+                // when the page has none.
+                if (!Resources.TryGetValue("blackText", out style))
+                    Application.Current.Resources.TryGetValue("blackText", out style);
+
+                var label = new Label();
+                label.SetBinding(Label.TextProperty, "name");
+                label.Style = (Style)style;
+                label.HorizontalOptions = LayoutOptions.StartAndExpand;
+                label.FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
+                label.Padding = new Thickness(0, 10, 0, 10);
+
+                var tapGesture = new TapGestureRecognizer();
+                tapGesture.Tapped += Handle_ItemTapped;
+                // The tapped row's survey is passed through CommandParameter, which
+                // Handle_ItemTapped casts back.
+                tapGesture.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+                tapGesture.NumberOfTapsRequired = 1;
+                label.GestureRecognizers.Add(tapGesture);
+
+                return label;
+            });
         }
 
         public void ShowAssetsPage() {

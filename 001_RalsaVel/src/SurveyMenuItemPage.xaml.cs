@@ -204,7 +204,7 @@ namespace RalsaVel
 
             AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(_visit_survey);
 
-            IPage pageToReload = new POsPage();
+            Page pageToReload = new POsPage();
             App.Instance.SetMainPage(new NavigationPage(new MainFlyoutPage(new POMenuItemPage(), pageToReload, "Vantage Point - Site List", "slideout.png")));
 
             if (_survey_po != null)
@@ -245,7 +245,7 @@ namespace RalsaVel
 
             // The site list is rebuilt only after the photos are deleted, so navigation always
             // happens after that step.
-            IPage pageToReload = new POsPage();
+            Page pageToReload = new POsPage();
             App.Instance.SetMainPage(new NavigationPage(new MainFlyoutPage(new POMenuItemPage(), pageToReload, "Vantage Point - Site List", "slideout.png")));
 
             if (_survey_po != null)

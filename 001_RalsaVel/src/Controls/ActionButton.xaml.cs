@@ -35,6 +35,14 @@ namespace RalsaVel.Controls
             BindableProperty.Create(nameof(ShadowOpacityOffsetX), typeof(double), typeof(ActionButton), 0.0d);
         public static readonly BindableProperty ShadowOpacityOffsetYProperty =
             BindableProperty.Create(nameof(ShadowOpacityOffsetY), typeof(double), typeof(ActionButton), 0.0d);
+        public static readonly BindableProperty TextColorProperty =
+            BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(ActionButton), Color.White);
+        public static readonly BindableProperty AlreadyPressedProperty =
+            BindableProperty.Create(nameof(AlreadyPressed), typeof(bool), typeof(ActionButton), false);
+        public static readonly BindableProperty EnabledProperty =
+            BindableProperty.Create(nameof(Enabled), typeof(bool), typeof(ActionButton), true);
+        public static readonly BindableProperty HollowFontProperty =
+            BindableProperty.Create(nameof(HollowFont), typeof(bool), typeof(ActionButton), false);
 
         /// <summary>
         /// Each wrapper reads and writes only through its bindable property, so bindings and styles
@@ -79,6 +87,27 @@ namespace RalsaVel.Controls
         {
             get => (double)GetValue(ShadowOpacityOffsetYProperty);
             set => SetValue(ShadowOpacityOffsetYProperty, value);
+        }
+
+        public Color TextColor
+        {
+            get => (Color)GetValue(TextColorProperty);
+            set => SetValue(TextColorProperty, value);
+        }
+        public bool AlreadyPressed
+        {
+            get => (bool)GetValue(AlreadyPressedProperty);
+            set => SetValue(AlreadyPressedProperty, value);
+        }
+        public bool Enabled
+        {
+            get => (bool)GetValue(EnabledProperty);
+            set => SetValue(EnabledProperty, value);
+        }
+        public bool HollowFont
+        {
+            get => (bool)GetValue(HollowFontProperty);
+            set => SetValue(HollowFontProperty, value);
         }
 
         public ActionButton()

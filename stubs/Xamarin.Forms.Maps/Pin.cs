@@ -1,0 +1,28 @@
+// Stand-in for Xamarin.Forms.Maps' Pin: a marker at a position on a Map; tapping its marker
+// raises MarkerClicked.
+using System;
+
+namespace Xamarin.Forms.Maps
+{
+    public class Pin : Element
+    {
+        public static readonly BindableProperty PositionProperty =
+            BindableProperty.Create(nameof(Position), typeof(Position), typeof(Pin), default(Position));
+
+        public Position Position
+        {
+            get { return (Position)GetValue(PositionProperty); }
+            set { SetValue(PositionProperty, value); }
+        }
+
+        public event EventHandler MarkerClicked;
+
+        /// <summary>
+        /// What the map does when the user taps this pin's marker (the device's tap on a pin).
+        /// </summary>
+        public void SendMarkerClick()
+        {
+            MarkerClicked?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
