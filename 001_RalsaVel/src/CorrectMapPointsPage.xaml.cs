@@ -80,6 +80,8 @@ namespace RalsaVel
                     }.Show();
                 })
             });
+
+			LoadMapPoints();
 		}
 
 		private void BtnFilter_Clicked(object sender, EventArgs e)

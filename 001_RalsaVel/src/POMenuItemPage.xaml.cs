@@ -58,8 +58,9 @@ namespace RalsaVel
 
         private void UpdateSiteList_Tapped(object sender, EventArgs e)
         {
-            POsPage poListPage = new POsPage();
-            poListPage.RefreshListView();
+            // The site list that is shown is the root of the flyout's detail.
+            POsPage poListPage = ((Parent as FlyoutPage)?.Detail as NavigationPage)?.RootPage as POsPage;
+            poListPage?.RefreshListView();
         }
 
         private void PausedChecklists_Tapped(object sender, EventArgs e)
@@ -185,6 +186,7 @@ namespace RalsaVel
                     });
                 });
             });
+            command.Execute(null);
         }
 
         private void CreateLargeSurvey_Tapped(object sender, EventArgs e)
