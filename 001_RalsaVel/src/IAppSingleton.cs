@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using RalsaVel.DataRepositories;
 using RalsaVel.Models;
+using RalsaVel.Service;
+using RalsaVel.Util;
 using SkiaSharp;
 using Xamarin.Forms;
 
@@ -46,9 +50,65 @@ namespace RalsaVel
             });
         }
 
-        public Task<PreloadDataResult> PreloadData()
+        /// <summary>
+        /// The first data load: the PO snapshot from FTP once (until "GotFtpData" is set), then the
+        /// surveys, the POs changed since and the asset relationships. A failure is logged and
+        /// returned with its message.
+        /// </summary>
+        public async Task<PreloadDataResult> PreloadData()
         {
-            throw new NotImplementedException();
+            try
+            {
+                string token = await AuthService.GetInstance().GetAuthTokenAsync();
+                var ds = DownloadService.GetInstance();
+
+                if (string.IsNullOrEmpty(app_settings.GetValue("GotFtpData")))
+                {
+                    MessagingCenter.Send(new PreloadDataProgress("Getting the site list snapshot…"), "UploadProgress");
+                    var credentials = await ds.GetFTPCredentials(token);
+                    var snapshot = await ds.GetLastPOSnapshot(token);
+                    string dir = GetAbsolutePhotoDirectory("");
+                    await Task.Run(() => DownloadFileFromFTP(snapshot.json_data_path, snapshot.filename, credentials.username, credentials.password, dir));
+
+                    MessagingCenter.Send(new PreloadDataProgress("Saving the site list…"), "UploadProgress");
+                    string path = Path.Combine(dir, new FileInfo(snapshot.filename).Name);
+                    List<survey_po> pos;
+                    using (var reader = ReadFileToStream(path))
+                    {
+                        pos = (List<survey_po>)new JsonSerializer().Deserialize(reader, typeof(List<survey_po>));
+                    }
+                    lock (SQLiteRepository.DbLockObject)
+                    {
+                        SQLiteDB.conn.RunInTransaction(() =>
+                        {
+                            foreach (var po in pos)
+                            {
+                                SQLiteDB.conn.InsertOrReplace(po);
+                            }
+                        });
+                    }
+                    DeleteFile(path);
+                    LastSyncTimeUtil.SetLastSyncTimeForUTCDateTime("pos", snapshot.dt);
+                    app_settings.SetValue("GotFtpData", "Y");
+                }
+
+                await ds.GetAllSurveysAsync();
+                await ds.GetAllPOsAsync();
+                if (AppMode == AppModeType.RalsaVel)
+                {
+                    await ds.GetSurveyAssetRelationshipsAsync();
+                }
+                else
+                {
+                    await ds.GetSurveyAssetRelationshipsWithoutAssetsAsync();
+                }
+                return new PreloadDataResult { Result = true };
+            }
+            catch (Exception ex)
+            {
+                await CreateLog(nameof(PreloadData), ex.ToString(), ex.StackTrace);
+                return new PreloadDataResult { Result = false, Message = ex.Message };
+            }
         }
 
         public abstract string GetDatabasePath();
