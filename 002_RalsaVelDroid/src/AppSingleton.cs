@@ -3,7 +3,6 @@ using System.IO;
 using Android.Content;
 using Android.Graphics;
 using Android.Runtime;
-using Android.Views;
 using SkiaSharp;
 using System.Net.Http;
 using Xamarin.Essentials;
@@ -25,18 +24,14 @@ using RalsaVel.Models;
 using Android.Media;
 using Android;
 using System.Threading.Tasks;
-using RalsaVel.Models.Endpoints;
 using AndroidX.Core.Content;
-using Android.OS.Storage;
 using Newtonsoft.Json;
 using System.Linq;
 using Android.Content.PM;
 using AndroidX.Core.App;
 using Android.Net;
-using AndroidX.Core.OS;
 using Math = System.Math;
 using System.IO.Compression;
-using RalsaVel.Services;
 using System.Net.NetworkInformation;
 
 namespace RalsaVel.Droid
@@ -56,7 +51,13 @@ namespace RalsaVel.Droid
         private bool waitForPermission;
         int ShareImageId = 123;
 
-
+        /// <summary>
+        /// This head is the asset app: it ships UploadNewAssetService and the database with assets.
+        /// </summary>
+        public override AppModeType AppMode
+        {
+            get { return AppModeType.RalsaVel; }
+        }
 
         public override string GetDatabasePath()
         {

@@ -15,7 +15,7 @@ using Plugin.Connectivity;
 namespace RalsaVel.Droid
 {
     [Service]
-    public class UploadNewAssetService : Service
+    public class UploadNewAssetService : Android.App.Service
     {
         /// <summary>
         /// Uuids with an upload in progress, kept across start commands for this service.

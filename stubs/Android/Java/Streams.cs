@@ -1,0 +1,93 @@
+// Stand-in for java.io.InputStream/OutputStream and their file streams (Mono.Android's Java.IO), over
+// System.IO.FileStream: Read returns -1 at the end as Java's does.
+using System;
+
+namespace Java.IO
+{
+    public abstract class InputStream : IDisposable
+    {
+        /// <summary>Reads up to buffer.Length bytes; -1 at the end of the stream.</summary>
+        public abstract int Read(byte[] buffer);
+
+        public abstract void Close();
+
+        public void Dispose()
+        {
+            Close();
+        }
+    }
+
+    public abstract class OutputStream : IDisposable
+    {
+        public abstract void Write(byte[] buffer, int offset, int count);
+
+        public abstract void Close();
+
+        public void Dispose()
+        {
+            Close();
+        }
+    }
+
+    public class FileInputStream : InputStream
+    {
+        readonly System.IO.FileStream stream;
+
+        public FileInputStream(string path)
+        {
+            try
+            {
+                stream = System.IO.File.OpenRead(path);
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new FileNotFoundException(path + ": " + e.Message);
+            }
+        }
+
+        public override int Read(byte[] buffer)
+        {
+            var read = stream.Read(buffer, 0, buffer.Length);
+            return read == 0 && buffer.Length > 0 ? -1 : read;
+        }
+
+        public override void Close()
+        {
+            stream.Dispose();
+        }
+    }
+
+    public class FileOutputStream : OutputStream
+    {
+        readonly System.IO.FileStream stream;
+
+        public FileOutputStream(File file)
+        {
+            try
+            {
+                stream = new System.IO.FileStream(file.Path, System.IO.FileMode.Create);
+            }
+            catch (System.IO.IOException e)
+            {
+                throw new FileNotFoundException(file.Path + ": " + e.Message);
+            }
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            stream.Write(buffer, offset, count);
+        }
+
+        public override void Close()
+        {
+            stream.Dispose();
+        }
+    }
+
+    public class FileNotFoundException : System.IO.IOException
+    {
+        public FileNotFoundException(string message) : base(message)
+        {
+        }
+    }
+}

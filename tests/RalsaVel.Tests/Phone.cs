@@ -1,0 +1,227 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace RalsaVel.Tests
+{
+    /// <summary>
+    /// The app on the device stand-in, run as the user runs it: commands typed in, the screen read back.
+    /// </summary>
+    public sealed class Phone : IDisposable
+    {
+        readonly Process process;
+        readonly StringBuilder output = new StringBuilder();
+        int cursor;
+
+        public string DataDirectory { get; }
+
+        public Phone(string server, string dataDirectory = null)
+        {
+            DataDirectory = dataDirectory ?? Repo.NewTempDirectory("phone");
+            process = Repo.Start("stubs/Device", "Device.dll", "--server", server, "--data", DataDirectory);
+            process.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data != null)
+                {
+                    lock (output)
+                    {
+                        output.AppendLine(e.Data);
+                    }
+                }
+            };
+            process.BeginOutputReadLine();
+        }
+
+        public string Output
+        {
+            get { lock (output) { return output.ToString(); } }
+        }
+
+        /// <summary>Types one command line at the device.</summary>
+        public Phone Do(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            process.StandardInput.Flush();
+            return this;
+        }
+
+        /// <summary>Waits until the device prints the text after what earlier waits matched; returns what came before it.</summary>
+        public string Expect(string text, int seconds = 60)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                lock (output)
+                {
+                    var s = output.ToString();
+                    int at = s.IndexOf(text, cursor, StringComparison.Ordinal);
+                    if (at >= 0)
+                    {
+                        var before = s.Substring(cursor, at - cursor);
+                        cursor = at + text.Length;
+                        return before;
+                    }
+                }
+                if (process.HasExited)
+                {
+                    break;
+                }
+                Thread.Sleep(50);
+            }
+            throw new Xunit.Sdk.XunitException($"the device did not show \"{text}\"; it printed:\n{Output.Substring(Math.Max(0, cursor - 200))}");
+        }
+
+        /// <summary>Prints the screen and returns it.</summary>
+        public string Screen()
+        {
+            Do("screen");
+            Expect("> screen");
+            return Expect("== end ==");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    Do("quit");
+                    if (!process.WaitForExit(10000))
+                    {
+                        process.Kill(true);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The backend stand-in and the FTP server on free loopback ports.
+    /// </summary>
+    public sealed class Backend : IDisposable
+    {
+        readonly Process server;
+        readonly Process ftp;
+
+        public string Url { get; }
+        public string FtpDirectory { get; }
+
+        public Backend()
+        {
+            FtpDirectory = Repo.NewTempDirectory("ftp");
+            int ftpPort = Repo.FreePort();
+            int port = Repo.FreePort();
+            ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {ftpPort} -d {FtpDirectory} -u ralsavel -P ftp-secret")
+            {
+                RedirectStandardError = true,
+                RedirectStandardOutput = true
+            });
+            Url = $"http://127.0.0.1:{port}/";
+            server = Repo.Start("stubs/Server", "Server.dll", "--urls", Url.TrimEnd('/'), $"--Ftp:Url=ftp://127.0.0.1:{ftpPort}",
+                $"--Ftp:Folder={FtpDirectory}", "--Ftp:User=ralsavel", "--Ftp:Password=ftp-secret");
+            Repo.WaitForPort(ftpPort);
+            Repo.WaitForPort(port);
+        }
+
+        public void StopFtp()
+        {
+            ftp.Kill(true);
+            ftp.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            foreach (var p in new[] { server, ftp })
+            {
+                try
+                {
+                    p.Kill(true);
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+    }
+
+    static class Repo
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "RalsaVel.sln")))
+            {
+                dir = dir.Parent;
+            }
+            return dir.FullName;
+        }
+
+        /// <summary>Starts a project's built program with the same configuration as the tests.</summary>
+        public static Process Start(string project, string dll, params string[] args)
+        {
+            var config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+            var info = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            info.ArgumentList.Add(Path.Combine(Root, project, "bin", config, "net10.0", dll));
+            foreach (var a in args)
+            {
+                info.ArgumentList.Add(a);
+            }
+            var p = Process.Start(info);
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine(e.Data); };
+            p.BeginErrorReadLine();
+            return p;
+        }
+
+        public static string NewTempDirectory(string name)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "ralsavel-test-" + name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                try
+                {
+                    using (var c = new TcpClient())
+                    {
+                        c.Connect(IPAddress.Loopback, port);
+                        return;
+                    }
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+            throw new Xunit.Sdk.XunitException($"nothing answered on port {port}");
+        }
+    }
+}
