@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace RalsaVel.Tests
@@ -76,6 +77,16 @@ namespace RalsaVel.Tests
             throw new Xunit.Sdk.XunitException($"the device did not show \"{text}\"; it printed:\n{Output.Substring(Math.Max(0, cursor - 200))}");
         }
 
+        /// <summary>Logs in with the seeded user, waits for the site list and returns what showed before it.</summary>
+        public string LogIn()
+        {
+            Do("type Email tech@example.com").Do("type Password survey123").Do("tap Submit");
+            return Expect("== Vantage Point - Site List [POsPage]");
+        }
+
+        /// <summary>The app's database file on this phone.</summary>
+        public string DatabasePath => Directory.GetFiles(DataDirectory, "RalsaVel.db3", SearchOption.AllDirectories)[0];
+
         /// <summary>Prints the screen and returns it.</summary>
         public string Screen()
         {
@@ -104,51 +115,73 @@ namespace RalsaVel.Tests
     }
 
     /// <summary>
-    /// The backend stand-in and the FTP server on free loopback ports.
+    /// The backend stand-in and the FTP server on free loopback ports; the seed can be changed and the
+    /// backend restarted with it, as when the office changes the data.
     /// </summary>
     public sealed class Backend : IDisposable
     {
-        readonly Process server;
-        readonly Process ftp;
+        readonly int port = Repo.FreePort();
+        readonly int ftpPort = Repo.FreePort();
+        Process server;
+        Process ftp;
 
         public string Url { get; }
-        public string FtpDirectory { get; }
+        public string FtpDirectory { get; } = Repo.NewTempDirectory("ftp");
+        public JObject Seed { get; } = JObject.Parse(File.ReadAllText(Path.Combine(Repo.Root, "stubs", "Server", "seed.json")));
 
         public Backend()
         {
-            FtpDirectory = Repo.NewTempDirectory("ftp");
-            int ftpPort = Repo.FreePort();
-            int port = Repo.FreePort();
+            Url = $"http://127.0.0.1:{port}/";
+            StartFtp();
+            StartServer();
+        }
+
+        public void StartFtp()
+        {
             ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {ftpPort} -d {FtpDirectory} -u ralsavel -P ftp-secret")
             {
                 RedirectStandardError = true,
                 RedirectStandardOutput = true
             });
-            Url = $"http://127.0.0.1:{port}/";
-            server = Repo.Start("stubs/Server", "Server.dll", "--urls", Url.TrimEnd('/'), $"--Ftp:Url=ftp://127.0.0.1:{ftpPort}",
-                $"--Ftp:Folder={FtpDirectory}", "--Ftp:User=ralsavel", "--Ftp:Password=ftp-secret");
             Repo.WaitForPort(ftpPort);
-            Repo.WaitForPort(port);
         }
 
         public void StopFtp()
         {
-            ftp.Kill(true);
-            ftp.WaitForExit();
+            Stop(ftp);
+        }
+
+        /// <summary>Starts the backend on its port from the current Seed.</summary>
+        public void StartServer()
+        {
+            var seedPath = Path.Combine(FtpDirectory, "..", Path.GetFileName(FtpDirectory) + "-seed.json");
+            File.WriteAllText(seedPath, Seed.ToString());
+            server = Repo.Start("stubs/Server", "Server.dll", "--urls", Url.TrimEnd('/'), $"--Seed={seedPath}",
+                $"--Ftp:Url=ftp://127.0.0.1:{ftpPort}", $"--Ftp:Folder={FtpDirectory}", "--Ftp:User=ralsavel", "--Ftp:Password=ftp-secret");
+            Repo.WaitForPort(port);
+        }
+
+        public void StopServer()
+        {
+            Stop(server);
+        }
+
+        static void Stop(Process p)
+        {
+            try
+            {
+                p.Kill(true);
+                p.WaitForExit();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public void Dispose()
         {
-            foreach (var p in new[] { server, ftp })
-            {
-                try
-                {
-                    p.Kill(true);
-                }
-                catch (Exception)
-                {
-                }
-            }
+            Stop(server);
+            Stop(ftp);
         }
     }
 
