@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -159,6 +160,19 @@ namespace RalsaVel.Tests
             server = Repo.Start("stubs/Server", "Server.dll", "--urls", Url.TrimEnd('/'), $"--Seed={seedPath}",
                 $"--Ftp:Url=ftp://127.0.0.1:{ftpPort}", $"--Ftp:Folder={FtpDirectory}", "--Ftp:User=ralsavel", "--Ftp:Password=ftp-secret");
             Repo.WaitForPort(port);
+        }
+
+        /// <summary>A call to the backend as the seeded user, as the app makes it.</summary>
+        public string Get(string path)
+        {
+            using (var http = new HttpClient())
+            {
+                var login = http.PostAsync(Url + "api/accounts/PostAuthenticate",
+                    new StringContent("{\"email\":\"tech@example.com\",\"password\":\"survey123\"}", Encoding.UTF8, "application/json")).Result;
+                var token = JObject.Parse(login.Content.ReadAsStringAsync().Result)["access_token"];
+                http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+                return http.GetStringAsync(Url + path).Result;
+            }
         }
 
         public void StopServer()

@@ -104,6 +104,23 @@ namespace RalsaVel.Tests
         }
 
         [Fact]
+        public void PendingUploadsShowABannerThatOpensTheSyncStatus()
+        {
+            using (var backend = new Backend())
+            using (var phone = new Phone(backend.Url))
+            {
+                phone.LogIn();
+                backend.StopServer();
+                phone.Do(Springfield).Do("row lstPOs 4").Do("tap Quick Add").Do("answer Quick Note");
+                phone.Do("type txtNote The side door is locked.").Do("tap Accept");
+                phone.Do("back");
+                phone.Expect("tap: There is 1 pending survey upload.");
+                phone.Do("tap There is 1 pending survey upload.");
+                phone.Expect("== Sync Status [SyncStatusPage]");
+            }
+        }
+
+        [Fact]
         public void AFarSiteAsksBeforeTheChecklistBegins()
         {
             using (var backend = new Backend())
