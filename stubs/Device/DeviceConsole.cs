@@ -19,7 +19,7 @@ namespace Stubs
         static readonly string[] verbs =
         {
             "screen", "tap", "type", "pick", "toggle", "row", "refresh", "menu", "back", "answer", "wait", "map", "draw",
-            "gps", "compass", "camera", "gallery", "offline", "online", "sleep", "resume", "quit",
+            "gps", "compass", "camera", "gallery", "deny", "allow", "offline", "online", "sleep", "resume", "quit",
         };
 
         /// <summary>The commands that touch the screen below a dialog.</summary>
@@ -276,6 +276,14 @@ namespace Stubs
                     {
                         Phone.GalleryFile = file;
                     }
+                    return null;
+                case "deny":
+                case "allow":
+                    if (rest != "camera")
+                    {
+                        return $"usage: {verb} camera";
+                    }
+                    Phone.CameraPermission = verb == "allow";
                     return null;
                 case "offline":
                 case "online":

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -125,6 +126,7 @@ namespace RalsaVel.Tests
         readonly int ftpPort = Repo.FreePort();
         Process server;
         Process ftp;
+        readonly StringBuilder log = new StringBuilder();
 
         public string Url { get; }
         public string FtpDirectory { get; } = Repo.NewTempDirectory("ftp");
@@ -159,7 +161,38 @@ namespace RalsaVel.Tests
             File.WriteAllText(seedPath, Seed.ToString());
             server = Repo.Start("stubs/Server", "Server.dll", "--urls", Url.TrimEnd('/'), $"--Seed={seedPath}",
                 $"--Ftp:Url=ftp://127.0.0.1:{ftpPort}", $"--Ftp:Folder={FtpDirectory}", "--Ftp:User=ralsavel", "--Ftp:Password=ftp-secret");
+            server.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data != null)
+                {
+                    lock (log)
+                    {
+                        log.AppendLine(e.Data);
+                    }
+                }
+            };
+            server.BeginOutputReadLine();
             Repo.WaitForPort(port);
+        }
+
+        /// <summary>Waits until the backend logs a line holding the text, and returns that line.</summary>
+        public string ExpectLog(string text, int seconds = 60)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            do
+            {
+                lock (log)
+                {
+                    var line = log.ToString().Split('\n').FirstOrDefault(c => c.Contains(text));
+                    if (line != null)
+                    {
+                        return line.TrimEnd('\r');
+                    }
+                }
+                Thread.Sleep(50);
+            }
+            while (DateTime.UtcNow < until);
+            throw new Xunit.Sdk.XunitException($"the backend did not log \"{text}\"; it logged:\n{log}");
         }
 
         /// <summary>A call to the backend as the seeded user, as the app makes it.</summary>
