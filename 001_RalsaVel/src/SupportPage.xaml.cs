@@ -383,10 +383,9 @@ namespace RalsaVel
                     var compressedImg = AppSingleton.Instance.ResizeImage(photoBytes, SurveyPage.MAX_IMG_DIM);
                     resizeContainers(compressedImg.width, compressedImg.height);
                     img.Source = ImageSource.FromStream(() => new MemoryStream(compressedImg.data));
-                    // _photoPath is set to the picked file's source path, not the copy. Later
-                    // rotate and sketch actions therefore act on the source file, while the zipped
-                    // folder holds the unrotated copy.
-                    _photoPath = mediaFile.Path;
+                    // _photoPath is the copy in the request folder, so later rotate and sketch
+                    // actions change the file that is zipped.
+                    _photoPath = absoluteFilePath;
                     rotateAction.IsVisible = true;
                 }
 

@@ -435,7 +435,7 @@ namespace RalsaVel.Server
                 supportEmails.Add(email);
             }
             string Field(string name) => email.ValueKind == JsonValueKind.Object && email.TryGetProperty(name, out var v) ? v.ToString() : "";
-            Console.WriteLine($"[server] support email {uuid} from {Field("email")}: {Field("issue")} ({Field("urgency")}) {Field("question")}; {zip.Entries.Count(c => c.Length > 0) - 1} attachment(s)");
+            Console.WriteLine($"[server] support email {uuid} from {Field("email")} (phone {Field("phone_number")}, {Field("contact_preference")}) about site {Field("survey_po_id")}: {Field("issue")} ({Field("urgency")}) {Field("question")}; {zip.Entries.Count(c => c.Length > 0) - 1} attachment(s)");
             return null;
         }
 
