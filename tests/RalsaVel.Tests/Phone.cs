@@ -87,7 +87,8 @@ namespace RalsaVel.Tests
         }
 
         /// <summary>The app's database file on this phone.</summary>
-        public string DatabasePath => Directory.GetFiles(DataDirectory, "RalsaVel.db3", SearchOption.AllDirectories)[0];
+        public string DatabasePath => Directory.GetFiles(DataDirectory, "RalsaVel.db3", SearchOption.AllDirectories)
+            .Single(p => Path.GetFileName(Path.GetDirectoryName(p)) == "files");
 
         /// <summary>Prints the screen and returns it.</summary>
         public string Screen()
