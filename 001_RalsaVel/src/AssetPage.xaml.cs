@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Plugin.Geolocator.Abstractions;
 using RalsaVel.DataRepositories;
 using RalsaVel.Models;
 using RalsaVel.Service;
-using RalsaVel.Util;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -160,9 +158,7 @@ namespace RalsaVel
 
         /// <summary>
         /// Starts the project's asset checklist (projects_for_asset_survey_map.default_survey_id) for
-        /// one asset the way StartSurvey and NewAssetPage begin a checklist: the visit carries the
-        /// location and the asset's line number, every question gets an answer row with its default,
-        /// and the checklist replaces the main page.
+        /// one asset through NewAssetPage.BeginSurvey, with the asset's line number on the visit.
         /// </summary>
         private async Task BeginSurvey(int location_asset_line_no)
         {
@@ -183,80 +179,7 @@ namespace RalsaVel
                 return;
             }
 
-            // If no position is known yet, start_lat and start_lon stay null.
-            Position l = LocationService.LastKnownPosition;
-
-            ralsavel_visit_survey ivs = new ralsavel_visit_survey
-            {
-                uuid = Guid.NewGuid().ToString(),
-                survey_po_id = _survey_po.id,
-                survey_id = selected_survey.id.Value,
-                survey_name = selected_survey.name,
-                install_city = _survey_po.install_city,
-                install_state = _survey_po.install_state,
-                formatted_address = _survey_po.formatted_address,
-                project_manager_name = _survey_po.project_manager_name,
-                project_manager_phone = _survey_po.project_manager_phone,
-                project_manager_email = _survey_po.project_manager_email,
-                start_datetime = DateTimeUtil.GetMillisSinceEpoch(),
-                start_lat = (decimal?)l?.Latitude,
-                start_lon = (decimal?)l?.Longitude,
-                total_questions = selected_survey.question_count,
-                is_cancelled = false,
-                location_id = _survey_po.location_id,
-                asset_line_no = location_asset_line_no,
-            };
-
-            switch (Device.RuntimePlatform)
-            {
-                case Device.iOS:
-                    ivs.platform = "iOS";
-                    break;
-
-                case Device.Android:
-                    ivs.platform = "Android";
-                    break;
-            }
-
-            AppSingleton.Instance.SQLiteDB.conn.InsertSafe(ivs);
-
-            List<survey_question> selected_questions = null;
-            lock (SQLiteRepository.DbLockObject)
-            {
-                selected_questions = AppSingleton.Instance.SQLiteDB.conn.Table<survey_question>().Where(c => c.survey_id == selected_survey.id).ToList();
-            }
-
-            foreach (survey_question sq in selected_questions)
-            {
-                ralsavel_visit_survey_answer ivsa = new ralsavel_visit_survey_answer
-                {
-                    uuid = Guid.NewGuid().ToString(),
-                    ralsavel_visit_survey_uuid = ivs.uuid,
-                    survey_question_id = sq.id.Value,
-                    seq_num = sq.seq_num,
-                    question_text = sq.text,
-                };
-
-                if (sq.format == "DateOnly" && sq.default_answer == "[today]")
-                {
-                    ivsa.answer_string = DateTime.Today.ToString();
-                }
-                else if (sq.format == "DateTime" && sq.default_answer == "[today]")
-                {
-                    ivsa.answer_string = DateTime.Now.ToString();
-                }
-                else
-                {
-                    ivsa.answer_string = sq.default_answer ?? "";
-                }
-
-                AppSingleton.Instance.SQLiteDB.conn.InsertSafe(ivsa);
-            }
-
-            var nav = new NavigationPage(new MainFlyoutPage(new SurveyMenuItemPage(ivs.uuid),
-                new SurveyPage(new SurveyMenuItemPage(ivs.uuid), ivs, selected_survey, _survey_po), selected_survey.name, "slideout.png"));
-
-            App.Instance.SetMainPage(nav);
+            await NewAssetPage.BeginSurvey(_survey_po, selected_survey.id.Value, null, location_asset_line_no);
         }
     }
 }

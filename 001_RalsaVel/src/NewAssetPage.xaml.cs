@@ -488,7 +488,7 @@ namespace RalsaVel
                         }
                         else
                         {
-                            sp = new SketchPage();
+                            sp = new SketchPage((string)null);
                         }
 
                         // Saving a sketch overwrites this question's photo file and sets
@@ -1447,7 +1447,7 @@ namespace RalsaVel
 
                 if (continueToSurvey)
                 {
-                    await BeginSurvey(s.id.Value, UUID.ToString());
+                    await BeginSurvey(_survey_po, s.id.Value, UUID.ToString());
                 }
                 else
                 {
@@ -1466,9 +1466,10 @@ namespace RalsaVel
         /// <summary>
         /// Creates the visit and one answer per question, using each question's default; "[today]"
         /// is resolved by format. This replaces the main page, so this page is not popped and
-        /// uploads are not started here.
+        /// uploads are not started here. AssetPage begins a listed asset's checklist through it
+        /// with the asset's line number.
         /// </summary>
-        private async Task BeginSurvey(long survey_id, string new_asset_uuid)
+        internal static async Task BeginSurvey(Models.survey_po _survey_po, long survey_id, string new_asset_uuid, int? asset_line_no = null)
         {
             Models.survey selected_survey = null;
             lock (SQLiteRepository.DbLockObject)
@@ -1496,7 +1497,8 @@ namespace RalsaVel
                 total_questions = selected_survey.question_count,
                 is_cancelled = false,
                 location_id = _survey_po.location_id,
-                new_asset_uuid = new_asset_uuid
+                new_asset_uuid = new_asset_uuid,
+                asset_line_no = asset_line_no
             };
 
             switch (Device.RuntimePlatform)
