@@ -337,7 +337,7 @@ namespace RalsaVel
             }
             else
             {
-                page = new SketchPage();
+                page = new SketchPage((string)null);
             }
             page.SketchSaved += async (s, a) =>
             {
