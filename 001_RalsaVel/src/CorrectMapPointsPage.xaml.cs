@@ -1,6 +1,7 @@
 using RalsaVel.Service;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
 using Xamarin.Forms.Xaml;
@@ -25,6 +26,7 @@ namespace RalsaVel
 
 		private Guid? selected_uuid; //uuid of map point image that user may elect to correct gps data on
 		private string selected_url; //url of map point image that user may elect to correct gps data on
+		private Position selected_position; //where that map point is drawn
 
 		public event MapPointMovedEventHandler MapPointMoved;
 
@@ -47,6 +49,23 @@ namespace RalsaVel
 
 			// The "(2)" counts the default technician and start-date filters.
 			btnFilter.Text = "Change Filters (2)";
+
+			// The default filters as FilterPage shows them, one switch each.
+			if (technician != null)
+			{
+				_filterColumns.Add(new FilterColumn()
+				{
+					ColumnName = "Technician",
+					HideSelectAllOption = true,
+					Options = new List<FilterOption>() { new FilterOption() { Text = technician, IsChecked = true } }
+				});
+			}
+			_filterColumns.Add(new FilterColumn()
+			{
+				ColumnName = "Date",
+				HideSelectAllOption = true,
+				Options = new List<FilterOption>() { new FilterOption() { Text = "Last 30 Days", IsChecked = true } }
+			});
 
             imgPreview.GestureRecognizers.Add(new TapGestureRecognizer()
             {
@@ -84,8 +103,18 @@ namespace RalsaVel
 			LoadMapPoints();
 		}
 
-		private void BtnFilter_Clicked(object sender, EventArgs e)
+		private async void BtnFilter_Clicked(object sender, EventArgs e)
 		{
+			FilterPage filterPage = new FilterPage(_filterColumns);
+			filterPage.FiltersSelected += (s, args) =>
+			{
+				_filterColumns = args.Filters;
+				technician = _filterColumns.FirstOrDefault(c => c.ColumnName == "Technician")?.Options.FirstOrDefault(c => c.IsChecked)?.Text;
+				range_start = _filterColumns.Any(c => c.ColumnName == "Date" && c.Options.Any(o => o.IsChecked)) ? DateTime.Today.AddDays(-30) : (DateTime?)null;
+				btnFilter.Text = "Change Filters (" + _filterColumns.Sum(c => c.Options.Count(o => o.IsChecked)) + ")";
+				LoadMapPoints();
+			};
+			await Navigation.PushModalAsync(filterPage);
 		}
 
 		private async void BtnCancel_Clicked(object sender, EventArgs e)
@@ -93,8 +122,28 @@ namespace RalsaVel
 			await Navigation.PopAsync();
         }
 
-		private void BtnAccept_Clicked(object sender, EventArgs e)
+		private async void BtnAccept_Clicked(object sender, EventArgs e)
 		{
+			if (selected_uuid == null)
+			{
+				await DisplayAlert("Whoops!", "Please tap a point on the map first.", "Ok");
+				return;
+			}
+
+			Guid uuid = selected_uuid.Value;
+			MapPointPage mapPointPage = new MapPointPage(selected_position);
+			mapPointPage.MapPointMoved += async (s, args) =>
+			{
+				if (await UploadService.AdjustCoordinatesForAnswer(uuid, (decimal)args.NewPosition.Latitude, (decimal)args.NewPosition.Longitude))
+				{
+					LoadMapPoints();
+				}
+				else
+				{
+					await DisplayAlert("Whoops!", "The new location could not be saved. Please check your internet connection and try again.", "Ok");
+				}
+			};
+			await Navigation.PushModalAsync(mapPointPage);
 		}
 
 
@@ -135,6 +184,7 @@ namespace RalsaVel
 					{
 						selected_uuid = a.uuid;
 						selected_url = a.image_url;
+						selected_position = pin.Position;
 
 						// A point without an image URL still becomes the selection, but its
 						// preview is hidden so it cannot be tapped.
