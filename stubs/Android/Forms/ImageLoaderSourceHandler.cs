@@ -17,9 +17,12 @@ namespace Xamarin.Forms.Platform.Android
             {
                 return await Task.Run(() => BitmapFactory.DecodeFile(file.File), cancelationToken);
             }
-            if (imagesource is IStreamImageSource streamSource)
+            // A UriImageSource is no IStreamImageSource in Forms 5: it downloads through its own GetStreamAsync.
+            var uriSource = imagesource as UriImageSource;
+            var streamSource = imagesource as IStreamImageSource;
+            if (uriSource != null || streamSource != null)
             {
-                using (var stream = await streamSource.GetStreamAsync(cancelationToken))
+                using (var stream = uriSource != null ? await uriSource.GetStreamAsync(cancelationToken) : await streamSource.GetStreamAsync(cancelationToken))
                 {
                     if (stream == null)
                     {
