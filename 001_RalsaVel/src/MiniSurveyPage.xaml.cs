@@ -155,8 +155,8 @@ namespace RalsaVel
                                 // apply without the other.
                                 if (ar.LocationUpdated)
                                 {
-                                    a.lat = ar.Lat;
-                                    a.lon = ar.Lon;
+                                    a.adjusted_lat = ar.Lat;
+                                    a.adjusted_lon = ar.Lon;
                                 }
 
                                 if (ar.AnswerUpdated)
