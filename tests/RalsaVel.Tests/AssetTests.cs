@@ -14,30 +14,12 @@ namespace RalsaVel.Tests
     /// </summary>
     public class AssetTests
     {
-        static readonly string Picture = Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
-
         /// <summary>Opens the site's asset page; row 1 is Capital Fuel #112, row 5 Capital Fuel #118.</summary>
         static string OpenAssets(Phone phone, int row)
         {
             phone.Do("row lstPOs " + row).Do("tap View Site Assets").Do("wait Asset #1");
             phone.Expect("[AssetPage]");
             return phone.Expect("== end ==");
-        }
-
-        static T Read<T>(Phone phone, System.Func<SQLiteConnection, T> read, System.Func<T, bool> done)
-        {
-            for (int i = 0; ; i++)
-            {
-                using (var db = new SQLiteConnection(phone.DatabasePath, SQLiteOpenFlags.ReadOnly))
-                {
-                    var value = read(db);
-                    if (done(value) || i == 300)
-                    {
-                        return value;
-                    }
-                }
-                Thread.Sleep(100);
-            }
         }
 
         [Fact]
@@ -53,14 +35,14 @@ namespace RalsaVel.Tests
 
                 phone.Do("row lstAssets 2");
                 phone.Expect("== Canopy Light Inspection [SurveyPage]");
-                var visit = Read(phone, db => db.Table<ralsavel_visit_survey>().Single(), v => true);
+                var visit = phone.Read(db => db.Table<ralsavel_visit_survey>().Single(), v => true);
                 Assert.Equal(2, visit.asset_line_no);
                 Assert.Equal(5001, visit.location_id);
 
                 phone.Do("pick Answer Yes").Do("tap Next").Do("type Answer 4").Do("tap Next");
-                phone.Do("camera " + Picture).Do("tap Take Photo").Do("tap Yes").Do("tap Finish");
+                phone.Do("camera " + Repo.Picture).Do("tap Take Photo").Do("tap Yes").Do("tap Finish");
                 phone.Expect("[POsPage]");
-                Read(phone, db => db.Table<ralsavel_visit_survey>().Single().ws_end_ts, t => t != null);
+                phone.Read(db => db.Table<ralsavel_visit_survey>().Single().ws_end_ts, t => t != null);
 
                 page = OpenAssets(phone, 1);
                 Assert.Matches(@"row 2: Asset #2 \|.*\| Last surveyed: \d+/\d+/\d{4} \d+:\d\d [AP]M", page);
@@ -86,7 +68,7 @@ namespace RalsaVel.Tests
                 phone.Expect("{ | Unknown | 4000K | 5000K}");
                 phone.Do("pick 37 5000K").Do("type 31 South canopy").Do("pick 29 2024-05-01").Do("tap Yes");
                 phone.Do("type 22 175.5").Do("type 20 20").Do("type 16 CF118-L2");
-                phone.Do("gallery " + Picture).Do("tap 13").Do("camera " + Picture).Do("tap 7");
+                phone.Do("gallery " + Repo.Picture).Do("tap 13").Do("camera " + Repo.Picture).Do("tap 7");
                 phone.Do("tap Submit Asset").Do("wait Whoops!");
                 phone.Expect("[alert] Whoops! / You must answer all the required questions. They are marked with a red asterisk.");
 
@@ -98,7 +80,7 @@ namespace RalsaVel.Tests
                 phone.Expect("[alert] Thank you! / Thank you for adding this asset!");
                 phone.Do("answer Ok");
                 phone.Expect("[AssetPage]");
-                Read(phone, db => db.Table<new_asset>().Single().ws_sync_on, t => t != null);
+                phone.Read(db => db.Table<new_asset>().Single().ws_sync_on, t => t != null);
 
                 var values = JArray.Parse(backend.Get("api/pos/GetAllAssetPropertiesForLocation?location_id=5002")).Where(c => (int)c["location_asset_line_no"] == 2).ToList();
                 Assert.Equal(new[] { -4, -3, -2 }, values.Where(c => ((string)c["value"]).EndsWith(".jpg")).Select(c => (int)c["customer_group_asset_property_line_no"]));
@@ -120,7 +102,7 @@ namespace RalsaVel.Tests
                 phone.Do("gps 39.7817 -89.6501");
                 OpenAssets(phone, 1);
                 phone.Do("tap Add New Asset").Do("pick 18 High Pressure Sodium").Do("type 16 CF112-L4");
-                phone.Do("camera " + Picture).Do("tap 3").Do("tap Submit Asset").Do("wait Do you want");
+                phone.Do("camera " + Repo.Picture).Do("tap 3").Do("tap Submit Asset").Do("wait Do you want");
                 phone.Expect("[alert] Thank you! / Thank you for adding this asset. Your response indicates this asset may require a Canopy Light Inspection response. Do you want to start this checklist now?");
                 phone.Do("answer Yes");
                 phone.Expect("== Canopy Light Inspection [SurveyPage]");

@@ -15,13 +15,11 @@ namespace RalsaVel.Tests
     /// </summary>
     public class PastSurveyTests
     {
-        static readonly string Picture = Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
-
         /// <summary>Takes "Site Photo Check" at Lincoln Square Shops (photo, "Fair", comment, signature) and waits until the server has it.</summary>
         static void UploadPhotoCheck(Phone phone, Backend backend)
         {
             phone.Do("gps 39.7817 -89.6501").Do("row lstPOs 4").Do("tap Site Photo Check");
-            phone.Do("camera " + Picture).Do("tap Take Photo");
+            phone.Do("camera " + Repo.Picture).Do("tap Take Photo");
             phone.Expect("label: Is your position accurate on the map below?");
             phone.Do("tap Yes").Do("tap Next").Do("pick Answer Fair").Do("tap Next").Do("tap Next").Do("type Answer nice shop").Do("tap Next");
             phone.Expect("button: Sign");

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using SQLite;
 using Xunit;
 
 namespace RalsaVel.Tests
@@ -84,6 +85,23 @@ namespace RalsaVel.Tests
         {
             Do("type Email tech@example.com").Do("type Password survey123").Do("tap Submit");
             return Expect("== Vantage Point - Site List [POsPage]");
+        }
+
+        /// <summary>Reads the app's database until the value is done, for at most 30 s, and returns the last value read.</summary>
+        public T Read<T>(Func<SQLiteConnection, T> read, Func<T, bool> done)
+        {
+            for (int i = 0; ; i++)
+            {
+                using (var db = new SQLiteConnection(DatabasePath, SQLiteOpenFlags.ReadOnly))
+                {
+                    var value = read(db);
+                    if (done(value) || i == 300)
+                    {
+                        return value;
+                    }
+                }
+                Thread.Sleep(100);
+            }
         }
 
         /// <summary>The app's database file on this phone.</summary>
@@ -236,6 +254,9 @@ namespace RalsaVel.Tests
     static class Repo
     {
         public static readonly string Root = FindRoot();
+
+        /// <summary>The picture the tests give the camera and the gallery.</summary>
+        public static readonly string Picture = Path.Combine(Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
 
         static string FindRoot()
         {

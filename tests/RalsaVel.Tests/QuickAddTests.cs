@@ -11,8 +11,6 @@ namespace RalsaVel.Tests
     /// </summary>
     public class QuickAddTests
     {
-        static readonly string Picture = Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
-
         static void OpenSite(Phone phone)
         {
             phone.LogIn();
@@ -29,7 +27,7 @@ namespace RalsaVel.Tests
                 OpenSite(phone);
                 // Backing out of the camera (no picture given) sends nothing.
                 phone.Do("tap Quick Add").Do("answer Quick Picture");
-                phone.Do("deny camera").Do("camera " + Picture).Do("tap Quick Add").Do("answer Quick Picture");
+                phone.Do("deny camera").Do("camera " + Repo.Picture).Do("tap Quick Add").Do("answer Quick Picture");
                 phone.Expect("[alert] Camera Permission Required");
                 phone.Do("answer Ok").Do("allow camera").Do("tap Quick Add").Do("answer Quick Picture");
                 phone.Expect("[toast] Quick picture sent!");
@@ -42,7 +40,7 @@ namespace RalsaVel.Tests
                 Assert.Equal(123, (double)dot["compass_heading"]);
                 using (var http = new HttpClient())
                 {
-                    Assert.Equal(File.ReadAllBytes(Picture), http.GetByteArrayAsync((string)dot["image_url"]).Result);
+                    Assert.Equal(File.ReadAllBytes(Repo.Picture), http.GetByteArrayAsync((string)dot["image_url"]).Result);
                 }
             }
         }

@@ -12,8 +12,6 @@ namespace RalsaVel.Tests
     /// </summary>
     public class SupportTests
     {
-        static readonly string Picture = Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
-
         /// <summary>The request's zip on the phone, named by the uuid in the backend's log line.</summary>
         static ZipArchive SentZip(Phone phone, string logLine, out string uuid)
         {
@@ -45,7 +43,7 @@ namespace RalsaVel.Tests
                 phone.Do("tap Submit Support Email");
                 phone.Expect("[alert] Whoops! / You must answer all the required questions. They are marked with a red asterisk.");
                 phone.Do("answer Ok").Do("pick pickerIssue The app is broken.").Do("pick pickerContactPreference By Phone");
-                phone.Do("gallery " + Picture).Do("tap icon file").Do("tap icon sync-alt").Do("tap Submit Support Email");
+                phone.Do("gallery " + Repo.Picture).Do("tap icon file").Do("tap icon sync-alt").Do("tap Submit Support Email");
                 phone.Expect("[toast] Support email sent! You will receive a confirmation email shortly.");
                 phone.Expect("[LoginPage]");
 
@@ -79,7 +77,7 @@ namespace RalsaVel.Tests
                 phone.Expect("entry txtCustomer: Prairie State Bank (disabled)");
                 phone.Expect("entry txtCityState: Springfield, IL (disabled)");
                 phone.Do("pick pickerIssue I need help with a job/checklist.").Do("type txtQuestion Which faces go on the pylon?");
-                phone.Do("camera " + Picture).Do("tap icon camera").Do("tap icon edit");
+                phone.Do("camera " + Repo.Picture).Do("tap icon camera").Do("tap icon edit");
                 phone.Expect("[SketchPage, modal]");
                 phone.Do("draw 4 10,10 100,100 200,50").Do("tap lblSave").Do("tap Submit Support Email");
                 phone.Expect("[toast] Support email sent!");
@@ -89,7 +87,7 @@ namespace RalsaVel.Tests
                 Assert.Contains("about site 1001: I need help with a job/checklist. (Respond today.) Which faces go on the pylon?; 2 attachment(s)", line);
                 using (var zip = SentZip(phone, line, out var uuid))
                 {
-                    Assert.NotEqual(File.ReadAllBytes(Picture), Read(zip.GetEntry(uuid + "/" + uuid + ".jpg")));
+                    Assert.NotEqual(File.ReadAllBytes(Repo.Picture), Read(zip.GetEntry(uuid + "/" + uuid + ".jpg")));
                 }
             }
         }

@@ -13,8 +13,6 @@ namespace RalsaVel.Tests
     /// </summary>
     public class SurveyTests
     {
-        static readonly string Picture = Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
-
         static void Begin(Phone phone, int row, string checklist)
         {
             phone.LogIn();
@@ -24,26 +22,10 @@ namespace RalsaVel.Tests
 
         static void TakePhoto(Phone phone)
         {
-            phone.Do("camera " + Picture).Do("tap Take Photo");
+            phone.Do("camera " + Repo.Picture).Do("tap Take Photo");
             phone.Expect("label: Is your position accurate on the map below?");
             phone.Do("tap Yes");
             phone.Expect("label: Photo taken at 39.7817, -89.6501.");
-        }
-
-        static T Wait<T>(Phone phone, System.Func<SQLiteConnection, T> read, System.Func<T, bool> done)
-        {
-            for (int i = 0; ; i++)
-            {
-                using (var db = new SQLiteConnection(phone.DatabasePath, SQLiteOpenFlags.ReadOnly))
-                {
-                    var value = read(db);
-                    if (done(value) || i == 300)
-                    {
-                        return value;
-                    }
-                }
-                Thread.Sleep(100);
-            }
         }
 
         [Fact]
@@ -72,7 +54,7 @@ namespace RalsaVel.Tests
                 phone.Do("tap Finish");
                 phone.Expect("== Vantage Point - Site List [POsPage]");
 
-                var visit = Wait(phone, db => db.Table<ralsavel_visit_survey>().Single(), v => v.ws_end_ts != null);
+                var visit = phone.Read(db => db.Table<ralsavel_visit_survey>().Single(), v => v.ws_end_ts != null);
                 Assert.NotNull(visit.ws_end_ts);
                 Assert.NotNull(visit.end_datetime);
                 Assert.Equal(39.7817m, visit.end_lat);
@@ -134,14 +116,14 @@ namespace RalsaVel.Tests
             {
                 Begin(phone, 4, "Site Photo Check");
                 TakePhoto(phone);
-                var photo = Wait(phone, db => db.Table<ralsavel_visit_survey_answer>().First(c => c.photo_path != null).photo_path, p => true);
+                var photo = phone.Read(db => db.Table<ralsavel_visit_survey_answer>().First(c => c.photo_path != null).photo_path, p => true);
                 Assert.True(File.Exists(photo));
 
                 phone.Do("menu").Do("tap Cancel Checklist");
                 phone.Expect("[alert] ");
                 phone.Do("answer Yes");
                 phone.Expect("== Lincoln Square Shops [StartSurvey]");
-                Assert.True(Wait(phone, db => db.Table<ralsavel_visit_survey>().Single().is_cancelled, c => c));
+                Assert.True(phone.Read(db => db.Table<ralsavel_visit_survey>().Single().is_cancelled, c => c));
                 Assert.False(File.Exists(photo));
             }
         }
