@@ -22,13 +22,13 @@ namespace RalsaVel
             // With no subscribers the text change is ignored and no delay starts.
             if (BufferedTextChanged != null)
             {
-                // Each change pushes the deadline back; only the handler whose delay ends at or
-                // after the latest deadline raises the event, so a burst of typing yields one
-                // notification.
-                _whenToUpdate = DateTime.Now.AddMilliseconds(BufferInMilliseconds);
+                // Each change pushes the deadline back; only the handler that set the latest
+                // deadline raises the event, so a burst of typing yields one notification. (The
+                // delay's timer may end a few ms before the wall clock reaches the deadline.)
+                var whenToUpdate = _whenToUpdate = DateTime.Now.AddMilliseconds(BufferInMilliseconds);
                 await Task.Delay(BufferInMilliseconds);
                 
-                if(DateTime.Now >= _whenToUpdate)
+                if(_whenToUpdate == whenToUpdate)
                 {
                     BufferedTextChanged(this, new EventArgs());
                 }
