@@ -15,9 +15,10 @@ namespace RalsaVel.Tests
     /// </summary>
     public class PastSurveyTests
     {
-        /// <summary>Takes "Site Photo Check" at Lincoln Square Shops (photo, "Fair", comment, signature) and waits until the server has it.</summary>
-        static void UploadPhotoCheck(Phone phone, Backend backend)
+        /// <summary>Takes "Site Photo Check" at Lincoln Square Shops (photo, "Fair", comment, signature), waits until the server has it and opens it from "My Recent Checklists".</summary>
+        static void OpenUploadedPhotoCheck(Phone phone, Backend backend)
         {
+            phone.LogIn();
             phone.Do("gps 39.7817 -89.6501").Do("row lstPOs 4").Do("tap Site Photo Check");
             phone.Do("camera " + Repo.Picture).Do("tap Take Photo");
             phone.Expect("label: Is your position accurate on the map below?");
@@ -27,6 +28,9 @@ namespace RalsaVel.Tests
             phone.Expect("label: Signed.");
             phone.Do("tap Finish");
             WaitForUploads(backend, 1);
+            phone.Do("menu").Do("tap My Recent Checklists");
+            phone.Expect("list lstSurveys: 1 rows");
+            phone.Do("row lstSurveys 1");
         }
 
         static void WaitForUploads(Backend backend, int count)
@@ -100,11 +104,7 @@ namespace RalsaVel.Tests
             using (var backend = new Backend())
             using (var phone = new Phone(backend.Url))
             {
-                phone.LogIn();
-                UploadPhotoCheck(phone, backend);
-                phone.Do("menu").Do("tap My Recent Checklists");
-                phone.Expect("list lstSurveys: 1 rows");
-                phone.Do("row lstSurveys 1");
+                OpenUploadedPhotoCheck(phone, backend);
                 phone.Expect("== Site Photo Check - ");
                 phone.Expect("label: Photo of the storefront");
                 phone.Expect("tap: (image)");
@@ -127,11 +127,7 @@ namespace RalsaVel.Tests
             using (var backend = new Backend())
             using (var phone = new Phone(backend.Url))
             {
-                phone.LogIn();
-                UploadPhotoCheck(phone, backend);
-                phone.Do("menu").Do("tap My Recent Checklists");
-                phone.Expect("list lstSurveys: 1 rows");
-                phone.Do("row lstSurveys 1");
+                OpenUploadedPhotoCheck(phone, backend);
                 phone.Expect("[12] button: Change Answer");
                 phone.Do("tap 6");
                 phone.Expect("picker Tap to Answer: Fair  {Good | Fair | Poor}");
