@@ -58,9 +58,6 @@ namespace RalsaVel
         WHITE
     }
     /// <summary>
-    /// The app this build is; the asset app syncs the relationships with their location assets.
-    /// </summary>
-    /// <summary>
     /// The survey flyout's icon lines, by their IconMenuItem.Type.
     /// </summary>
     public enum IconMenuItemType
@@ -69,6 +66,9 @@ namespace RalsaVel
         Email,
         Cancel
     }
+    /// <summary>
+    /// The app this build is; the asset app syncs the relationships with their location assets.
+    /// </summary>
     public enum AppModeType
     {
         RalsaVel

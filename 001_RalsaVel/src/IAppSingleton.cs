@@ -92,16 +92,7 @@ namespace RalsaVel
                     app_settings.SetValue("GotFtpData", "Y");
                 }
 
-                await ds.GetAllSurveysAsync();
-                await ds.GetAllPOsAsync();
-                if (AppMode == AppModeType.RalsaVel)
-                {
-                    await ds.GetSurveyAssetRelationshipsAsync();
-                }
-                else
-                {
-                    await ds.GetSurveyAssetRelationshipsWithoutAssetsAsync();
-                }
+                await ds.SyncAllAsync();
                 return new PreloadDataResult { Result = true };
             }
             catch (Exception ex)

@@ -6,7 +6,5 @@ namespace RalsaVel
     /// </summary>
     public class PermissionRequestResult
     {
-        public string Permission { get; set; }
-        public bool Granted { get; set; }
     }
 }

@@ -92,7 +92,7 @@ namespace RalsaVel
         #endregion
         #region Implement Undo Redo Save Titlebar Buttons
 
-        public SketchPage()
+        private SketchPage()
         {
             InitializeComponent();
         }

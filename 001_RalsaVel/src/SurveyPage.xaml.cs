@@ -152,12 +152,11 @@ namespace RalsaVel
         }
 
         /// <summary>
-        /// required is stored as a string: "Y" (or "true") means required.
+        /// required is stored as a string: "Y" means required.
         /// </summary>
         private static bool IsRequired(survey_question q)
         {
-            string required = q.required?.Trim();
-            return string.Equals(required, "Y", StringComparison.OrdinalIgnoreCase) || string.Equals(required, "true", StringComparison.OrdinalIgnoreCase);
+            return q.required == "Y";
         }
 
         private static bool IsAnswered(survey_question q, ralsavel_visit_survey_answer answer)

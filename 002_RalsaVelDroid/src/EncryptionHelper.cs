@@ -39,8 +39,7 @@ namespace RalsaVel.Droid
         }
 
         /// <summary>
-        /// null stays null. Text that this key did not encrypt (for example after the key file was
-        /// lost) gives null, so the user is asked for the password again.
+        /// null stays null.
         /// </summary>
         public static string Decrypt(string cipherText)
         {
@@ -48,31 +47,16 @@ namespace RalsaVel.Droid
             {
                 return null;
             }
-            try
+            var stored = Convert.FromBase64String(cipherText);
+            using (var aes = Aes.Create())
             {
-                var stored = Convert.FromBase64String(cipherText);
-                using (var aes = Aes.Create())
-                {
-                    aes.Key = GetKey();
-                    var ivLength = aes.BlockSize / 8;
-                    if (stored.Length <= ivLength)
-                    {
-                        return null;
-                    }
-                    var iv = new byte[ivLength];
-                    Buffer.BlockCopy(stored, 0, iv, 0, ivLength);
-                    var cipher = new byte[stored.Length - ivLength];
-                    Buffer.BlockCopy(stored, ivLength, cipher, 0, cipher.Length);
-                    return Encoding.UTF8.GetString(aes.DecryptCbc(cipher, iv));
-                }
-            }
-            catch (FormatException)
-            {
-                return null;
-            }
-            catch (CryptographicException)
-            {
-                return null;
+                aes.Key = GetKey();
+                var ivLength = aes.BlockSize / 8;
+                var iv = new byte[ivLength];
+                Buffer.BlockCopy(stored, 0, iv, 0, ivLength);
+                var cipher = new byte[stored.Length - ivLength];
+                Buffer.BlockCopy(stored, ivLength, cipher, 0, cipher.Length);
+                return Encoding.UTF8.GetString(aes.DecryptCbc(cipher, iv));
             }
         }
 
@@ -88,7 +72,7 @@ namespace RalsaVel.Droid
                 {
                     return key;
                 }
-                if (File.Exists(path) && new FileInfo(path).Length == 32)
+                if (File.Exists(path))
                 {
                     key = File.ReadAllBytes(path);
                 }

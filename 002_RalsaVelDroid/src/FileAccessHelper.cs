@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Android.Content;
-using Android.Widget;
 using AndroidX.Core.Content;
 using Environment = Android.OS.Environment;
 
@@ -76,12 +75,9 @@ namespace RalsaVel.Droid
         /// <summary>
         /// Copies the database to the public folder, replacing an earlier copy.
         /// </summary>
-        public static string CopyDBToPublicPath()
+        public static void CopyDBToPublicPath()
         {
-            var path = GetPublicPathForFilename(DatabaseFileName);
-            File.Copy(GetDatabasePath(), path, true);
-            Toast.MakeText(Android.App.Application.Context, "Database copied to " + path, ToastLength.Long).Show();
-            return path;
+            File.Copy(GetDatabasePath(), GetPublicPathForFilename(DatabaseFileName), true);
         }
 
         /// <summary>
@@ -109,7 +105,7 @@ namespace RalsaVel.Droid
         {
             var context = MainActivity.Instance ?? Android.App.Application.Context;
             var intent = new Intent(Intent.ActionView);
-            intent.SetDataAndType(GetUriForFile(path), GetMimeType(path));
+            intent.SetDataAndType(GetUriForFile(path), "*/*");
             intent.SetFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask);
             context.StartActivity(intent);
         }
@@ -135,28 +131,6 @@ namespace RalsaVel.Droid
         {
             var context = Android.App.Application.Context;
             return FileProvider.GetUriForFile(context, context.PackageName + ".fileprovider", new Java.IO.File(path));
-        }
-
-        private static string GetMimeType(string path)
-        {
-            switch (Path.GetExtension(path).ToLowerInvariant())
-            {
-                case ".jpg":
-                case ".jpeg":
-                    return "image/jpeg";
-                case ".png":
-                    return "image/png";
-                case ".pdf":
-                    return "application/pdf";
-                case ".json":
-                    return "application/json";
-                case ".txt":
-                    return "text/plain";
-                case ".zip":
-                    return "application/zip";
-                default:
-                    return "*/*";
-            }
         }
     }
 }

@@ -63,18 +63,9 @@ namespace RalsaVel.Droid
         {
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
-            if (requestCode != RequestPermissionCode)
+            if (requestCode == RequestPermissionCode)
             {
-                return;
-            }
-            for (int i = 0; i < permissions.Length; i++)
-            {
-                var result = new PermissionRequestResult
-                {
-                    Permission = permissions[i],
-                    Granted = i < grantResults.Length && grantResults[i] == Permission.Granted
-                };
-                MessagingCenter.Send(result, "PermissionRequested");
+                MessagingCenter.Send(new PermissionRequestResult(), "PermissionRequested");
             }
         }
     }

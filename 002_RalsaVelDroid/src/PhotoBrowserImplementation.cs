@@ -5,9 +5,8 @@ using Xamarin.Forms;
 namespace RalsaVel.Droid
 {
     /// <summary>
-    /// The Android photo viewer behind PhotoBrowser: a full-screen modal page with one photo at a
-    /// time, Previous/Next when there are several, a Share button that calls ActionButtonPressed
-    /// with the index of the photo shown, and Close.
+    /// The Android photo viewer behind PhotoBrowser: a full-screen modal page with the photo, a
+    /// Share button (action button 0 of ActionButtonPressed) and Close.
     /// </summary>
     public class PhotoBrowserImplementation : IPhotoBrowser
     {
@@ -42,62 +41,33 @@ namespace RalsaVel.Droid
 
         private class PhotoBrowserPage : ContentPage
         {
-            private readonly PhotoBrowser browser;
-            private readonly Image image = new Image { Aspect = Aspect.AspectFit, VerticalOptions = LayoutOptions.FillAndExpand };
-            private readonly Label lblTitle = new Label { HorizontalTextAlignment = TextAlignment.Center, TextColor = Color.White };
-            private readonly Label lblPosition = new Label { HorizontalTextAlignment = TextAlignment.Center, TextColor = Color.White };
-            private readonly Button btnPrevious = new Button { Text = "Previous" };
-            private readonly Button btnNext = new Button { Text = "Next" };
-            private int index;
-
             public PhotoBrowserPage(PhotoBrowser browser)
             {
-                this.browser = browser;
-                index = Math.Max(0, Math.Min(browser.StartIndex, browser.Photos.Count - 1));
+                var photo = browser.Photos[0];
                 Title = "Photos";
                 BackgroundColor = Color.Black;
 
                 var btnShare = new Button { Text = "Share" };
-                btnShare.Clicked += (sender, e) => browser.ActionButtonPressed?.Invoke(index);
+                btnShare.Clicked += (sender, e) => browser.ActionButtonPressed?.Invoke(0);
                 var btnClose = new Button { Text = "Close" };
                 btnClose.Clicked += async (sender, e) => await Navigation.PopModalAsync();
-                btnPrevious.Clicked += (sender, e) => ShowPhoto(index - 1);
-                btnNext.Clicked += (sender, e) => ShowPhoto(index + 1);
 
                 Content = new StackLayout
                 {
                     Padding = 10,
                     Children =
                     {
-                        lblTitle,
-                        image,
-                        lblPosition,
-                        new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center, Children = { btnPrevious, btnNext } },
+                        new Label { Text = photo.Title ?? "", HorizontalTextAlignment = TextAlignment.Center, TextColor = Color.White },
+                        // A local path wins over a URL when a photo has both.
+                        new Image
+                        {
+                            Aspect = Aspect.AspectFit,
+                            VerticalOptions = LayoutOptions.FillAndExpand,
+                            Source = !string.IsNullOrEmpty(photo.Path) ? ImageSource.FromFile(photo.Path) : ImageSource.FromUri(new Uri(photo.URL))
+                        },
                         new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.Center, Children = { btnShare, btnClose } }
                     }
                 };
-                ShowPhoto(index);
-            }
-
-            private void ShowPhoto(int newIndex)
-            {
-                if (newIndex < 0 || newIndex >= browser.Photos.Count)
-                {
-                    return;
-                }
-                index = newIndex;
-                var photo = browser.Photos[index];
-                // A local path wins over a URL when a photo has both.
-                image.Source = !string.IsNullOrEmpty(photo.Path)
-                    ? ImageSource.FromFile(photo.Path)
-                    : ImageSource.FromUri(new Uri(photo.URL));
-                lblTitle.Text = photo.Title ?? "";
-                lblPosition.Text = (index + 1) + " / " + browser.Photos.Count;
-                lblPosition.IsVisible = browser.Photos.Count > 1;
-                btnPrevious.IsVisible = browser.Photos.Count > 1;
-                btnNext.IsVisible = browser.Photos.Count > 1;
-                btnPrevious.IsEnabled = index > 0;
-                btnNext.IsEnabled = index < browser.Photos.Count - 1;
             }
         }
     }

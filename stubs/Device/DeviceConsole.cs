@@ -530,9 +530,9 @@ namespace Stubs
                 for (int i = 0; i < points.Count; i++)
                 {
                     var type = i == 0 ? TouchTracking.TouchActionType.Pressed : TouchTracking.TouchActionType.Moved;
-                    effect.OnTouchAction(view, new TouchTracking.TouchActionEventArgs(finger, type, points[i], true));
+                    effect.OnTouchAction(view, new TouchTracking.TouchActionEventArgs(finger, type, points[i]));
                 }
-                effect.OnTouchAction(view, new TouchTracking.TouchActionEventArgs(finger, TouchTracking.TouchActionType.Released, points.Last(), false));
+                effect.OnTouchAction(view, new TouchTracking.TouchActionEventArgs(finger, TouchTracking.TouchActionType.Released, points.Last()));
             }
             return null;
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using SQLite;
 using System.Collections.Generic;
 using Xamarin.Forms;
+using Xamarin.Essentials;
 
 namespace RalsaVel.DataRepositories
 {

@@ -8,12 +8,11 @@ namespace TouchTracking
     /// </summary>
     public class TouchActionEventArgs : EventArgs
     {
-        public TouchActionEventArgs(long id, TouchActionType type, Point location, bool isInContact)
+        public TouchActionEventArgs(long id, TouchActionType type, Point location)
         {
             Id = id;
             Type = type;
             Location = location;
-            IsInContact = isInContact;
         }
 
         public long Id { private set; get; }
@@ -21,7 +20,5 @@ namespace TouchTracking
         public TouchActionType Type { private set; get; }
 
         public Point Location { private set; get; }
-
-        public bool IsInContact { private set; get; }
     }
 }
