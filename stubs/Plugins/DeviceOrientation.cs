@@ -15,7 +15,6 @@ namespace Plugin.DeviceOrientation
     public class DeviceOrientationImplementation
     {
         readonly object gate = new object();
-        DeviceOrientations held = DeviceOrientations.Portrait;
         DeviceOrientations? locked;
 
         public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
@@ -26,7 +25,7 @@ namespace Plugin.DeviceOrientation
             {
                 lock (gate)
                 {
-                    return locked ?? held;
+                    return Shown;
                 }
             }
         }
@@ -46,15 +45,18 @@ namespace Plugin.DeviceOrientation
             DeviceOrientations before, after;
             lock (gate)
             {
-                before = locked ?? held;
+                before = Shown;
                 change();
-                after = locked ?? held;
+                after = Shown;
             }
             if (after != before)
             {
-                OrientationChanged?.Invoke(this, new OrientationChangedEventArgs { Orientation = after });
+                OrientationChanged?.Invoke(this, new OrientationChangedEventArgs());
             }
         }
+
+        /// <summary>The locked orientation, else the one the phone is held in: always upright.</summary>
+        DeviceOrientations Shown => locked ?? DeviceOrientations.Portrait;
     }
 }
 
@@ -69,6 +71,5 @@ namespace Plugin.DeviceOrientation.Abstractions
 
     public class OrientationChangedEventArgs : EventArgs
     {
-        public DeviceOrientations Orientation { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace Xamarin.Essentials
     {
         public static Task<bool> OpenAsync(Uri uri)
         {
-            Phone.Print("[launch] " + uri.OriginalString);
+            Phone.Launch(uri.OriginalString);
             return Task.FromResult(true);
         }
     }
@@ -96,8 +96,5 @@ namespace Xamarin.Essentials
 
     public class FeatureNotSupportedException : NotSupportedException
     {
-        public FeatureNotSupportedException(string message) : base(message)
-        {
-        }
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for the Plugin.Geolocator NuGet package (Xam.Plugin.Geolocator): CrossGeolocator.Current with
-// GetPositionAsync, StartListeningAsync/StopListeningAsync, PositionChanged and PositionError, and the
-// Position type. It reports the phone's GPS fix (Stubs.Phone.Latitude/Longitude, set by the device's `gps`
-// command); the speed is worked out from the distance and time between two fixes.
+// GetPositionAsync, StartListeningAsync/StopListeningAsync and PositionChanged, and the Position type. It
+// reports the phone's GPS fix (Stubs.Phone.Latitude/Longitude, set by the device's `gps` command, with
+// Stubs.Phone.Accuracy).
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using Plugin.Geolocator.Abstractions;
 using Stubs;
@@ -23,51 +22,34 @@ namespace Plugin.Geolocator
     public class GeolocatorImplementation
     {
         readonly object gate = new object();
-        Position previousFix;
-        DateTimeOffset fixTime = DateTimeOffset.Now;
-        double speed;
         Position lastReported;
         double minimumDistance;
-        bool includeHeading;
 
         internal GeolocatorImplementation()
         {
-            Phone.PositionChanged += Phone_PositionChanged;
+            Phone.PositionChanged += Report;
         }
-
-        /// <summary>Accuracy in metres the app would like; the phone's GPS gives what it has.</summary>
-        public double DesiredAccuracy { get; set; } = 100;
 
         public bool IsListening { get; private set; }
 
         public event EventHandler<PositionEventArgs> PositionChanged;
-        public event EventHandler<PositionErrorEventArgs> PositionError;
 
-        /// <summary>
-        /// The current fix. With no fix yet it waits for one; when the timeout passes first it returns
-        /// null. A cancelled token throws TaskCanceledException.
-        /// </summary>
-        public async Task<Position> GetPositionAsync(TimeSpan? timeout = null, CancellationToken? token = null, bool includeHeading = false)
+        /// <summary>The current fix. With no fix yet it waits for one.</summary>
+        public async Task<Position> GetPositionAsync()
         {
             var arrived = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             Action onFix = () => arrived.TrySetResult(true);
-            CancellationToken cancel = token ?? CancellationToken.None;
-            Task expiry = Task.Delay(timeout ?? Timeout.InfiniteTimeSpan, cancel);
             Phone.PositionChanged += onFix;
             try
             {
                 while (true)
                 {
-                    Position fix = CurrentFix(includeHeading);
+                    Position fix = CurrentFix();
                     if (fix != null)
                     {
                         return fix;
                     }
-                    if (await Task.WhenAny(arrived.Task, expiry) == expiry)
-                    {
-                        await expiry;
-                        return null;
-                    }
+                    await arrived.Task;
                     arrived = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 }
             }
@@ -82,16 +64,15 @@ namespace Plugin.Geolocator
         /// the last one raised; a fix the phone already has is raised at once. The phone reports a fix
         /// when it gets one, so minimumTime is only a hint, as it is to the phone's GPS.
         /// </summary>
-        public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance, bool includeHeading = false, ListenerSettings settings = null)
+        public Task<bool> StartListeningAsync(TimeSpan minimumTime, double minimumDistance)
         {
             lock (gate)
             {
                 this.minimumDistance = minimumDistance;
-                this.includeHeading = includeHeading;
                 lastReported = null;
                 IsListening = true;
             }
-            Report(false);
+            Report();
             return Task.FromResult(true);
         }
 
@@ -105,25 +86,11 @@ namespace Plugin.Geolocator
             }
         }
 
-        void Phone_PositionChanged()
-        {
-            lock (gate)
-            {
-                Position fix = CurrentFix(false);
-                DateTimeOffset now = DateTimeOffset.Now;
-                double seconds = (now - fixTime).TotalSeconds;
-                speed = fix != null && previousFix != null && seconds > 0 ? DistanceInMetres(previousFix, fix) / seconds : 0;
-                fixTime = now;
-                previousFix = fix;
-            }
-            Report(true);
-        }
-
         /// <summary>
         /// Raises the phone's fix to the listeners if it is far enough from the last one raised. With no
-        /// fix nothing is raised while the GPS is still searching, and PositionError when a fix is lost.
+        /// fix nothing is raised while the GPS is still searching.
         /// </summary>
-        void Report(bool fixChanged)
+        void Report()
         {
             Position fix;
             lock (gate)
@@ -132,30 +99,17 @@ namespace Plugin.Geolocator
                 {
                     return;
                 }
-                fix = CurrentFix(includeHeading);
-                if (fix != null)
+                fix = CurrentFix();
+                if (fix == null || (lastReported != null && DistanceInMetres(lastReported, fix) < minimumDistance))
                 {
-                    if (lastReported != null && DistanceInMetres(lastReported, fix) < minimumDistance)
-                    {
-                        return;
-                    }
-                    lastReported = fix;
+                    return;
                 }
+                lastReported = fix;
             }
-            if (fix == null)
-            {
-                if (fixChanged)
-                {
-                    PositionError?.Invoke(this, new PositionErrorEventArgs(GeolocationError.PositionUnavailable));
-                }
-            }
-            else
-            {
-                PositionChanged?.Invoke(this, new PositionEventArgs(fix));
-            }
+            PositionChanged?.Invoke(this, new PositionEventArgs(fix));
         }
 
-        Position CurrentFix(bool withHeading)
+        Position CurrentFix()
         {
             double? latitude = Phone.Latitude;
             double? longitude = Phone.Longitude;
@@ -167,11 +121,7 @@ namespace Plugin.Geolocator
             {
                 Latitude = latitude.Value,
                 Longitude = longitude.Value,
-                Accuracy = Phone.Accuracy,
-                Altitude = Phone.Altitude,
-                Heading = withHeading ? Phone.Heading : 0,
-                Speed = speed,
-                Timestamp = fixTime
+                Accuracy = Phone.Accuracy
             };
         }
 
@@ -195,12 +145,6 @@ namespace Plugin.Geolocator.Abstractions
         public double Longitude { get; set; }
         /// <summary>Radius of the fix in metres.</summary>
         public double Accuracy { get; set; }
-        public double Altitude { get; set; }
-        /// <summary>Degrees from north.</summary>
-        public double Heading { get; set; }
-        /// <summary>Metres per second.</summary>
-        public double Speed { get; set; }
-        public DateTimeOffset Timestamp { get; set; }
     }
 
     public class PositionEventArgs : EventArgs
@@ -211,26 +155,5 @@ namespace Plugin.Geolocator.Abstractions
         }
 
         public Position Position { get; }
-    }
-
-    public enum GeolocationError
-    {
-        PositionUnavailable,
-        Unauthorized
-    }
-
-    public class PositionErrorEventArgs : EventArgs
-    {
-        public PositionErrorEventArgs(GeolocationError error)
-        {
-            Error = error;
-        }
-
-        public GeolocationError Error { get; }
-    }
-
-    /// <summary>Platform listener settings; the phone stand-in has none to set.</summary>
-    public class ListenerSettings
-    {
     }
 }

@@ -33,16 +33,12 @@ namespace Plugin.Media
                 return Task.FromResult<MediaFile>(null);
             }
 
-            string directory = Path.Combine(PicturesDirectory, options?.Directory ?? "");
-            Directory.CreateDirectory(directory);
             string name = options?.Name;
             if (string.IsNullOrEmpty(name))
             {
                 name = "IMG_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".jpg";
             }
-            string path = UniquePath(Path.Combine(directory, name));
-            File.Copy(Phone.CameraFile, path);
-            return Task.FromResult(new MediaFile(path));
+            return Task.FromResult(Store(Phone.CameraFile, options?.Directory ?? "", name));
         }
 
         /// <summary>
@@ -57,16 +53,17 @@ namespace Plugin.Media
                 return Task.FromResult<MediaFile>(null);
             }
 
-            string directory = Path.Combine(PicturesDirectory, "temp");
-            Directory.CreateDirectory(directory);
-            string path = UniquePath(Path.Combine(directory, Path.GetFileName(Phone.GalleryFile)));
-            File.Copy(Phone.GalleryFile, path);
-            return Task.FromResult(new MediaFile(path));
+            return Task.FromResult(Store(Phone.GalleryFile, "temp", Path.GetFileName(Phone.GalleryFile)));
         }
 
-        static string PicturesDirectory
+        /// <summary>Copies the picture to the folder (relative to the phone's Pictures folder) under the name.</summary>
+        static MediaFile Store(string picture, string folder, string name)
         {
-            get { return Path.Combine(Phone.DataDirectory, "Pictures"); }
+            string directory = Path.Combine(Phone.DataDirectory, "Pictures", folder);
+            Directory.CreateDirectory(directory);
+            string path = UniquePath(Path.Combine(directory, name));
+            File.Copy(picture, path);
+            return new MediaFile(path);
         }
 
         /// <summary>A file that exists already is kept; the new one gets a number after its name.</summary>
@@ -106,7 +103,7 @@ namespace Plugin.Media.Abstractions
         public bool RotateImage { get; set; }
     }
 
-    public class MediaFile : IDisposable
+    public class MediaFile
     {
         public MediaFile(string path)
         {
@@ -114,15 +111,6 @@ namespace Plugin.Media.Abstractions
         }
 
         public string Path { get; }
-
-        public Stream GetStream()
-        {
-            return File.OpenRead(Path);
-        }
-
-        public void Dispose()
-        {
-        }
     }
 
     public class MediaPermissionException : Exception

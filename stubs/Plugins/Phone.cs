@@ -13,9 +13,8 @@ namespace Stubs
         public static double? Latitude;
         public static double? Longitude;
         public static double Heading;
-        /// <summary>Radius of the GPS fix and its height above sea level, in metres.</summary>
+        /// <summary>Radius of the GPS fix in metres.</summary>
         public static double Accuracy = 10;
-        public static double Altitude;
         public static string CameraFile;
         public static string GalleryFile;
         public static bool CameraPermission = true;
@@ -25,10 +24,15 @@ namespace Stubs
 
         public static event Action PositionChanged;
         public static event Action HeadingChanged;
-        public static event Action ConnectivityChanged;
 
         /// <summary>Where the phone prints what it shows outside the app.</summary>
         public static Action<string> Print = Console.WriteLine;
+
+        /// <summary>Another app opens the uri: the phone prints "[launch] uri".</summary>
+        public static void Launch(string uri)
+        {
+            Print("[launch] " + uri);
+        }
 
         public static void SetPosition(double latitude, double longitude)
         {
@@ -46,7 +50,6 @@ namespace Stubs
         public static void SetOnline(bool online)
         {
             Online = online;
-            ConnectivityChanged?.Invoke();
         }
     }
 }

@@ -8,26 +8,12 @@ namespace Xamarin.Forms.Maps
 {
     public class Map : View
     {
-        public static readonly BindableProperty IsShowingUserProperty =
-            BindableProperty.Create(nameof(IsShowingUser), typeof(bool), typeof(Map), false);
-
-        public static readonly BindableProperty MapTypeProperty =
-            BindableProperty.Create(nameof(MapType), typeof(MapType), typeof(Map), MapType.Street);
-
         readonly ObservableCollection<Pin> pins = new ObservableCollection<Pin>();
         MapSpan visibleRegion;
 
-        public bool IsShowingUser
-        {
-            get { return (bool)GetValue(IsShowingUserProperty); }
-            set { SetValue(IsShowingUserProperty, value); }
-        }
+        public bool IsShowingUser { get; set; }
 
-        public MapType MapType
-        {
-            get { return (MapType)GetValue(MapTypeProperty); }
-            set { SetValue(MapTypeProperty, value); }
-        }
+        public MapType MapType { get; set; } = MapType.Street;
 
         public IList<Pin> Pins
         {

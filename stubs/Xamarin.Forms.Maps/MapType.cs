@@ -4,7 +4,6 @@ namespace Xamarin.Forms.Maps
     public enum MapType
     {
         Street,
-        Satellite,
-        Hybrid
+        Satellite
     }
 }

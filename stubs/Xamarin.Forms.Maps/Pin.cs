@@ -6,14 +6,7 @@ namespace Xamarin.Forms.Maps
 {
     public class Pin : Element
     {
-        public static readonly BindableProperty PositionProperty =
-            BindableProperty.Create(nameof(Position), typeof(Position), typeof(Pin), default(Position));
-
-        public Position Position
-        {
-            get { return (Position)GetValue(PositionProperty); }
-            set { SetValue(PositionProperty, value); }
-        }
+        public Position Position { get; set; }
 
         public event EventHandler MarkerClicked;
 

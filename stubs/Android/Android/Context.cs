@@ -1,8 +1,7 @@
 // Stand-in for android.content.Context (Mono.Android's Android.Content.Context): the app's package,
 // its storage folders under the phone's storage (Stubs.Phone.DataDirectory), starting activities and
-// services, the sticky battery broadcast and permission checks. Stubs.AndroidSystem does the work.
+// services and the sticky battery broadcast. Stubs.AndroidSystem does the work.
 using System;
-using Android.Content.PM;
 using Stubs;
 
 namespace Android.Content
@@ -10,8 +9,6 @@ namespace Android.Content
     public abstract class Context
     {
         public string PackageName => AndroidSystem.Manifest.PackageName;
-
-        public virtual Context ApplicationContext => App.Application.Context;
 
         /// <summary>The app's private files folder; made on first use.</summary>
         public Java.IO.File FilesDir => new Java.IO.File(AndroidSystem.EnsureDirectory(AndroidSystem.FilesDirectory));
@@ -37,7 +34,7 @@ namespace Android.Content
         /// </summary>
         public virtual void StartActivity(Intent intent)
         {
-            AndroidSystem.StartActivity(this, intent, null);
+            AndroidSystem.StartActivity(intent);
         }
 
         public void StartService(Intent intent)
@@ -53,17 +50,11 @@ namespace Android.Content
         {
             return AndroidSystem.StickyBroadcast(filter);
         }
-
-        public Permission CheckSelfPermission(string permission)
-        {
-            return AndroidSystem.CheckPermission(permission);
-        }
     }
 
     /// <summary>Receives broadcasts; only used as a type here.</summary>
     public abstract class BroadcastReceiver
     {
-        public abstract void OnReceive(Context context, Intent intent);
     }
 
     public class IntentFilter : IDisposable

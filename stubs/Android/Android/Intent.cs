@@ -19,10 +19,6 @@ namespace Android.Content
 
         readonly Dictionary<string, object> extras = new Dictionary<string, object>();
 
-        public Intent()
-        {
-        }
-
         public Intent(string action)
         {
             Action = action;
@@ -42,8 +38,6 @@ namespace Android.Content
 
         public Type Component { get; }
 
-        public ActivityFlags Flags { get; set; }
-
         public IReadOnlyDictionary<string, object> Extras => extras;
 
         public Intent SetType(string type)
@@ -59,15 +53,14 @@ namespace Android.Content
             return this;
         }
 
+        /// <summary>The phone keeps no tasks or uri permissions, so the flags change nothing.</summary>
         public Intent SetFlags(ActivityFlags flags)
         {
-            Flags = flags;
             return this;
         }
 
         public Intent AddFlags(ActivityFlags flags)
         {
-            Flags |= flags;
             return this;
         }
 

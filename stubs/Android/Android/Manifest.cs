@@ -1,5 +1,5 @@
 // Stand-in for android.Manifest.permission (Mono.Android's Android.Manifest.Permission): the names of the
-// permissions the app declares and asks for.
+// permissions the user grants at run time, which the app asks for and Stubs.AndroidSystem checks.
 namespace Android
 {
     public static class Manifest
@@ -9,8 +9,6 @@ namespace Android
             public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
             public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
             public const string Camera = "android.permission.CAMERA";
-            public const string Internet = "android.permission.INTERNET";
-            public const string AccessNetworkState = "android.permission.ACCESS_NETWORK_STATE";
             public const string ReadExternalStorage = "android.permission.READ_EXTERNAL_STORAGE";
             public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
         }

@@ -12,10 +12,7 @@ namespace Android.Content.PM
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
-        Portrait = 1,
-        Sensor = 4
+        Portrait = 1
     }
 
     [Flags]

@@ -2,7 +2,6 @@
 // Application. LoadApplication makes it Application.Current and puts it on the screen (FormsPlatform);
 // the activity's lifecycle reaches the Application as on the phone (first OnStart: SendStart, OnPause:
 // SendSleep, OnResume after a pause: SendResume) and the back key goes to Forms before the activity.
-using Android.OS;
 using AndroidX.AppCompat.App;
 
 namespace Xamarin.Forms.Platform.Android
@@ -13,11 +12,6 @@ namespace Xamarin.Forms.Platform.Android
         FormsPlatform platform;
         bool started;
         bool paused;
-
-        protected override void OnCreate(Bundle savedInstanceState)
-        {
-            base.OnCreate(savedInstanceState);
-        }
 
         protected void LoadApplication(Application application)
         {

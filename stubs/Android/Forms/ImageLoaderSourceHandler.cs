@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Forms.Platform.Android.ImageLoaderSourceHandler: loads the picture of an image
-// source (a uri, a stream or a file) into a Bitmap.
+// source into a Bitmap. The app gives it only uri sources (pictures on the server), so it loads those.
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,31 +10,24 @@ namespace Xamarin.Forms.Platform.Android
 {
     public sealed class ImageLoaderSourceHandler
     {
-        /// <summary>The picture, or null when the source gives none.</summary>
+        /// <summary>The picture of a uri source, or null when it gives none (or the source is no uri).</summary>
         public async Task<Bitmap> LoadImageAsync(ImageSource imagesource, Context context, CancellationToken cancelationToken = default)
         {
-            if (imagesource is FileImageSource file)
+            if (!(imagesource is UriImageSource uriSource))
             {
-                return await Task.Run(() => BitmapFactory.DecodeFile(file.File), cancelationToken);
+                return null;
             }
-            // A UriImageSource is no IStreamImageSource in Forms 5: it downloads through its own GetStreamAsync.
-            var uriSource = imagesource as UriImageSource;
-            var streamSource = imagesource as IStreamImageSource;
-            if (uriSource != null || streamSource != null)
+            using (var stream = await uriSource.GetStreamAsync(cancelationToken))
             {
-                using (var stream = uriSource != null ? await uriSource.GetStreamAsync(cancelationToken) : await streamSource.GetStreamAsync(cancelationToken))
+                if (stream == null)
                 {
-                    if (stream == null)
-                    {
-                        return null;
-                    }
-                    var copy = new MemoryStream();
-                    await stream.CopyToAsync(copy, cancelationToken);
-                    copy.Position = 0;
-                    return BitmapFactory.DecodeStream(copy);
+                    return null;
                 }
+                var copy = new MemoryStream();
+                await stream.CopyToAsync(copy, cancelationToken);
+                copy.Position = 0;
+                return BitmapFactory.DecodeStream(copy);
             }
-            return null;
         }
     }
 }

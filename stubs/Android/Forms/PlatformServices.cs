@@ -107,7 +107,7 @@ namespace Xamarin.Forms.Platform.Android
 
         public void OpenUriAction(Uri uri)
         {
-            Phone.Print("[launch] " + uri);
+            Phone.Launch(uri.ToString());
         }
 
         public void QuitApplication()

@@ -1,32 +1,20 @@
 // Stand-in for java.io.InputStream/OutputStream and their file streams (Mono.Android's Java.IO), over
 // System.IO.FileStream: Read returns -1 at the end as Java's does.
-using System;
-
 namespace Java.IO
 {
-    public abstract class InputStream : IDisposable
+    public abstract class InputStream
     {
         /// <summary>Reads up to buffer.Length bytes; -1 at the end of the stream.</summary>
         public abstract int Read(byte[] buffer);
 
         public abstract void Close();
-
-        public void Dispose()
-        {
-            Close();
-        }
     }
 
-    public abstract class OutputStream : IDisposable
+    public abstract class OutputStream
     {
         public abstract void Write(byte[] buffer, int offset, int count);
 
         public abstract void Close();
-
-        public void Dispose()
-        {
-            Close();
-        }
     }
 
     public class FileInputStream : InputStream
@@ -35,14 +23,7 @@ namespace Java.IO
 
         public FileInputStream(string path)
         {
-            try
-            {
-                stream = System.IO.File.OpenRead(path);
-            }
-            catch (System.IO.IOException e)
-            {
-                throw new FileNotFoundException(path + ": " + e.Message);
-            }
+            stream = System.IO.File.OpenRead(path);
         }
 
         public override int Read(byte[] buffer)
@@ -63,14 +44,7 @@ namespace Java.IO
 
         public FileOutputStream(File file)
         {
-            try
-            {
-                stream = new System.IO.FileStream(file.Path, System.IO.FileMode.Create);
-            }
-            catch (System.IO.IOException e)
-            {
-                throw new FileNotFoundException(file.Path + ": " + e.Message);
-            }
+            stream = new System.IO.FileStream(file.Path, System.IO.FileMode.Create);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
@@ -81,13 +55,6 @@ namespace Java.IO
         public override void Close()
         {
             stream.Dispose();
-        }
-    }
-
-    public class FileNotFoundException : System.IO.IOException
-    {
-        public FileNotFoundException(string message) : base(message)
-        {
         }
     }
 }

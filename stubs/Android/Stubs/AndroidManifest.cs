@@ -62,7 +62,7 @@ namespace Stubs
 
         /// <summary>
         /// The file of an "@xml/NAME" resource: Resources/xml/NAME.xml beside the manifest (as the head
-        /// copies it to its output) or beside the manifest's folder (as in the head's sources).
+        /// copies it to its output); null when there is none.
         /// </summary>
         public string ResolveXmlResource(string reference)
         {
@@ -70,10 +70,8 @@ namespace Stubs
             {
                 return null;
             }
-            var file = System.IO.Path.Combine("Resources", "xml", reference.Substring(5) + ".xml");
-            var dir = System.IO.Path.GetDirectoryName(Path);
-            var candidates = new[] { System.IO.Path.Combine(dir, file), System.IO.Path.Combine(dir, "..", file) };
-            return candidates.FirstOrDefault(File.Exists);
+            var file = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "Resources", "xml", reference.Substring(5) + ".xml");
+            return File.Exists(file) ? file : null;
         }
 
         public class Provider

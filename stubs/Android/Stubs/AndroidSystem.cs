@@ -5,7 +5,7 @@
 // lifecycle call runs on the UI thread (Stubs.UiThread), posted as Android posts them.
 //
 // The manifest is read from AndroidManifest.xml in the program's folder (002 copies its
-// Properties/AndroidManifest.xml and Resources/xml there) unless LoadManifest names another file first.
+// Properties/AndroidManifest.xml and Resources/xml there).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,10 +37,7 @@ namespace Stubs
             Android.Manifest.Permission.AccessFineLocation,
             Android.Manifest.Permission.Camera,
             Android.Manifest.Permission.ReadExternalStorage,
-            Android.Manifest.Permission.WriteExternalStorage,
-            "android.permission.RECORD_AUDIO",
-            "android.permission.READ_PHONE_STATE",
-            "android.permission.READ_CONTACTS"
+            Android.Manifest.Permission.WriteExternalStorage
         };
 
         public static AndroidManifest Manifest
@@ -54,26 +51,13 @@ namespace Stubs
             }
         }
 
-        /// <summary>Installs the app from this manifest instead of the one in the program's folder.</summary>
-        public static void LoadManifest(string path)
-        {
-            lock (gate)
-            {
-                manifest = AndroidManifest.Load(path);
-            }
-        }
-
         // ---- storage ----
 
         public static string FilesDirectory => Path.Combine(Phone.DataDirectory, "data", Manifest.PackageName, "files");
 
-        public static string CacheDirectory => Path.Combine(Phone.DataDirectory, "data", Manifest.PackageName, "cache");
-
         public static string ExternalStorageDirectory => Path.Combine(Phone.DataDirectory, "storage", "emulated", "0");
 
         public static string ExternalFilesDirectory => Path.Combine(ExternalStorageDirectory, "Android", "data", Manifest.PackageName, "files");
-
-        public static string ExternalCacheDirectory => Path.Combine(ExternalStorageDirectory, "Android", "data", Manifest.PackageName, "cache");
 
         internal static string EnsureDirectory(string path)
         {
@@ -121,7 +105,7 @@ namespace Stubs
                     return;
                 }
                 foreground = true;
-                StartNewActivity(activityType, new Intent(Android.App.Application.Context, activityType));
+                StartNewActivity(activityType);
             });
         }
 
@@ -131,7 +115,7 @@ namespace Stubs
             UiThread.Post(() => CurrentActivity?.OnBackPressed());
         }
 
-        /// <summary>The phone sends the app to the background: OnPause, OnStop.</summary>
+        /// <summary>The phone sends the app to the background: OnPause.</summary>
         public static void Sleep()
         {
             UiThread.Post(() =>
@@ -141,20 +125,11 @@ namespace Stubs
                     return;
                 }
                 foreground = false;
-                var current = CurrentActivity;
-                if (current == null)
-                {
-                    return;
-                }
-                if (current.IsResumed)
-                {
-                    current.PerformPause();
-                }
-                current.PerformStop();
+                CurrentActivity?.PerformPause();
             });
         }
 
-        /// <summary>The app comes back to the front: OnRestart, OnStart, OnResume.</summary>
+        /// <summary>The app comes back to the front: OnStart, OnResume.</summary>
         public static void Resume()
         {
             UiThread.Post(BringToFront);
@@ -167,34 +142,34 @@ namespace Stubs
                 return;
             }
             foreground = true;
-            var current = CurrentActivity;
-            if (current != null)
+            Restart(CurrentActivity);
+        }
+
+        /// <summary>A stopped activity comes back to the screen: OnStart, OnResume.</summary>
+        static void Restart(Activity activity)
+        {
+            if (activity != null)
             {
-                current.PerformRestart();
-                current.PerformStart();
-                current.PerformResume();
+                activity.PerformStart();
+                activity.PerformResume();
             }
         }
 
-        internal static void StartActivity(Context from, Intent intent, int? requestCode)
+        internal static void StartActivity(Intent intent)
         {
             if (intent.Component != null && typeof(Activity).IsAssignableFrom(intent.Component))
             {
-                UiThread.Post(() => StartNewActivity(intent.Component, intent));
+                UiThread.Post(() => StartNewActivity(intent.Component));
                 return;
             }
             SendToOtherApp(intent);
         }
 
-        static void StartNewActivity(Type type, Intent intent)
+        static void StartNewActivity(Type type)
         {
             var previous = CurrentActivity;
-            if (previous != null && previous.IsResumed)
-            {
-                previous.PerformPause();
-            }
+            previous?.PerformPause();
             var activity = (Activity)Activator.CreateInstance(type);
-            activity.Intent = intent;
             lock (gate)
             {
                 activities.Add(activity);
@@ -205,15 +180,9 @@ namespace Stubs
             {
                 activity.PerformResume();
             }
-            if (previous != null)
+            if (previous != null && HasNoHistory(previous.GetType()))
             {
-                previous.PerformStop();
-                if (HasNoHistory(previous.GetType()))
-                {
-                    previous.IsFinishing = true;
-                    Remove(previous);
-                    previous.PerformDestroy();
-                }
+                Remove(previous);
             }
         }
 
@@ -233,7 +202,6 @@ namespace Stubs
         /// <summary>The activity leaves the back stack; the one below it comes back.</summary>
         internal static void Finish(Activity activity)
         {
-            activity.IsFinishing = true;
             UiThread.Post(() =>
             {
                 bool wasTop;
@@ -245,24 +213,12 @@ namespace Stubs
                     }
                     wasTop = activities.Last() == activity;
                 }
-                var wasResumed = activity.IsResumed;
-                if (wasResumed)
-                {
-                    activity.PerformPause();
-                }
+                activity.PerformPause();
                 Remove(activity);
-                var below = CurrentActivity;
-                if (wasTop && below != null && foreground)
+                if (wasTop && foreground)
                 {
-                    below.PerformRestart();
-                    below.PerformStart();
-                    below.PerformResume();
+                    Restart(CurrentActivity);
                 }
-                if (wasResumed || foreground)
-                {
-                    activity.PerformStop();
-                }
-                activity.PerformDestroy();
             });
         }
 
@@ -278,7 +234,7 @@ namespace Stubs
             }
             if (intent.Action == Intent.ActionView && intent.Type == null && intent.Data != null && intent.Extras.Count == 0)
             {
-                Phone.Print("[launch] " + intent.Data);
+                Phone.Launch(intent.Data.ToString());
                 return;
             }
             Phone.Print("[intent] " + intent);
@@ -328,15 +284,6 @@ namespace Stubs
                 }
                 service.OnDestroy();
             });
-        }
-
-        /// <summary>True from the service's creation until it stops.</summary>
-        public static bool IsServiceRunning(Type serviceType)
-        {
-            lock (gate)
-            {
-                return services.ContainsKey(serviceType);
-            }
         }
 
         // ---- permissions ----
@@ -437,11 +384,8 @@ namespace Stubs
                 var baseDir = entry.Name.LocalName switch
                 {
                     "files-path" => FilesDirectory,
-                    "cache-path" => CacheDirectory,
                     "external-path" => ExternalStorageDirectory,
                     "external-files-path" => ExternalFilesDirectory,
-                    "external-cache-path" => ExternalCacheDirectory,
-                    "root-path" => "/",
                     _ => null
                 };
                 if (baseDir == null)

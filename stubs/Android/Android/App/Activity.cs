@@ -1,6 +1,6 @@
 // Stand-in for android.app.Activity (Mono.Android's Android.App.Activity): a screen with its lifecycle
-// callbacks, which Stubs.AndroidSystem calls on the UI thread as Android does (create, start, resume,
-// pause, stop, restart, destroy), the back key, finishing and the answer to a permission request.
+// callbacks the app overrides, which Stubs.AndroidSystem calls on the UI thread as Android does (create,
+// start, resume, pause), the back key, finishing and the answer to a permission request.
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
@@ -10,11 +10,6 @@ namespace Android.App
 {
     public class Activity : Context
     {
-        /// <summary>The intent this activity was started with.</summary>
-        public Intent Intent { get; internal set; }
-
-        public bool IsFinishing { get; internal set; }
-
         internal bool IsResumed { get; set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState)
@@ -25,23 +20,11 @@ namespace Android.App
         {
         }
 
-        protected virtual void OnRestart()
-        {
-        }
-
         protected virtual void OnResume()
         {
         }
 
         protected virtual void OnPause()
-        {
-        }
-
-        protected virtual void OnStop()
-        {
-        }
-
-        protected virtual void OnDestroy()
         {
         }
 
@@ -59,7 +42,7 @@ namespace Android.App
         /// <summary>Starts an activity whose result comes back to this one; here no result comes back.</summary>
         public virtual void StartActivityForResult(Intent intent, int requestCode)
         {
-            AndroidSystem.StartActivity(this, intent, requestCode);
+            AndroidSystem.StartActivity(intent);
         }
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
@@ -70,22 +53,21 @@ namespace Android.App
 
         internal void PerformStart() => OnStart();
 
-        internal void PerformRestart() => OnRestart();
-
         internal void PerformResume()
         {
             IsResumed = true;
             OnResume();
         }
 
+        /// <summary>OnPause when the activity is resumed; nothing otherwise.</summary>
         internal void PerformPause()
         {
+            if (!IsResumed)
+            {
+                return;
+            }
             IsResumed = false;
             OnPause();
         }
-
-        internal void PerformStop() => OnStop();
-
-        internal void PerformDestroy() => OnDestroy();
     }
 }

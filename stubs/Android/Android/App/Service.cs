@@ -13,10 +13,7 @@ namespace Android.App
         {
         }
 
-        public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
-        {
-            return StartCommandResult.Sticky;
-        }
+        public abstract StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId);
 
         public abstract IBinder OnBind(Intent intent);
 
@@ -32,15 +29,12 @@ namespace Android.App
 
     public enum StartCommandResult
     {
-        NotSticky = 2,
-        Sticky = 1,
-        RedeliverIntent = 3
+        NotSticky = 2
     }
 
+    /// <summary>How a start command is delivered; the phone only makes first deliveries (no flags).</summary>
     [System.Flags]
     public enum StartCommandFlags
     {
-        Redelivery = 1,
-        Retry = 2
     }
 }

@@ -1,20 +1,20 @@
 // Stand-in for android.graphics.Bitmap (Mono.Android's Android.Graphics.Bitmap): decoded pixels held in a
-// SkiaSharp SKBitmap, scaled and encoded (JPEG, PNG, WebP) with SkiaSharp.
+// SkiaSharp SKBitmap, scaled and encoded as JPEG with SkiaSharp.
 using System;
 using System.IO;
 using SkiaSharp;
 
 namespace Android.Graphics
 {
-    public class Bitmap : IDisposable
+    public class Bitmap
     {
         internal Bitmap(SKBitmap pixels)
         {
             Pixels = pixels;
         }
 
-        /// <summary>The pixels, for the Forms image loader.</summary>
-        public SKBitmap Pixels { get; }
+        /// <summary>The decoded pixels.</summary>
+        internal SKBitmap Pixels { get; }
 
         public int Width => Pixels.Width;
 
@@ -32,7 +32,7 @@ namespace Android.Graphics
             return new Bitmap(scaled);
         }
 
-        /// <summary>Encodes the picture into the stream; quality 0-100 counts for JPEG and WebP.</summary>
+        /// <summary>Encodes the picture into the stream with the quality 0-100.</summary>
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
             using (var image = SKImage.FromBitmap(Pixels))
@@ -47,16 +47,9 @@ namespace Android.Graphics
             }
         }
 
-        public void Dispose()
-        {
-            Pixels.Dispose();
-        }
-
         public sealed class CompressFormat
         {
             public static readonly CompressFormat Jpeg = new CompressFormat(SKEncodedImageFormat.Jpeg);
-            public static readonly CompressFormat Png = new CompressFormat(SKEncodedImageFormat.Png);
-            public static readonly CompressFormat Webp = new CompressFormat(SKEncodedImageFormat.Webp);
 
             CompressFormat(SKEncodedImageFormat format)
             {

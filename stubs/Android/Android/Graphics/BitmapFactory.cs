@@ -15,18 +15,6 @@ namespace Android.Graphics
             }
         }
 
-        public static Bitmap DecodeFile(string pathName)
-        {
-            if (!File.Exists(pathName))
-            {
-                return null;
-            }
-            using (var stream = File.OpenRead(pathName))
-            {
-                return DecodeStream(stream);
-            }
-        }
-
         public static Bitmap DecodeStream(Stream stream)
         {
             var pixels = SKBitmap.Decode(stream);

@@ -13,7 +13,6 @@ namespace Android.OS
 
     public enum BatteryStatus
     {
-        Unknown = 1,
         Charging = 2,
         Discharging = 3,
         NotCharging = 4,

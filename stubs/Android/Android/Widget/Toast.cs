@@ -9,17 +9,15 @@ namespace Android.Widget
     {
         readonly string text;
 
-        Toast(string text, ToastLength duration)
+        Toast(string text)
         {
             this.text = text;
-            Duration = duration;
         }
 
-        public ToastLength Duration { get; }
-
+        /// <summary>The phone prints a toast once, however long it would stay on the screen.</summary>
         public static Toast MakeText(Context context, string text, ToastLength duration)
         {
-            return new Toast(text, duration);
+            return new Toast(text);
         }
 
         public void Show()
