@@ -23,8 +23,6 @@ namespace RalsaVel.Server
         public bool visible_to_all_maintenance_orders { get; set; }
         public bool visible_to_all_survey_app_pos { get; set; }
         public bool visible_to_all_signage_orders { get; set; }
-        public bool survey_app { get; set; }
-        public string short_name { get; set; }
         public bool ralsavel_show_if_program_has_no_surveys { get; set; }
         public bool arrival_survey { get; set; }
         public bool departure_survey { get; set; }
@@ -43,12 +41,7 @@ namespace RalsaVel.Server
         public string required { get; set; }
         public string jump_to { get; set; }
         public string format { get; set; }
-        public string rich_text { get; set; }
-        public string rich_text_mode { get; set; }
-        public string base_64_image { get; set; }
-        public string base_64_picture_ext { get; set; }
         public bool take_picture_question { get; set; }
-        public string fill_in_choice { get; set; }
         public string decimals { get; set; }
         public string jump_to_yes { get; set; }
         public string jump_to_no { get; set; }
@@ -188,16 +181,10 @@ namespace RalsaVel.Server
         public long survey_id { get; set; }
         public string survey_name { get; set; }
         public long start_datetime { get; set; }
-        public decimal? start_lat { get; set; }
-        public decimal? start_lon { get; set; }
         public long? end_datetime { get; set; }
-        public decimal? end_lat { get; set; }
-        public decimal? end_lon { get; set; }
-        public string platform { get; set; }
         public int? location_id { get; set; }
         public int? asset_line_no { get; set; }
         public string new_asset_uuid { get; set; }
-        public string app_version { get; set; }
         public List<visit_answer> answers { get; set; } = new();
     }
 
@@ -213,24 +200,15 @@ namespace RalsaVel.Server
         public decimal? lon { get; set; }
         public double? heading_magnetic_north { get; set; }
         public string photo_path { get; set; }
-        public long? answered_on { get; set; }
-        public int? photo_orientation { get; set; }
         public string adjusted_answer { get; set; }
         public decimal? adjusted_lat { get; set; }
         public decimal? adjusted_lon { get; set; }
-        public int? adjusted_photo_orientation { get; set; }
-        public long? adjusted_on { get; set; }
-        public string adjusted_platform { get; set; }
     }
 
     /// <summary>The new asset JSON in UploadNewAssetZip's zip (NewAssetPage writes it).</summary>
     public class serialized_new_asset
     {
-        public string uuid { get; set; }
-        public string email { get; set; }
-        public long create_time { get; set; }
         public int customer_group_id { get; set; }
-        public string platform { get; set; }
         public int? survey_po_id { get; set; }
         public List<serialized_new_asset_answer> answers { get; set; } = new();
     }
@@ -240,7 +218,6 @@ namespace RalsaVel.Server
         public string uuid { get; set; }
         public int line_no { get; set; }
         public string photo_path { get; set; }
-        public int? photo_orientation { get; set; }
         public string answer_string { get; set; }
     }
 
@@ -248,12 +225,9 @@ namespace RalsaVel.Server
     public class AdjustParams
     {
         public Guid uuid { get; set; }
-        public long adjustedOn { get; set; }
         public string answerString { get; set; }
         public string base64Image { get; set; }
         public decimal? adjustedLat { get; set; }
         public decimal? adjustedLon { get; set; }
-        public int? adjustedPhotoOrientation { get; set; }
-        public string adjustedPlatform { get; set; }
     }
 }

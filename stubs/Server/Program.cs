@@ -10,8 +10,11 @@
 //   Ftp:Folder    the folder the FTP server serves, where the snapshot is written; default $TMPDIR/ralsavel-ftp
 //   Ftp:User, Ftp:Password   what GetFTPCredentials sends; default ralsavel / ftp-secret
 using System.Globalization;
+using System.IO.Compression;
 using System.Text.Json;
+using HttpJsonOptions = Microsoft.AspNetCore.Http.Json.JsonOptions;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 using RalsaVel.Server;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -23,13 +26,9 @@ builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = 512L * 1024 
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 
 // The app reads and writes JSON with Newtonsoft under the C# member names, so send those names as
-// they are (snake_case, and PascalCase where the app's class has it) and read them case-insensitively.
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = null };
-builder.Services.ConfigureHttpJsonOptions(o =>
-{
-    o.SerializerOptions.PropertyNamingPolicy = null;
-    o.SerializerOptions.PropertyNameCaseInsensitive = true;
-});
+// they are (snake_case, and PascalCase where the app's class has it) and read them case-insensitively
+// (the web defaults do). The store reads and writes its JSON with the same options.
+builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 
 var config = builder.Configuration;
 var seedPath = config["Seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
@@ -39,8 +38,8 @@ var ftpUser = config["Ftp:User"] ?? "ralsavel";
 var ftpPassword = config["Ftp:Password"] ?? "ftp-secret";
 Directory.CreateDirectory(ftpFolder);
 
-var store = new Store(seedPath, json);
 var app = builder.Build();
+var store = new Store(seedPath, app.Services.GetRequiredService<IOptions<HttpJsonOptions>>().Value.SerializerOptions);
 
 // One line per call, so a test or the start script's log shows what the app asked.
 app.Use(async (ctx, next) =>
@@ -64,14 +63,15 @@ var api = app.MapGroup("api").AddEndpointFilter(async (ctx, next) =>
 });
 string Email(HttpContext ctx) => (string)ctx.Items["email"];
 
-async Task<IResult> ReadZip(HttpRequest request, Func<Stream, string> read)
+async Task<IResult> ReadZip(HttpRequest request, Func<ZipArchive, string> read)
 {
     using var body = new MemoryStream();
     await request.Body.CopyToAsync(body);
     body.Position = 0;
     try
     {
-        var problem = read(body);
+        using var zip = new ZipArchive(body, ZipArchiveMode.Read);
+        var problem = read(zip);
         return problem == null ? Results.Ok() : Results.BadRequest(problem);
     }
     catch (Exception ex) when (ex is InvalidDataException || ex is JsonException || ex is FormatException)

@@ -24,7 +24,7 @@ namespace RalsaVel.Server
         /// <summary>Bearer token → email; tokens live as long as the server.</summary>
         private readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
 
-        private readonly Dictionary<string, Visit> visits = new Dictionary<string, Visit>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, serialized_survey> visits = new Dictionary<string, serialized_survey>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Answer photos by answer uuid (original, then the adjusted one if any).</summary>
         private readonly Dictionary<string, byte[]> photos = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, byte[]> adjustedPhotos = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
@@ -33,13 +33,6 @@ namespace RalsaVel.Server
         private readonly List<JsonElement> supportEmails = new List<JsonElement>();
 
         private ralsavel_initial_data_load snapshot;
-        private long snapshotClock;
-
-        public class Visit
-        {
-            public serialized_survey data;
-            public DateTime uploaded_on;
-        }
 
         public Store(string seedPath, JsonSerializerOptions json)
         {
@@ -69,22 +62,19 @@ namespace RalsaVel.Server
             }
             foreach (var p in pos)
             {
-                Touch(p);
+                (p.last_mod_on_ms, p.modified_time) = Stamp();
             }
             foreach (var p in groupProps)
             {
-                p.last_mod_on_ms = Tick();
-                p.modified_time = ToDate(p.last_mod_on_ms.Value);
+                (p.last_mod_on_ms, p.modified_time) = Stamp();
             }
             foreach (var p in locationProps)
             {
-                p.last_mod_on_ms = Tick();
-                p.modified_time = ToDate(p.last_mod_on_ms);
+                (p.last_mod_on_ms, p.modified_time) = Stamp();
             }
             foreach (var p in valueSurveys)
             {
-                p.last_mod_on_ms = Tick();
-                p.modified_time = ToDate(p.last_mod_on_ms);
+                (p.last_mod_on_ms, p.modified_time) = Stamp();
             }
         }
 
@@ -95,13 +85,16 @@ namespace RalsaVel.Server
             return clock;
         }
 
+        /// <summary>A new stamp from the clock, as last_mod_on_ms and as modified_time.</summary>
+        private (long ms, DateTime time) Stamp()
+        {
+            var ms = Tick();
+            return (ms, ToDate(ms));
+        }
+
         private static DateTime ToDate(long ms) => DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime;
 
-        private void Touch(survey_po p)
-        {
-            p.last_mod_on_ms = Tick();
-            p.modified_time = ToDate(p.last_mod_on_ms);
-        }
+        private static DateTime? ToDate(long? ms) => ms == null ? null : ToDate(ms.Value);
 
         private static List<T> Ids<T>(string commaDelimited, Func<string, T> parse)
         {
@@ -192,7 +185,7 @@ namespace RalsaVel.Server
                 return new
                 {
                     q.id, survey_id = (long?)q.survey_id, seq_num = (int?)q.seq_num, q.text, q.type, q.required,
-                    q.format, q.take_picture_question, q.fill_in_choice, q.decimals, q.default_answer, q.high_res_photo,
+                    q.format, q.take_picture_question, q.decimals, q.default_answer, q.high_res_photo,
                     survey_question_choice = q.survey_question_choice.Select(c => new { c.id, c.text }).ToList()
                 };
             }
@@ -227,32 +220,27 @@ namespace RalsaVel.Server
         }
 
         /// <summary>
-        /// Writes the open POs as a JSON survey_po[] file into the FTP folder (a new file only when
-        /// a PO changed since the last one) and returns where to fetch it.
+        /// Writes the open POs as a JSON survey_po[] file into the FTP folder on the first call (the
+        /// POs do not change after that) and returns where to fetch it.
         /// </summary>
         public ralsavel_initial_data_load Snapshot(string ftpFolder, string ftpUrl)
         {
             lock (gate)
             {
-                var latest = pos.Count == 0 ? 0 : pos.Max(c => c.last_mod_on_ms);
-                if (snapshot == null || latest > snapshotClock || !File.Exists(Path.Combine(ftpFolder, snapshot.filename)))
+                if (snapshot == null)
                 {
-                    var stamp = Tick();
-                    var id = (snapshot?.id ?? 0) + 1;
-                    var filename = $"survey_po_snapshot_{id}.json";
-                    Directory.CreateDirectory(ftpFolder);
+                    const string filename = "survey_po_snapshot_1.json";
                     var bytes = JsonSerializer.SerializeToUtf8Bytes(pos.Where(c => !c.is_closed).ToList(), json);
                     File.WriteAllBytes(Path.Combine(ftpFolder, filename), bytes);
                     snapshot = new ralsavel_initial_data_load
                     {
-                        id = id,
-                        dt = ToDate(stamp),
+                        id = 1,
+                        dt = ToDate(Tick()),
+                        json_data_path = ftpUrl,
                         data_size = bytes.Length,
                         filename = filename
                     };
-                    snapshotClock = latest;
                 }
-                snapshot.json_data_path = ftpUrl.TrimEnd('/');
                 return snapshot;
             }
         }
@@ -290,14 +278,14 @@ namespace RalsaVel.Server
         {
             lock (gate)
             {
-                return visits.Values.Select(v => new { v, line = AssetLineOf(v.data) })
+                return visits.Values.Select(v => new { v, line = AssetLineOf(v) })
                              .Where(c => c.line.location_id == location_id && c.line.line_no != null)
                              .GroupBy(c => c.line.line_no.Value)
                              .Select(g => new
                              {
                                  location_id,
                                  location_asset_line_no = g.Key,
-                                 last_surveyed_on = g.Max(c => (DateTime?)ToDate(c.v.data.end_datetime ?? c.v.data.start_datetime))
+                                 last_surveyed_on = g.Max(c => (DateTime?)ToDate(c.v.end_datetime ?? c.v.start_datetime))
                              })
                              .OrderBy(c => c.location_asset_line_no)
                              .ToList();
@@ -320,10 +308,13 @@ namespace RalsaVel.Server
 
         // ---------------- uploads ----------------
 
-        private static ZipArchiveEntry JsonEntry(ZipArchive zip, string uuid)
+        /// <summary>Reads the zip's uuid/uuid.json as T; InvalidDataException when the zip holds none.</summary>
+        private T ReadJson<T>(ZipArchive zip, string uuid)
         {
-            return zip.Entries.FirstOrDefault(c => c.FullName.Equals(uuid + "/" + uuid + ".json", StringComparison.OrdinalIgnoreCase))
-                ?? zip.Entries.FirstOrDefault(c => c.Name.Equals(uuid + ".json", StringComparison.OrdinalIgnoreCase));
+            var entry = zip.Entries.FirstOrDefault(c => c.FullName.Equals(uuid + "/" + uuid + ".json", StringComparison.OrdinalIgnoreCase))
+                ?? zip.Entries.FirstOrDefault(c => c.Name.Equals(uuid + ".json", StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidDataException($"the zip holds no {uuid}/{uuid}.json");
+            return JsonSerializer.Deserialize<T>(Read(entry), json);
         }
 
         private static byte[] Read(ZipArchiveEntry entry)
@@ -342,15 +333,9 @@ namespace RalsaVel.Server
         }
 
         /// <summary>A finished visit: keeps the survey, its answers and their photos. Null when fine, else the problem.</summary>
-        public string AddVisit(string uuid, string email, Stream zipStream)
+        public string AddVisit(string uuid, string email, ZipArchive zip)
         {
-            using var zip = new ZipArchive(zipStream, ZipArchiveMode.Read);
-            var entry = JsonEntry(zip, uuid);
-            if (entry == null)
-            {
-                return $"the zip holds no {uuid}/{uuid}.json";
-            }
-            var data = JsonSerializer.Deserialize<serialized_survey>(Read(entry), json);
+            var data = ReadJson<serialized_survey>(zip, uuid);
             data.uuid ??= uuid;
             data.email ??= email;
             data.answers ??= new List<visit_answer>();
@@ -364,21 +349,15 @@ namespace RalsaVel.Server
                         photos[a.uuid] = Read(photo);
                     }
                 }
-                visits[uuid] = new Visit { data = data, uploaded_on = DateTime.UtcNow };
+                visits[uuid] = data;
             }
             return null;
         }
 
         /// <summary>A new asset: its answers become location_asset_property rows of a new asset line at the PO's location.</summary>
-        public string AddNewAsset(string uuid, Stream zipStream)
+        public string AddNewAsset(string uuid, ZipArchive zip)
         {
-            using var zip = new ZipArchive(zipStream, ZipArchiveMode.Read);
-            var entry = JsonEntry(zip, uuid);
-            if (entry == null)
-            {
-                return $"the zip holds no {uuid}/{uuid}.json";
-            }
-            var data = JsonSerializer.Deserialize<serialized_new_asset>(Read(entry), json);
+            var data = ReadJson<serialized_new_asset>(zip, uuid);
             lock (gate)
             {
                 if (newAssets.ContainsKey(uuid))
@@ -401,7 +380,7 @@ namespace RalsaVel.Server
                     {
                         photos[a.uuid] = Read(photo);
                     }
-                    var stamp = Tick();
+                    var stamp = Stamp();
                     locationProps.Add(new location_asset_property
                     {
                         id = ++next_id,
@@ -409,8 +388,8 @@ namespace RalsaVel.Server
                         location_asset_line_no = line_no,
                         customer_group_asset_property_line_no = a.line_no,
                         value = photo != null ? a.uuid + ".jpg" : a.answer_string,
-                        modified_time = ToDate(stamp),
-                        last_mod_on_ms = stamp,
+                        modified_time = stamp.time,
+                        last_mod_on_ms = stamp.ms,
                         seq_num = line_no,
                         customer_group_id = customer_group_id
                     });
@@ -421,15 +400,9 @@ namespace RalsaVel.Server
             return null;
         }
 
-        public string AddSupportEmail(string uuid, Stream zipStream)
+        public string AddSupportEmail(string uuid, ZipArchive zip)
         {
-            using var zip = new ZipArchive(zipStream, ZipArchiveMode.Read);
-            var entry = JsonEntry(zip, uuid);
-            if (entry == null)
-            {
-                return $"the zip holds no {uuid}/{uuid}.json";
-            }
-            var email = JsonSerializer.Deserialize<JsonElement>(Read(entry), json);
+            var email = ReadJson<JsonElement>(zip, uuid);
             lock (gate)
             {
                 supportEmails.Add(email);
@@ -445,24 +418,17 @@ namespace RalsaVel.Server
         {
             lock (gate)
             {
-                return visits.Values.Where(v => string.Equals(v.data.email, email, StringComparison.OrdinalIgnoreCase))
-                    .OrderByDescending(v => v.data.end_datetime)
-                    .Select(v =>
+                return visits.Values.Where(s => string.Equals(s.email, email, StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(s => s.end_datetime)
+                    .Select(s =>
                     {
-                        var s = v.data;
                         var po = pos.FirstOrDefault(c => c.id == s.survey_po_id) ?? new survey_po();
                         return (object)new
                         {
                             ralsavel_visit_survey_uuid = Guid.Parse(s.uuid),
-                            survey_po_id = (int?)s.survey_po_id,
                             s.survey_id,
                             s.survey_name,
-                            start_datetime = (DateTime?)ToDate(s.start_datetime),
-                            s.start_lat,
-                            s.start_lon,
-                            end_datetime = s.end_datetime == null ? (DateTime?)null : ToDate(s.end_datetime.Value),
-                            s.end_lat,
-                            s.end_lon,
+                            end_datetime = ToDate(s.end_datetime),
                             po.formatted_address,
                             po.program_name,
                             po.project_manager_name,
@@ -484,19 +450,14 @@ namespace RalsaVel.Server
         {
             lock (gate)
             {
-                if (uuid == null || !visits.TryGetValue(uuid, out var v))
+                if (uuid == null || !visits.TryGetValue(uuid, out var s))
                 {
                     return null;
                 }
-                var s = v.data;
                 var sv = surveys.FirstOrDefault(c => c.id == s.survey_id);
                 return new
                 {
                     ralsavel_visit_survey_uuid = Guid.Parse(s.uuid),
-                    survey_name = s.survey_name ?? sv?.name,
-                    start_datetime = (DateTime?)ToDate(s.start_datetime),
-                    end_datetime = s.end_datetime == null ? (DateTime?)null : ToDate(s.end_datetime.Value),
-                    s.platform,
                     allow_location_modifications = sv?.allow_location_modifications ?? false,
                     answers = s.answers.OrderBy(c => c.seq_num).Select(a =>
                     {
@@ -512,14 +473,10 @@ namespace RalsaVel.Server
                             is_choice = q != null && q.survey_question_choice.Count > 0,
                             is_photo_question = q?.take_picture_question ?? photo != null,
                             base_64_image = photo == null ? null : Convert.ToBase64String(photo),
-                            photo_orientation = a.adjusted_photo_orientation ?? a.photo_orientation,
                             a.lat,
                             a.lon,
-                            adjusted_photo_path = adjustedPhotos.ContainsKey(a.uuid) ? a.uuid + "_adjusted.jpg" : null,
-                            a.adjusted_answer,
                             a.adjusted_lat,
-                            a.adjusted_lon,
-                            a.adjusted_photo_orientation
+                            a.adjusted_lon
                         };
                     }).ToList()
                 };
@@ -545,7 +502,7 @@ namespace RalsaVel.Server
             lock (gate)
             {
                 var key = p.uuid.ToString();
-                var a = visits.Values.SelectMany(c => c.data.answers).FirstOrDefault(c => string.Equals(c.uuid, key, StringComparison.OrdinalIgnoreCase));
+                var a = visits.Values.SelectMany(c => c.answers).FirstOrDefault(c => string.Equals(c.uuid, key, StringComparison.OrdinalIgnoreCase));
                 if (a == null)
                 {
                     return false;
@@ -559,16 +516,13 @@ namespace RalsaVel.Server
                     if (!string.IsNullOrEmpty(p.base64Image))
                     {
                         adjustedPhotos[a.uuid] = Convert.FromBase64String(p.base64Image);
-                        a.adjusted_photo_orientation = p.adjustedPhotoOrientation;
                     }
-                    a.adjusted_platform = p.adjustedPlatform;
                 }
                 if (coordinates)
                 {
                     a.adjusted_lat = p.adjustedLat;
                     a.adjusted_lon = p.adjustedLon;
                 }
-                a.adjusted_on = p.adjustedOn;
                 return true;
             }
         }
@@ -579,13 +533,12 @@ namespace RalsaVel.Server
             lock (gate)
             {
                 var dots = new List<object>();
-                foreach (var v in visits.Values)
+                foreach (var s in visits.Values)
                 {
-                    var s = v.data;
                     var po = pos.FirstOrDefault(c => c.id == s.survey_po_id) ?? new survey_po();
                     var u = FindUser(s.email);
                     var tech = u == null ? s.email : (u.first_name + " " + u.last_name).Trim();
-                    var end = s.end_datetime == null ? (DateTime?)null : ToDate(s.end_datetime.Value);
+                    var end = ToDate(s.end_datetime);
                     if ((project_id != null && po.project_id != project_id) ||
                         (order_number != null && po.order_number != order_number) ||
                         (customer_group_id != null && po.customer_group_id != customer_group_id) ||
@@ -601,8 +554,6 @@ namespace RalsaVel.Server
                         dots.Add(new
                         {
                             s.survey_name,
-                            technician = tech,
-                            end_datetime = end,
                             orig_lat = a.lat,
                             orig_lon = a.lon,
                             lat = a.adjusted_lat ?? a.lat,
@@ -610,15 +561,7 @@ namespace RalsaVel.Server
                             compass_heading = a.heading_magnetic_north,
                             image_url = photoUrl + Uri.EscapeDataString(a.uuid),
                             uuid = Guid.Parse(a.uuid),
-                            s.app_version,
-                            s.platform,
-                            po.order_number,
-                            project_id = (int?)po.project_id,
-                            po.program_name,
-                            customer_group_id = (int?)po.customer_group_id,
-                            po.location_no,
-                            sign_no_formatted = (string)null,
-                            sign_type = (string)null
+                            po.order_number
                         });
                     }
                 }
