@@ -100,7 +100,7 @@ namespace Stubs
         public bool Execute(string line)
         {
             line = line.Trim();
-            if (line.Length == 0 || line.StartsWith("#"))
+            if (line.Length == 0)
             {
                 return true;
             }
@@ -162,7 +162,7 @@ namespace Stubs
         {
             double seconds = 20;
             string[] words = rest.Split(' ');
-            if (words.Length > 1 && double.TryParse(words.Last(), NumberStyles.Float, CultureInfo.InvariantCulture, out double given))
+            if (words.Length > 1 && TryNumber(words.Last(), out double given))
             {
                 seconds = given;
                 rest = rest.Substring(0, rest.LastIndexOf(' ')).Trim();
@@ -316,19 +316,11 @@ namespace Stubs
                     controller.SendReleased();
                     controller.SendClicked();
                     return null;
-                case ImageButton imageButton:
-                    imageButton.SendPressed();
-                    imageButton.SendReleased();
-                    imageButton.SendClicked();
-                    return null;
                 case MenuItem menuItem:
                     ((IMenuItemController)menuItem).Activate();
                     return null;
                 case Pin pin:
                     pin.SendMarkerClick();
-                    return null;
-                case Page tab when tab.Parent is TabbedPage tabs:
-                    tabs.CurrentPage = tab;
                     return null;
                 case View view:
                     var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().Where(g => g.NumberOfTapsRequired <= 1).ToList();
@@ -364,11 +356,7 @@ namespace Stubs
                     editor.SendCompleted();
                     return null;
                 case SearchBar search:
-                    search.Text = "";
-                    foreach (char c in rest)
-                    {
-                        search.Text = (search.Text ?? "") + c;
-                    }
+                    TypeInto(search, rest);
                     ((ISearchBarController)search).OnSearchButtonPressed();
                     return null;
             }
@@ -395,11 +383,7 @@ namespace Stubs
                     return $"no picker {target}";
                 case Picker picker:
                     var options = picker.Items.Select(Screen.Readable).ToList();
-                    int index = options.IndexOf(rest);
-                    if (index < 0)
-                    {
-                        index = options.FindIndex(o => string.Equals(o, rest, StringComparison.OrdinalIgnoreCase));
-                    }
+                    int index = options.IndexOf(Screen.Option(options, rest));
                     if (index < 0)
                     {
                         return $"[{item.Number}] has no option '{rest}'";
@@ -426,7 +410,7 @@ namespace Stubs
 
         string Toggle(string rest)
         {
-            ScreenItem item = Find(rest, "switch", "checkbox");
+            ScreenItem item = Find(rest, "switch");
             switch (item?.Target)
             {
                 case null:
@@ -435,9 +419,6 @@ namespace Stubs
                     return $"[{item.Number}] is disabled";
                 case Switch toggle:
                     toggle.IsToggled = !toggle.IsToggled;
-                    return null;
-                case CheckBox check:
-                    check.IsChecked = !check.IsChecked;
                     return null;
             }
             return $"[{item.Number}] is not a switch";
@@ -455,39 +436,28 @@ namespace Stubs
             {
                 return "usage: row LIST ROW";
             }
-            var row = Screen.ListRows(list).Where(r => r.Cell != null).Skip(number - 1).FirstOrDefault();
-            if (row == null)
+            var cell = Screen.ListRows(list).Skip(number - 1).FirstOrDefault();
+            if (cell == null)
             {
                 return $"list [{item.Number}] has no row {number}";
             }
-            if (list.IsGroupingEnabled)
-            {
-                list.NotifyRowTapped(row.Group, row.Index, row.Cell);
-            }
-            else
-            {
-                list.NotifyRowTapped(row.Index, row.Cell);
-            }
+            list.NotifyRowTapped(number - 1, cell);
             return null;
         }
 
         string Refresh(string rest)
         {
             ScreenItem item = Find(rest, "list");
-            switch (item?.Target)
+            if (!(item?.Target is ListView list))
             {
-                case ListView list:
-                    if (!list.IsPullToRefreshEnabled || !list.RefreshAllowed)
-                    {
-                        return $"list [{item.Number}] cannot be pulled to refresh";
-                    }
-                    ((IListViewController)list).SendRefreshing();
-                    return null;
-                case RefreshView refresh:
-                    refresh.IsRefreshing = true;
-                    return null;
+                return $"no list {rest}";
             }
-            return $"no list {rest}";
+            if (!list.IsPullToRefreshEnabled || !list.RefreshAllowed)
+            {
+                return $"list [{item.Number}] cannot be pulled to refresh";
+            }
+            ((IListViewController)list).SendRefreshing();
+            return null;
         }
 
         /// <summary>`map N LAT LON`: drags the map until LAT LON is in the middle.</summary>
@@ -560,23 +530,12 @@ namespace Stubs
 
         static bool Same(string name, string target) => name != null && name.Equals(target, StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>Takes the first word off the line (a "quoted name" may hold spaces).</summary>
+        /// <summary>Takes the first word off the line.</summary>
         static string FirstWord(ref string rest)
         {
-            string word;
-            if (rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0)
-            {
-                int end = rest.IndexOf('"', 1);
-                word = rest.Substring(1, end - 1);
-                rest = rest.Substring(end + 1);
-            }
-            else
-            {
-                int space = rest.IndexOf(' ');
-                word = space < 0 ? rest : rest.Substring(0, space);
-                rest = space < 0 ? "" : rest.Substring(space + 1);
-            }
-            rest = rest.Trim();
+            int space = rest.IndexOf(' ');
+            string word = space < 0 ? rest : rest.Substring(0, space);
+            rest = space < 0 ? "" : rest.Substring(space + 1).Trim();
             return word;
         }
 

@@ -87,8 +87,7 @@ namespace Stubs
         public static bool Answer(string button)
         {
             Dialog dialog = Top;
-            string choice = dialog?.Choices.FirstOrDefault(c => c == button)
-                ?? dialog?.Choices.FirstOrDefault(c => string.Equals(c, button, StringComparison.OrdinalIgnoreCase));
+            string choice = dialog == null ? null : Screen.Option(dialog.Choices, button);
             if (choice == null)
             {
                 return false;

@@ -1,6 +1,6 @@
 // Stand-in for the Android phone's display: what the Forms renderers would draw, written as text.
 // The top page (an open alert first, then the top modal or popup, else the main page down through
-// its flyout, navigation and tabs) and each visible element on it with a number the commands use.
+// its flyout and navigation) and each visible element on it with a number the commands use.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +30,6 @@ namespace Stubs
         const int MaxRows = 50;
 
         public readonly List<ScreenItem> Items = new List<ScreenItem>();
-        public Dialog Dialog;
         public FlyoutPage Flyout;
         public string Text => text.ToString();
 
@@ -84,23 +83,16 @@ namespace Stubs
             string title = string.IsNullOrEmpty(leaf.Title) ? "" : Readable(leaf.Title) + " ";
             text.AppendLine($"== {title}[{string.Join(", ", flags)}] ==");
 
-            Dialog = Dialogs.Top;
-            if (Dialog != null)
+            Dialog dialog = Dialogs.Top;
+            if (dialog != null)
             {
-                text.AppendLine(Dialog.Message == null ? $"[{Dialog.Kind}] {Dialog.Title}" : $"[{Dialog.Kind}] {Dialog.Title} / {Dialog.Message}");
-                foreach (string choice in Dialog.Choices)
+                text.AppendLine(dialog.Message == null ? $"[{dialog.Kind}] {dialog.Title}" : $"[{dialog.Kind}] {dialog.Title} / {dialog.Message}");
+                foreach (string choice in dialog.Choices)
                 {
                     text.AppendLine($"[answer] {choice}");
                 }
             }
 
-            foreach (var tabs in chain.OfType<TabbedPage>())
-            {
-                foreach (var tab in tabs.Children)
-                {
-                    Add("", "tab", null, Readable(tab.Title) + (tab == tabs.CurrentPage ? " (current)" : ""), tab);
-                }
-            }
             foreach (var item in chain.SelectMany(p => p.ToolbarItems))
             {
                 Add("", "toolbar", null, Readable(item.Text), item);
@@ -132,12 +124,6 @@ namespace Stubs
                     break;
                 case NavigationPage navigation:
                     Render(navigation.CurrentPage);
-                    break;
-                case TabbedPage tabs:
-                    foreach (Page tab in tabs.Children)
-                    {
-                        Render(tab);
-                    }
                     break;
                 case ContentPage content when content.Content != null:
                     content.Content.IsPlatformEnabled = true;
@@ -181,7 +167,7 @@ namespace Stubs
             {
                 chain.Add(page);
                 page = page is FlyoutPage flyout ? (flyout.IsPresented ? flyout.Flyout : flyout.Detail)
-                    : (page as NavigationPage)?.CurrentPage ?? (page as TabbedPage)?.CurrentPage;
+                    : (page as NavigationPage)?.CurrentPage;
             }
             return chain;
         }
@@ -216,7 +202,7 @@ namespace Stubs
             switch (view)
             {
                 case Label label:
-                    string value = LabelText(label);
+                    string value = label.Text;
                     if (string.IsNullOrWhiteSpace(value) || (!tappable && IsIcon(value)))
                     {
                         return;
@@ -237,9 +223,6 @@ namespace Stubs
                 case Button button:
                     Add(indent, "button", null, Readable(button.Text) + Disabled(button), button);
                     return;
-                case ImageButton imageButton:
-                    Add(indent, "button", NameOf(imageButton), ImageName(imageButton.Source) + Disabled(imageButton), imageButton);
-                    return;
                 case Entry entry:
                     Add(indent, "entry", InputName(entry.Placeholder, entry), InputValue(entry.Text, entry.Placeholder, entry.IsPassword) + Disabled(entry), entry);
                     return;
@@ -251,9 +234,6 @@ namespace Stubs
                     return;
                 case Switch toggle:
                     Add(indent, "switch", NameOf(toggle), toggle.IsToggled ? "on" : "off", toggle);
-                    return;
-                case CheckBox check:
-                    Add(indent, "checkbox", NameOf(check), check.IsChecked ? "checked" : "unchecked", check);
                     return;
                 case Picker picker:
                     string chosen = picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? Readable(picker.Items[picker.SelectedIndex]) : "(none)";
@@ -329,17 +309,12 @@ namespace Stubs
         void WriteList(ListView list, string indent)
         {
             var rows = ListRows(list).ToList();
-            int count = rows.Count(r => r.Cell != null);
+            int count = rows.Count;
             string state = list.IsRefreshing ? ", refreshing" : list.IsPullToRefreshEnabled ? ", pull to refresh" : "";
             Add(indent, "list", NameOf(list), $"{count} rows{state}", list);
             int number = 0;
             foreach (var row in rows)
             {
-                if (row.Cell == null)
-                {
-                    text.AppendLine($"{indent}  group: {row.Header}");
-                    continue;
-                }
                 if (++number > MaxRows)
                 {
                     text.AppendLine($"{indent}    ... {count - MaxRows} more rows");
@@ -347,26 +322,14 @@ namespace Stubs
                 }
                 var texts = new List<string>();
                 string inner = "";
-                switch (row.Cell)
+                if (row is ViewCell viewCell)
                 {
-                    case ViewCell viewCell:
-                        // The row's own items are written after its line.
-                        var outer = text;
-                        text = new StringBuilder();
-                        Walk(viewCell.View, indent + "    ", texts);
-                        inner = text.ToString();
-                        text = outer;
-                        break;
-                    case TextCell textCell:
-                        texts.Add(Readable(textCell.Text));
-                        texts.Add(Readable(textCell.Detail));
-                        break;
-                    case SwitchCell switchCell:
-                        texts.Add($"{Readable(switchCell.Text)} ({(switchCell.On ? "on" : "off")})");
-                        break;
-                    case EntryCell entryCell:
-                        texts.Add($"{Readable(entryCell.Label)} {Readable(entryCell.Text)}");
-                        break;
+                    // The row's own items are written after its line.
+                    var outer = text;
+                    text = new StringBuilder();
+                    Walk(viewCell.View, indent + "    ", texts);
+                    inner = text.ToString();
+                    text = outer;
                 }
                 text.AppendLine($"{indent}    row {number}: {string.Join(" | ", texts.Where(t => t.Length > 0))}");
                 text.Append(inner);
@@ -384,34 +347,13 @@ namespace Stubs
             }
         }
 
-        /// <summary>A list's rows in order; a group's header comes as a row without a cell.</summary>
-        public class ListRow
-        {
-            public int Group;
-            public int Index;
-            public Cell Cell;
-            public string Header;
-        }
-
-        public static IEnumerable<ListRow> ListRows(ListView list)
+        /// <summary>A list's rows (their cells) in order.</summary>
+        public static IEnumerable<Cell> ListRows(ListView list)
         {
             var items = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
-            if (!list.IsGroupingEnabled)
+            for (int i = 0; i < items.Count; i++)
             {
-                for (int i = 0; i < items.Count; i++)
-                {
-                    yield return new ListRow { Group = 0, Index = i, Cell = items[i] };
-                }
-                yield break;
-            }
-            for (int g = 0; g < items.Count; g++)
-            {
-                var group = items.GetGroup(g);
-                yield return new ListRow { Group = g, Index = -1, Header = Readable(group.Name ?? group.BindingContext?.ToString()) };
-                for (int i = 0; i < group.Count; i++)
-                {
-                    yield return new ListRow { Group = g, Index = i, Cell = group[i] };
-                }
+                yield return items[i];
             }
         }
 
@@ -420,7 +362,7 @@ namespace Stubs
         static bool HasInputs(View view)
         {
             return Children(view).Any(c => c != null && c.IsVisible
-                && (c is Button || c is InputView || c is SearchBar || c is Switch || c is Picker || c is ListView || HasInputs(c)));
+                && (c is Button || c is InputView || c is Switch || c is Picker || c is ListView || HasInputs(c)));
         }
 
         static void CollectTexts(View view, List<string> texts)
@@ -429,9 +371,9 @@ namespace Stubs
             {
                 return;
             }
-            if (view is Label label && !string.IsNullOrWhiteSpace(LabelText(label)))
+            if (view is Label label && !string.IsNullOrWhiteSpace(label.Text))
             {
-                texts.Add(LabelText(label));
+                texts.Add(label.Text);
             }
             else if (view is Button button && !string.IsNullOrWhiteSpace(button.Text))
             {
@@ -441,15 +383,6 @@ namespace Stubs
             {
                 CollectTexts(child, texts);
             }
-        }
-
-        static string LabelText(Label label)
-        {
-            if (label.FormattedText != null)
-            {
-                return string.Concat(label.FormattedText.Spans.Select(s => s.Text));
-            }
-            return label.Text;
         }
 
         static string Disabled(VisualElement element) => element.IsEnabled ? "" : " (disabled)";
@@ -492,10 +425,14 @@ namespace Stubs
                     return $"(image {file.File})";
                 case UriImageSource uri:
                     return $"(image {uri.Uri})";
-                case null:
-                    return "(image)";
             }
             return "(image)";
+        }
+
+        /// <summary>The option that is the text, else the first that is it in any case; null when none is.</summary>
+        public static string Option(IEnumerable<string> options, string text)
+        {
+            return options.FirstOrDefault(o => o == text) ?? options.FirstOrDefault(o => string.Equals(o, text, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>True when the text is only icon-font glyphs.</summary>
