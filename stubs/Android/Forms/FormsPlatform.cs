@@ -91,9 +91,6 @@ namespace Xamarin.Forms.Platform.Android
                     AddShown(flyout.Flyout, pages);
                     AddShown(flyout.Detail, pages);
                     break;
-                case TabbedPage tabbed:
-                    AddShown(tabbed.CurrentPage, pages);
-                    break;
             }
         }
 
@@ -129,9 +126,6 @@ namespace Xamarin.Forms.Platform.Android
                             e.Handled = true;
                         }
                     };
-                    break;
-                case TabbedPage tabbed:
-                    tabbed.CurrentPageChanged += (sender, e) => Refresh();
                     break;
             }
         }
