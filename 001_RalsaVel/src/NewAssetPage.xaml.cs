@@ -573,7 +573,7 @@ namespace RalsaVel
 
                                 img.Source = ImageSource.FromStream(() => new MemoryStream(compressedImg.data));
 
-                                sl.PhotoPath = file.Path;
+                                sl.PhotoPath = photoPath;
                                 rotateAction.IsVisible = true;
                             }
                         }
@@ -950,7 +950,8 @@ namespace RalsaVel
                 sl.Children.Add(radiogroup);
 
                 // Stays unanswered until a box is ticked. A default of yes or true, or of no or
-                // false, in any case, ticks one box; any other default leaves it unanswered.
+                // false, in any case, ticks one box and answers it; any other default leaves it
+                // unanswered.
                 sl.Answer = "";
                 sl.Answered = false;
 
@@ -965,6 +966,9 @@ namespace RalsaVel
                     {
                         cbNo.IsChecked = true;
                     }
+                    // IsChecked raises no CheckedChanged, so a ticked default is made the answer here.
+                    sl.Answered = cbYes.IsChecked || cbNo.IsChecked;
+                    sl.Answer = sl.Answered ? (cbYes.IsChecked ? "YES" : "NO") : "";
                 }
             }
             else

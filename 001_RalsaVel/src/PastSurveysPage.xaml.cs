@@ -44,6 +44,7 @@ namespace RalsaVel
 
         async void ContentPage_Appearing(object sender, EventArgs e)
         {
+            _disappeared = false;
             LoadSurveys();
         }
 
@@ -64,8 +65,6 @@ namespace RalsaVel
                 Surveys = new ObservableCollection<PastSurvey>(AllSurveys);
                 aiLoading.IsRunning = false;
                 aiLoading.IsVisible = false;
-                // _disappeared is never reset, so after a first navigation away a later reload
-                // still hides the spinner but leaves the list and search grid as they were.
                 if (!_disappeared)
                 {
                     grdSearch.IsVisible = true;

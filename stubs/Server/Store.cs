@@ -471,7 +471,7 @@ namespace RalsaVel.Server
                             question_text = a.question_text ?? q?.text,
                             answer_string = a.adjusted_answer ?? a.answer_string,
                             is_choice = q != null && q.survey_question_choice.Count > 0,
-                            is_photo_question = q?.take_picture_question ?? photo != null,
+                            is_photo_question = photo != null || q?.take_picture_question == true,
                             base_64_image = photo == null ? null : Convert.ToBase64String(photo),
                             a.lat,
                             a.lon,

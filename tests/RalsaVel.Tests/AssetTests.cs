@@ -1,8 +1,11 @@
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using RalsaVel.Models;
+using SkiaSharp;
 using SQLite;
 using Xunit;
 
@@ -68,7 +71,7 @@ namespace RalsaVel.Tests
                 phone.Expect("{ | Unknown | 4000K | 5000K}");
                 phone.Do("pick 37 5000K").Do("type 31 South canopy").Do("pick 29 2024-05-01").Do("tap Yes");
                 phone.Do("type 22 175.5").Do("type 20 20").Do("type 16 CF118-L2");
-                phone.Do("gallery " + Repo.Picture).Do("tap 13").Do("camera " + Repo.Picture).Do("tap 7");
+                phone.Do("gallery " + Repo.Picture).Do("tap 13").Do("tap 14").Do("camera " + Repo.Picture).Do("tap 7");
                 phone.Do("tap Submit Asset").Do("wait Whoops!");
                 phone.Expect("[alert] Whoops! / You must answer all the required questions. They are marked with a red asterisk.");
 
@@ -84,6 +87,12 @@ namespace RalsaVel.Tests
 
                 var values = JArray.Parse(backend.Get("api/pos/GetAllAssetPropertiesForLocation?location_id=5002")).Where(c => (int)c["location_asset_line_no"] == 2).ToList();
                 Assert.Equal(new[] { -4, -3, -2 }, values.Where(c => ((string)c["value"]).EndsWith(".jpg")).Select(c => (int)c["customer_group_asset_property_line_no"]));
+                // Photo #3, the 64 x 48 gallery picture turned once.
+                var turned = (string)values.Single(c => (int)c["customer_group_asset_property_line_no"] == -2)["value"];
+                using (var http = new HttpClient())
+                {
+                    Assert.Equal(48, SKBitmap.Decode(http.GetByteArrayAsync(backend.Url + "api/surveys/GetRalsaVelAnswerPhoto?uuid=" + turned.Replace(".jpg", "")).Result).Width);
+                }
 
                 phone.Do("back").Do("back").Do("refresh lstPOs").Do("offline");
                 var page = OpenAssets(phone, 5);
@@ -113,6 +122,13 @@ namespace RalsaVel.Tests
                     Assert.Equal(db.Table<new_asset>().Single().uuid, visit.new_asset_uuid);
                     Assert.Equal(4, visit.survey_id);
                     Assert.Null(visit.asset_line_no);
+
+                    // "Has Photocell" was left at its default, "no".
+                    using (var zip = ZipFile.OpenRead(db.Table<new_asset>().Single().zip_path))
+                    using (var json = new StreamReader(zip.Entries.Single(c => c.Name.EndsWith(".json")).Open()))
+                    {
+                        Assert.Contains(JObject.Parse(json.ReadToEnd())["answers"], c => (int)c["line_no"] == 5 && (string)c["answer_string"] == "NO");
+                    }
                 }
             }
         }

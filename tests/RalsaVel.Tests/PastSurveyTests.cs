@@ -74,6 +74,12 @@ namespace RalsaVel.Tests
                 var page = phone.Expect("== end ==");
                 Assert.Contains("entry Answer: Sam Reyes", page);
                 Assert.DoesNotContain("Change Location", page);
+
+                // Back from a checklist, the search still narrows the list.
+                phone.Do("tap Cancel").Do("back");
+                phone.Expect("[PastSurveysPage]");
+                phone.Do("type 1 macarthur");
+                phone.Expect("list lstSurveys: 1 rows");
             }
         }
 
@@ -111,6 +117,8 @@ namespace RalsaVel.Tests
                 phone.Expect("button: Change Photo");
                 phone.Expect("label: Fair");
                 phone.Expect("label: nice shop");
+                phone.Expect("label: Signature of the store contact");
+                phone.Expect("[14] tap: (image)");
 
                 phone.Do("tap 2");
                 phone.Expect("label: Question: Photo of the storefront");
