@@ -11,6 +11,7 @@ namespace RalsaVel
 		/// </summary>
 		public MediaFormsPage ()
 		{
+			InitializeComponent ();
         }
     }
 }

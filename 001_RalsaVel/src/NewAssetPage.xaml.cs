@@ -563,6 +563,7 @@ namespace RalsaVel
                                 string photoPath = absPath;
 
                                 sl.PhotoPath = photoPath;
+                                sl.PhotoOrientation = imageOrientation;
                                 sl.Answered = true;
 
                                 byte[] inputFileByte = AppSingleton.Instance.FileToByteArray(photoPath);
@@ -1059,7 +1060,7 @@ namespace RalsaVel
 
         /// <summary>
         /// Clears properties whose defaults depend on this parent, repeating down the chain, then
-        /// fills one dependent whose rule matches. A null value is matched as "".
+        /// fills each dependent whose rule matches. A null value is matched as "".
         /// </summary>
         void SetDependentDefaultPropertyValues(string parent_name, string parent_value)
         {
@@ -1097,10 +1098,6 @@ namespace RalsaVel
 
                         pStack.SetAnswer(dVR.child_value);
                     }
-
-                    // Stops at the first property with a matching rule, so any other property with
-                    // a matching rule stays empty.
-                    break;
                 }
             }
         }

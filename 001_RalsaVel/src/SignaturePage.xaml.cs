@@ -49,7 +49,6 @@ namespace RalsaVel
         {
             curIdx = 0;
 
-            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
             // Locks the orientation the device has when the page is created. The lock is released
             // on Disappearing.
             CrossDeviceOrientation.Current.LockOrientation(CrossDeviceOrientation.Current.CurrentOrientation);
@@ -64,7 +63,9 @@ namespace RalsaVel
             }
 
             Appearing += SignaturePage_Appearing;
-            Disappearing += (s,a) => {CrossDeviceOrientation.Current.UnlockOrientation();};
+            // The app-wide event is followed only while the page shows, so it does not keep a
+            // closed page alive.
+            Disappearing += (s,a) => {CrossDeviceOrientation.Current.UnlockOrientation(); CrossDeviceOrientation.Current.OrientationChanged -= Current_OrientationChanged;};
 
             InitButtons();
         }
@@ -163,6 +164,7 @@ namespace RalsaVel
 
         private async void SignaturePage_Appearing(object sender, EventArgs e)
         {
+            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
             if (!didFinishLoad)
             {
                 // Waits half a second before the reset and redraw.
@@ -330,9 +332,9 @@ namespace RalsaVel
         public static SKBitmap Rotate(SKBitmap bmp, int degrees)
         {
             SKBitmap rotatedBmp = null;
-            // For 90 and 270 degrees the width and height swap. Translating by the new width
-            // before rotating keeps the rotated image inside the bitmap, so a 200x100 input turned
-            // 90 degrees becomes 100x200.
+            // For 90 and 270 degrees the width and height swap, so a 200x100 input turned 90
+            // degrees becomes 100x200. The image is turned about the centres of both bitmaps, so
+            // it stays inside the new bitmap at any multiple of 90 degrees.
             if (degrees % 180 != 0)
             {
                 // flip orientation for odd multiples of 90 degrees
@@ -352,12 +354,9 @@ namespace RalsaVel
 
             using (var surface = new SKCanvas(rotatedBmp))
             {
-                if (degrees % 180 != 0)
-                {
-                    // flip orientation for odd multiples of 90 degrees
-                    surface.Translate(rotatedBmp.Width, 0);
-                }
+                surface.Translate(rotatedBmp.Width / 2f, rotatedBmp.Height / 2f);
                 surface.RotateDegrees(degrees);
+                surface.Translate(-bmp.Width / 2f, -bmp.Height / 2f);
                 surface.DrawBitmap(bmp, 0, 0);
             }
             return rotatedBmp;

@@ -115,7 +115,6 @@ namespace RalsaVel
         public SketchPage(SKBitmap backgroundImage) : this()
         {
             curIdx = 0;
-            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
             // The bitmap is copied so the page owns its own background, separate from the caller's
             // instance.
             bgImg = backgroundImage.Copy();
@@ -174,6 +173,9 @@ namespace RalsaVel
             Disappearing += (s, a) =>
             {
                 CrossDeviceOrientation.Current.UnlockOrientation();
+                // The app-wide event is followed only while the page shows, so it does not keep a
+                // closed page alive; Appearing subscribes again.
+                CrossDeviceOrientation.Current.OrientationChanged -= Current_OrientationChanged;
 
                 //Save setting changes
                 RalsaVel.Models.app_settings.SetValue("sketchColor", ((int)currentColor).ToString());
@@ -394,6 +396,7 @@ namespace RalsaVel
 
         async void SketchPage_Appearing(object sender, EventArgs e)
         {
+            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
             // The 500 ms wait lets the orientation lock and layout settle. Resetting bmpOut and
             // calc_diff then makes the next paint rebuild the output bitmap and the letterbox
             // offset at the final canvas size. Touches are ignored until didFinishLoad is set.

@@ -44,7 +44,10 @@ namespace RalsaVel
 
             InitializeComponent();
 
-            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
+            // The app-wide event is followed only while the page shows, so it does not keep a
+            // closed page alive.
+            Appearing += (s, a) => CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
+            Disappearing += (s, a) => CrossDeviceOrientation.Current.OrientationChanged -= Current_OrientationChanged;
 
             pickerIssue.ItemsSource = Issues;
             pickerUrgency.ItemsSource = Urgencies;
@@ -219,7 +222,7 @@ namespace RalsaVel
                 {
                     // The camera button is disabled while the camera is open so a second tap
                     // cannot start another capture on top of it. It is re-enabled after any
-                    // outcome, but only if the exception is not rethrown.
+                    // outcome.
                     iconCamera.IsEnabled = false;
                     await this.TakePictureAsync(resizeContainers, img, rotateAction);
                     iconCamera.IsEnabled = true;
@@ -264,7 +267,7 @@ namespace RalsaVel
         /// <summary>
         /// Captures a photo into this request's folder under the name &lt;uuid&gt;.jpg. Cancelling
         /// returns without changes. A permission denial shows guidance that points to the File
-        /// button. Any other exception propagates to the tap command.
+        /// button. Any other exception is shown as an alert.
         /// </summary>
         async Task<Boolean> TakePictureAsync(Action<int, int> resizeContainers, Image img, VisualElement rotateAction)
         {
@@ -315,9 +318,9 @@ namespace RalsaVel
             {
                 await DisplayAlert("Camera Permission Required", "Whoops! It looks like this app doesn't have permission to use your camera. Please go to Settings on your device and allow this app to use your camera. Otherwise, you can take a picture with the regular camera app, and use the File button to load it into the checklist.", "Ok");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                await DisplayAlert("Whoops!", "Something went wrong. Please try again and please submit a ticket if this keeps happening!", "Ok");
             }
 
             return true;
@@ -361,7 +364,7 @@ namespace RalsaVel
 
         /// <summary>
         /// Copies a picked image into the request folder as &lt;uuid&gt;.jpg and previews it from
-        /// that copy.
+        /// that copy. Any exception is shown as an alert.
         /// </summary>
         async Task<Boolean> LoadImageFile(Action<int, int> resizeContainers, Image img, VisualElement rotateAction)
         {
@@ -390,9 +393,9 @@ namespace RalsaVel
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                await DisplayAlert("Whoops!", "Something went wrong. Please try again and please submit a ticket if this keeps happening!", "Ok");
             }
 
             return true;

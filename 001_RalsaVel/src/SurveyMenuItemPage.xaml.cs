@@ -40,18 +40,16 @@ namespace RalsaVel
 
             BindingContext = this;
 
-            // These label assignments dereference _survey_po and _survey before the null check
-            // below runs, so a missing row throws here rather than reaching CancelSurvey.
-            lblSurveyProgramName.Text = _survey_po.program_name;
-            lblSurveyName.Text = _survey.name;
-            lblSurveyAddress.Text = _survey_po.formatted_address;
-            lblProjectManagerName.Text = "PM: " + _survey_po.project_manager_name;
-            lblPhone.Text = _survey_po.project_manager_phone;
-            lblEmail.Text = _survey_po.project_manager_email;
+            // A missing row leaves these labels empty; the null check below then cancels.
+            lblSurveyProgramName.Text = _survey_po?.program_name;
+            lblSurveyName.Text = _survey?.name;
+            lblSurveyAddress.Text = _survey_po?.formatted_address;
+            lblProjectManagerName.Text = "PM: " + _survey_po?.project_manager_name;
+            lblPhone.Text = _survey_po?.project_manager_phone;
+            lblEmail.Text = _survey_po?.project_manager_email;
 
             // CancelSurvey is called without await, so the constructor continues while it runs;
-            // its first step sets is_cancelled on _visit_survey, which is itself one of the values
-            // tested here.
+            // it marks _visit_survey cancelled when that row exists.
             if (_visit_survey == null || _survey == null || _survey_po == null)
             {
                 CancelSurvey();
@@ -59,28 +57,31 @@ namespace RalsaVel
 
             // These recognizers are added alongside the Call and Email bindings declared in XAML,
             // so one tap can fire both the XAML command and this one. The BindingContext is this
-            // page, which has no phone, email, Call or Email members shown.
-            lblPhone.GestureRecognizers.Add(new TapGestureRecognizer()
+            // page, which has no phone, email, Call or Email members shown. Like the mail handlers
+            // below, the phone handlers are only attached when a number is present.
+            if (!string.IsNullOrWhiteSpace(_survey_po?.project_manager_phone))
             {
-                Command = new Command(() =>
+                lblPhone.GestureRecognizers.Add(new TapGestureRecognizer()
                 {
-                    // Launcher.OpenAsync is not awaited, so a failure to open the dialer is not
-                    // observed here.
-                    Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
-                }),
-            });
+                    Command = new Command(() =>
+                    {
+                        // Launcher.OpenAsync is not awaited, so a failure to open the dialer is not
+                        // observed here.
+                        Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
+                    }),
+                });
 
-            iconPhone.GestureRecognizers.Add(new TapGestureRecognizer()
-            {
-                Command = new Command(() =>
+                iconPhone.GestureRecognizers.Add(new TapGestureRecognizer()
                 {
-                    Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
-                }),
-            });
+                    Command = new Command(() =>
+                    {
+                        Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
+                    }),
+                });
+            }
 
-            // The mail handlers are only attached when an address is present; the phone handlers
-            // above have no such guard, so a null phone number throws on tap.
-            if (!string.IsNullOrWhiteSpace(_survey_po.project_manager_email))
+            // The mail handlers are only attached when an address is present.
+            if (!string.IsNullOrWhiteSpace(_survey_po?.project_manager_email))
             {
                 lblEmail.GestureRecognizers.Add(new TapGestureRecognizer()
                 {
@@ -222,17 +223,22 @@ namespace RalsaVel
         /// </summary>
         public async Task CancelSurvey()
         {
-            _visit_survey.is_cancelled = true;
-
-            AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(_visit_survey);
-
             var visit_survey_answers = new List<ralsavel_visit_survey_answer>();
 
-            // The answers are copied into a list under the lock so that file deletion happens
-            // outside it and does not hold the database lock.
-            lock (SQLiteRepository.DbLockObject)
+            // With no visit survey row there is nothing to mark or delete; only the site list is
+            // shown.
+            if (_visit_survey != null)
             {
-                visit_survey_answers = AppSingleton.Instance.SQLiteDB.conn.Table<ralsavel_visit_survey_answer>().Where(c => c.ralsavel_visit_survey_uuid == _visit_survey.uuid).ToList();
+                _visit_survey.is_cancelled = true;
+
+                AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(_visit_survey);
+
+                // The answers are copied into a list under the lock so that file deletion happens
+                // outside it and does not hold the database lock.
+                lock (SQLiteRepository.DbLockObject)
+                {
+                    visit_survey_answers = AppSingleton.Instance.SQLiteDB.conn.Table<ralsavel_visit_survey_answer>().Where(c => c.ralsavel_visit_survey_uuid == _visit_survey.uuid).ToList();
+                }
             }
 
             foreach (var answer in visit_survey_answers)

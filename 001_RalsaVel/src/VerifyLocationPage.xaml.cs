@@ -16,13 +16,22 @@ namespace RalsaVel
 
         private async void VerifyLocationPage_Appearing(object sender, EventArgs e)
         {
-            var locator = Plugin.Geolocator.CrossGeolocator.Current;
-            var position = await locator.GetPositionAsync();
-            var bestLocation = new Xamarin.Forms.Maps.Position(position.Latitude, position.Longitude);
+            try
+            {
+                var locator = Plugin.Geolocator.CrossGeolocator.Current;
+                var position = await locator.GetPositionAsync();
+                var bestLocation = new Xamarin.Forms.Maps.Position(position.Latitude, position.Longitude);
 
-            // 0.005 miles is about 8 metres of radius, close enough to judge the user's own
-            // position.
-            MyMap.MoveToRegion(Xamarin.Forms.Maps.MapSpan.FromCenterAndRadius(bestLocation, Xamarin.Forms.Maps.Distance.FromMiles(.005)));
+                // 0.005 miles is about 8 metres of radius, close enough to judge the user's own
+                // position.
+                MyMap.MoveToRegion(Xamarin.Forms.Maps.MapSpan.FromCenterAndRadius(bestLocation, Xamarin.Forms.Maps.Distance.FromMiles(.005)));
+            }
+            catch (Exception)
+            {
+                // No position (permission denied, location off or a timeout) leaves the map where
+                // it is and tells the user.
+                await DisplayAlert("Accurate location needed!", "It may take the GPS a sec to update your location. Please wait and try again shortly.", "Ok");
+            }
         }
 
         private async void btnYes_Clicked(object sender, EventArgs e)

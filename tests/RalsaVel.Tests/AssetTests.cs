@@ -105,29 +105,39 @@ namespace RalsaVel.Tests
         public void ANewAssetWhoseValueMapsToAChecklistOffersItAndYesBeginsIt()
         {
             using (var backend = new Backend())
-            using (var phone = new Phone(backend.Url))
             {
-                phone.LogIn();
-                phone.Do("gps 39.7817 -89.6501");
-                OpenAssets(phone, 1);
-                phone.Do("tap Add New Asset").Do("pick 18 High Pressure Sodium").Do("type 16 CF112-L4");
-                phone.Do("camera " + Repo.Picture).Do("tap 3").Do("tap Submit Asset").Do("wait Do you want");
-                phone.Expect("[alert] Thank you! / Thank you for adding this asset. Your response indicates this asset may require a Canopy Light Inspection response. Do you want to start this checklist now?");
-                phone.Do("answer Yes");
-                phone.Expect("== Canopy Light Inspection [SurveyPage]");
-
-                using (var db = new SQLiteConnection(phone.DatabasePath, SQLiteOpenFlags.ReadOnly))
+                // Two properties take their defaults from the same choice of Fixture Type.
+                backend.Seed["customer_group_asset_property"][2]["default_value"] = "{Fixture Type|High Pressure Sodium}25";
+                backend.Seed["customer_group_asset_property"][3]["default_value"] = "{Fixture Type|High Pressure Sodium}400";
+                backend.StopServer();
+                backend.StartServer();
+                using (var phone = new Phone(backend.Url))
                 {
-                    var visit = db.Table<ralsavel_visit_survey>().Single();
-                    Assert.Equal(db.Table<new_asset>().Single().uuid, visit.new_asset_uuid);
-                    Assert.Equal(4, visit.survey_id);
-                    Assert.Null(visit.asset_line_no);
+                    phone.LogIn();
+                    phone.Do("gps 39.7817 -89.6501");
+                    OpenAssets(phone, 1);
+                    phone.Do("tap Add New Asset").Do("pick 18 High Pressure Sodium").Do("type 16 CF112-L4");
+                    phone.Do("camera " + Repo.Picture).Do("tap 3").Do("tap Submit Asset").Do("wait Do you want");
+                    phone.Expect("[alert] Thank you! / Thank you for adding this asset. Your response indicates this asset may require a Canopy Light Inspection response. Do you want to start this checklist now?");
+                    phone.Do("answer Yes");
+                    phone.Expect("== Canopy Light Inspection [SurveyPage]");
 
-                    // "Has Photocell" was left at its default, "no".
-                    using (var zip = ZipFile.OpenRead(db.Table<new_asset>().Single().zip_path))
-                    using (var json = new StreamReader(zip.Entries.Single(c => c.Name.EndsWith(".json")).Open()))
+                    using (var db = new SQLiteConnection(phone.DatabasePath, SQLiteOpenFlags.ReadOnly))
                     {
-                        Assert.Contains(JObject.Parse(json.ReadToEnd())["answers"], c => (int)c["line_no"] == 5 && (string)c["answer_string"] == "NO");
+                        var visit = db.Table<ralsavel_visit_survey>().Single();
+                        Assert.Equal(db.Table<new_asset>().Single().uuid, visit.new_asset_uuid);
+                        Assert.Equal(4, visit.survey_id);
+                        Assert.Null(visit.asset_line_no);
+
+                        // "Has Photocell" was left at its default, "no"; Pole Height and Wattage took theirs.
+                        using (var zip = ZipFile.OpenRead(db.Table<new_asset>().Single().zip_path))
+                        using (var json = new StreamReader(zip.Entries.Single(c => c.Name.EndsWith(".json")).Open()))
+                        {
+                            var answers = JObject.Parse(json.ReadToEnd())["answers"];
+                            Assert.Contains(answers, c => (int)c["line_no"] == 5 && (string)c["answer_string"] == "NO");
+                            Assert.Contains(answers, c => (int)c["line_no"] == 3 && (string)c["answer_string"] == "25");
+                            Assert.Contains(answers, c => (int)c["line_no"] == 4 && (string)c["answer_string"] == "400");
+                        }
                     }
                 }
             }

@@ -61,7 +61,7 @@ namespace RalsaVel.Tests
                 phone.Expect("Remove the old faces and take them back to the shop.");
                 phone.Do("tap Done");
                 phone.Do("tap 5");
-                phone.Expect("[launch] geo:0,0?q=1701%20S%20MacArthur%20Blvd,%20Springfield,%20IL%2062704(Capital Fuel #112)");
+                phone.Expect("[launch] geo:0,0?q=1701%20S%20MacArthur%20Blvd%2C%20Springfield%2C%20IL%2062704(Capital%20Fuel%20%23112)");
                 phone.Do("tap 6");
                 phone.Expect("[launch] mailto:dana.whitfield@example.com?subject=Vantage%20Point%20App%20-%20Question%20About%20PO%20880310&body=I%20have%20a%20question");
                 phone.Do("tap 7");

@@ -77,6 +77,10 @@ namespace RalsaVel.Tests
                 phone.Expect("entry txtCustomer: Prairie State Bank (disabled)");
                 phone.Expect("entry txtCityState: Springfield, IL (disabled)");
                 phone.Do("pick pickerIssue I need help with a job/checklist.").Do("type txtQuestion Which faces go on the pylon?");
+                // A camera file that is no picture gets an alert, and the camera can be used again.
+                phone.Do("camera " + Path.Combine(Repo.Root, "README.md")).Do("tap icon camera");
+                phone.Expect("[alert] Whoops! / Something went wrong.");
+                phone.Do("answer Ok");
                 phone.Do("camera " + Repo.Picture).Do("tap icon camera").Do("tap icon edit");
                 phone.Expect("[SketchPage, modal]");
                 phone.Do("draw 4 10,10 100,100 200,50").Do("tap lblSave").Do("tap Submit Support Email");

@@ -112,19 +112,30 @@ namespace RalsaVel.Tests
         public void ACancelledChecklistLosesItsPhotos()
         {
             using (var backend = new Backend())
-            using (var phone = new Phone(backend.Url))
             {
-                Begin(phone, 4, "Site Photo Check");
-                TakePhoto(phone);
-                var photo = phone.Read(db => db.Table<ralsavel_visit_survey_answer>().First(c => c.photo_path != null).photo_path, p => true);
-                Assert.True(File.Exists(photo));
+                // This site has no phone number, so its phone icons call no one.
+                backend.Seed["survey_po"][2]["project_manager_phone"] = null;
+                backend.StopServer();
+                backend.StartServer();
+                using (var phone = new Phone(backend.Url))
+                {
+                    Begin(phone, 4, "Site Photo Check");
+                    TakePhoto(phone);
+                    var photo = phone.Read(db => db.Table<ralsavel_visit_survey_answer>().First(c => c.photo_path != null).photo_path, p => true);
+                    Assert.True(File.Exists(photo));
 
-                phone.Do("menu").Do("tap Cancel Checklist");
-                phone.Expect("[alert] ");
-                phone.Do("answer Yes");
-                phone.Expect("== Lincoln Square Shops [StartSurvey]");
-                Assert.True(phone.Read(db => db.Table<ralsavel_visit_survey>().Single().is_cancelled, c => c));
-                Assert.False(File.Exists(photo));
+                    phone.Do("menu").Do("tap iconPhone").Do("tap Cancel Checklist");
+                    phone.Expect("[alert] ");
+                    phone.Do("answer Yes");
+                    phone.Expect("== Lincoln Square Shops [StartSurvey]");
+                    Assert.True(phone.Read(db => db.Table<ralsavel_visit_survey>().Single().is_cancelled, c => c));
+                    Assert.False(File.Exists(photo));
+
+                    phone.Do("tap lblPhone");
+                    phone.Screen();
+                    Assert.DoesNotContain("[exception]", phone.Output);
+                    Assert.DoesNotContain("[launch] tel:", phone.Output);
+                }
             }
         }
 
@@ -139,6 +150,10 @@ namespace RalsaVel.Tests
                     Begin(phone, 4, "Site Photo Check");
                     data = phone.DataDirectory;
                 }
+                // The site is closed meanwhile; the next start's sync removes it.
+                backend.Seed["survey_po"][2]["is_closed"] = true;
+                backend.StopServer();
+                backend.StartServer();
                 using (var phone = new Phone(backend.Url, data))
                 {
                     phone.Expect("== Site Photo Check [SurveyPage]");
@@ -148,6 +163,13 @@ namespace RalsaVel.Tests
                     phone.Expect("[launch] tel:217-555-0142");
                     phone.Do("tap dana.whitfield@example.com");
                     phone.Expect("[launch] mailto:dana.whitfield@example.com");
+                    phone.Read(db => db.Table<survey_po>().Count(c => c.id == 1003), n => n == 0);
+                }
+                // A running checklist whose site is gone is cancelled at the start.
+                using (var phone = new Phone(backend.Url, data))
+                {
+                    Assert.True(phone.Read(db => db.Table<ralsavel_visit_survey>().Single().is_cancelled, c => c));
+                    Assert.DoesNotContain("[exception]", phone.Output);
                 }
             }
         }

@@ -74,18 +74,19 @@ namespace RalsaVel.DataRepositories
                     lock (DbLockObject)
                     {
                         // Drop and recreate rebuild the table from the current class mapping, so
-                        // the primary key and unique constraint apply.
-                        conn.DropTable<projects_for_asset_survey_map>();
-                        conn.CreateTable<projects_for_asset_survey_map>();
-                    }
-                    // A duplicate project_id in the old rows makes Insert throw, which leaves the
-                    // marker unwritten and the constructor failed.
-                    foreach (projects_for_asset_survey_map v in projects_for_asset_survey_map)
-                    {
-                        lock (DbLockObject)
+                        // the primary key and unique constraint apply. Drop, recreate and refill are
+                        // one transaction, so a stop part way keeps the old table and its rows.
+                        conn.RunInTransaction(() =>
                         {
-                            conn.Insert(v);
-                        }
+                            conn.DropTable<projects_for_asset_survey_map>();
+                            conn.CreateTable<projects_for_asset_survey_map>();
+                            // The key holds one row per project; of old rows with the same
+                            // project_id, the last one is kept.
+                            foreach (projects_for_asset_survey_map v in projects_for_asset_survey_map)
+                            {
+                                conn.InsertOrReplace(v);
+                            }
+                        });
                     }
                 }
 

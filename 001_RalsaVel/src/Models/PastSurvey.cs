@@ -18,7 +18,7 @@ namespace RalsaVel.Models
 
         /// <summary>
         /// The command parameter is the phone number; its ToString goes straight into a tel: URI. A
-        /// new Command is built on each get.
+        /// new Command is built on each get. A checklist without a number opens nothing.
         /// </summary>
         public ICommand Call
         {
@@ -26,6 +26,7 @@ namespace RalsaVel.Models
             {
                 return new Command((phone) =>
                 {
+                    if (phone == null) return;
                     Launcher.OpenAsync(new Uri(string.Format("tel:{0}", phone.ToString())));
                 });
             }

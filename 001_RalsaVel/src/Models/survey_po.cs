@@ -102,6 +102,7 @@ namespace RalsaVel.Models
 
         /// <summary>
         /// The command parameter is the phone number; its ToString goes straight into a tel: URI.
+        /// A site without a number opens nothing.
         /// </summary>
         [Ignore]
         public ICommand Call
@@ -110,6 +111,7 @@ namespace RalsaVel.Models
             {
                 return new Command((phone) =>
                 {
+                    if (phone == null) return;
                     Launcher.OpenAsync(new Uri(string.Format("tel:{0}", phone.ToString())));
                 });
             }

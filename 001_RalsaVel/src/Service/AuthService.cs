@@ -57,7 +57,8 @@ namespace RalsaVel.Service
                     throw new ConnectionException("Please connect to the internet and try again.");
                 }
 
-                HttpClient httpclient = new HttpClient(new HttpClientHandler()
+                // The client, its handler and the response are disposed when the call returns.
+                using HttpClient httpclient = new HttpClient(new HttpClientHandler()
                 {
                     AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip
                 });
@@ -73,7 +74,7 @@ namespace RalsaVel.Service
 
                 string jsonData = JsonConvert.SerializeObject(authParams);
                 var builder = new UriBuilder(WebServiceConstants.URL + "api/accounts/PostAuthenticate");
-                var response = await httpclient.PostAsync(builder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
+                using var response = await httpclient.PostAsync(builder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -226,42 +226,52 @@ namespace RalsaVel.Service
 
                 var s = surveys[i];
 
-                // Each survey, with its questions and choices, is saved in its own transaction.
-                // This way each survey commits as a unit.
-                AppSingleton.Instance.SQLiteDB.conn.BeginTransaction();
-                // UpdateSafe returns 0 when no row has that key, and only then is the row
-                // inserted. The same rule is used for questions and choices.
-                if (AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(s) == 0)
-                {
-                    AppSingleton.Instance.SQLiteDB.conn.InsertSafe(s);
-                }
-
                 //now delete any questions that aren't on the server anymore
                 var idsToKeep = new List<long>();
 
-                //and just (INSERT or IGNORE) + UPDATE
-                foreach (var q in s.survey_question)
+                // Each survey, with its questions and choices, is saved in its own transaction.
+                // This way each survey commits as a unit.
+                AppSingleton.Instance.SQLiteDB.conn.BeginTransaction();
+                try
                 {
-                    idsToKeep.Add(q.id.Value);
-                    if (AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(q) == 0)
+                    // UpdateSafe returns 0 when no row has that key, and only then is the row
+                    // inserted. The same rule is used for questions and choices.
+                    if (AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(s) == 0)
                     {
-                        AppSingleton.Instance.SQLiteDB.conn.InsertSafe(q);
+                        AppSingleton.Instance.SQLiteDB.conn.InsertSafe(s);
                     }
 
-                    //sqlite-net auto-Updates each question when you call InsertSafe
-                    //so we have to delete the existing choices and reinsert them to make sure the right ones exist
-                    AppSingleton.Instance.SQLiteDB.conn.ExecuteSafe("delete from survey_question_choice where survey_question_id = ?", q.id);
-
-                    foreach (var c in q.survey_question_choice)
+                    //and just (INSERT or IGNORE) + UPDATE
+                    foreach (var q in s.survey_question)
                     {
-                        if (AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(c) == 0)
+                        idsToKeep.Add(q.id.Value);
+                        if (AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(q) == 0)
                         {
-                            AppSingleton.Instance.SQLiteDB.conn.InsertSafe(c);
+                            AppSingleton.Instance.SQLiteDB.conn.InsertSafe(q);
+                        }
+
+                        //sqlite-net auto-Updates each question when you call InsertSafe
+                        //so we have to delete the existing choices and reinsert them to make sure the right ones exist
+                        AppSingleton.Instance.SQLiteDB.conn.ExecuteSafe("delete from survey_question_choice where survey_question_id = ?", q.id);
+
+                        foreach (var c in q.survey_question_choice)
+                        {
+                            if (AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(c) == 0)
+                            {
+                                AppSingleton.Instance.SQLiteDB.conn.InsertSafe(c);
+                            }
                         }
                     }
-                }
 
-                AppSingleton.Instance.SQLiteDB.conn.Commit();
+                    AppSingleton.Instance.SQLiteDB.conn.Commit();
+                }
+                catch (Exception)
+                {
+                    // A failed save is undone, so the shared connection leaves the transaction
+                    // and the next sync can begin its own.
+                    AppSingleton.Instance.SQLiteDB.conn.Rollback();
+                    throw;
+                }
 
                 //and delete any questions that don't exist
                 List<survey_question> questions = null;

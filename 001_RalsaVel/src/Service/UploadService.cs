@@ -256,7 +256,8 @@ namespace RalsaVel.Service
             {
                 var token = await AuthService.GetInstance().GetAuthTokenAsync();
                 var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip };
-                var client = new HttpClient(handler);
+                // The client, its handler and the response are disposed when the call returns.
+                using var client = new HttpClient(handler);
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
                 // Large base64 photos must finish uploading within 30 seconds, or the call returns
                 // false.
@@ -275,7 +276,7 @@ namespace RalsaVel.Service
                 // with a slash for the path to join correctly.
                 var uriBuilder = new UriBuilder(WebServiceConstants.URL + @"api/visits/AdjustVisitSurveyAnswer");
 
-                HttpResponseMessage response = await client.PostAsync(uriBuilder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
+                using HttpResponseMessage response = await client.PostAsync(uriBuilder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
 
                 string resultData = await response.Content.ReadAsStringAsync();
                 // Success depends only on the body being the text "true", ignoring case; the
@@ -308,7 +309,8 @@ namespace RalsaVel.Service
             {
                 var token = await AuthService.GetInstance().GetAuthTokenAsync();
                 var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip };
-                var client = new HttpClient(handler);
+                // The client, its handler and the response are disposed when the call returns.
+                using var client = new HttpClient(handler);
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
                 client.Timeout = TimeSpan.FromSeconds(30);
                 string jsonData = JsonConvert.SerializeObject(new Models.AdjustCoordinatesParams()
@@ -321,7 +323,7 @@ namespace RalsaVel.Service
 
                 var uriBuilder = new UriBuilder(WebServiceConstants.URL + @"api/visits/AdjustVisitSurveyAnswerCoordinates");
 
-                HttpResponseMessage response = await client.PostAsync(uriBuilder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
+                using HttpResponseMessage response = await client.PostAsync(uriBuilder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
 
                 string resultData = await response.Content.ReadAsStringAsync();
                 // As above, only a body equal to "true", ignoring case, counts as success.

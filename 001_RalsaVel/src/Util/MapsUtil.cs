@@ -13,13 +13,13 @@ namespace RalsaVel.Util
         /// </summary>
         public static void LaunchMapApp(survey_po place)
         {
-            // familiar_name is used when present; "&" is spelled out because it would split the
-            // query string.
-            string name = (place.familiar_name ?? place.customer_group_name).Replace("&", "and");
+            // familiar_name is used when present; "&" is spelled out. Name and address are
+            // escaped whole, so a "#" or "&" in them cannot cut or split the query string.
+            string name = System.Uri.EscapeDataString((place.familiar_name ?? place.customer_group_name).Replace("&", "and"));
             string loc = string.Format("{0},{1}", place.lat, place.lon);
             // formatted_address must not be null. Line breaks become spaces so the address fits on
             // one URI line.
-            string addr = System.Uri.EscapeUriString(
+            string addr = System.Uri.EscapeDataString(
                 place.formatted_address.Replace(Environment.NewLine, " "));
             
             string uriMapApp = null;
@@ -57,9 +57,9 @@ namespace RalsaVel.Util
 
         public static void LaunchMapApp(PastSurvey place)
         {
-            string name = (place.familiar_name ?? place.customer_group_name).Replace("&", "and");
+            string name = System.Uri.EscapeDataString((place.familiar_name ?? place.customer_group_name).Replace("&", "and"));
             string loc = string.Format("{0},{1}", place.lat, place.lon);
-            string addr = System.Uri.EscapeUriString(
+            string addr = System.Uri.EscapeDataString(
                 place.formatted_address.Replace(Environment.NewLine, " "));
 
             string uriMapApp = null;
