@@ -233,7 +233,11 @@ namespace RalsaVel.Droid
             {
                 // This re-encodes as JPEG at quality 100 whatever the input format was.
                 resizedImage.Compress(Bitmap.CompressFormat.Jpeg, 100, stream);
-                return new ResizeImageResult() { data = stream.ToArray(), width = (int)resizedImage.Width, height = (int)resizedImage.Height };
+                var result = new ResizeImageResult() { data = stream.ToArray(), width = (int)resizedImage.Width, height = (int)resizedImage.Height };
+                // Both bitmaps' pixels are freed at once rather than left to the collector.
+                resizedImage.Recycle();
+                originalImage.Recycle();
+                return result;
             }
         }
 
@@ -320,16 +324,15 @@ namespace RalsaVel.Droid
                 using (FileStream reader = new FileStream(destPath, FileMode.Create))
                 {
                     var buffer = new byte[16384];
-                    // The next chunk is read before its byte count is added, so the first chunk is
-                    // never counted and the total lags by one chunk. The final read returns 0 and
-                    // adds nothing, so the last progress value is the size minus the first chunk.
+                    // Each chunk's byte count is added once it is written, so the total counts
+                    // every chunk, the first included.
                     var bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                     int count = 0;
                     while (bytesRead > 0)
                     {
                         reader.Write(buffer, 0, bytesRead);
-                        bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                         bytesDownloaded += bytesRead;
+                        bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                         count++;
                         // Progress goes out every 200 chunks, about every 3.2 MB with a 16384-byte
                         // buffer, so subscribers are not flooded. A file under that size only gets

@@ -33,14 +33,18 @@ namespace RalsaVel.Droid
             var zip_path = intent.GetStringExtra("zip_path");
             var access_token = intent.GetStringExtra("access_token");
 
-            // A uuid that is already uploading is not started a second time.
-            if (uploadingNewAssetUUIDs.Contains(uuid))
+            // A uuid that is already uploading is not started a second time; its running upload
+            // stops the service when it ends. The list is locked, as the uploads change it from
+            // other threads.
+            lock (uploadingNewAssetUUIDs)
             {
-                StopSelf();
-                return StartCommandResult.NotSticky;
-            }
+                if (uploadingNewAssetUUIDs.Contains(uuid))
+                {
+                    return StartCommandResult.NotSticky;
+                }
 
-            uploadingNewAssetUUIDs.Add(uuid);
+                uploadingNewAssetUUIDs.Add(uuid);
+            }
 
             // Runs off the main thread so OnStartCommand returns at once while the retry loop
             // continues.
@@ -72,7 +76,8 @@ namespace RalsaVel.Droid
 
                             App.Instance.NotifyNewAssetUploadCompleted(uuid);
 
-                            uploadingNewAssetUUIDs.Remove(uuid);
+                            lock (uploadingNewAssetUUIDs)
+                                uploadingNewAssetUUIDs.Remove(uuid);
 
                             StopSelf();
 
@@ -85,7 +90,8 @@ namespace RalsaVel.Droid
 
                         var bytes = System.IO.File.ReadAllBytes(zip_path);
 
-                        HttpClient httpClient = new HttpClient(new HttpClientHandler
+                        // The client, its handler and the response are disposed after each attempt.
+                        using HttpClient httpClient = new HttpClient(new HttpClientHandler
                         {
                             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
                         });
@@ -95,9 +101,13 @@ namespace RalsaVel.Droid
                         httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + access_token);
                         var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, "UploadNewAssetZip?new_asset_uuid=" + uuid);
                         httpRequestMessage.Content = byteArrayContent;
-                        var response = httpClient.SendAsync(httpRequestMessage).Result;
+                        using var response = httpClient.SendAsync(httpRequestMessage).Result;
+                        // An error status, such as a refused upload, waits a minute like any other
+                        // failure.
                         if (response.IsSuccessStatusCode)
                             finished = true;
+                        else
+                            throw new Exception();
                     }
                     catch (Exception e)
                     {
@@ -126,7 +136,8 @@ namespace RalsaVel.Droid
 
                 App.Instance.NotifyNewAssetUploadCompleted(uuid);
 
-                uploadingNewAssetUUIDs.Remove(uuid);
+                lock (uploadingNewAssetUUIDs)
+                    uploadingNewAssetUUIDs.Remove(uuid);
 
                 StopSelf();
             });

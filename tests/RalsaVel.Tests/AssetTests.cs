@@ -98,6 +98,16 @@ namespace RalsaVel.Tests
                 var page = OpenAssets(phone, 5);
                 Assert.Contains("row 2: Asset #2 | Asset Tag: CF118-L2 / Fixture Type: LED / Pole Height (ft): 20 / Wattage: 175.5 / Has Photocell: YES / Install Date: ", page);
                 Assert.Contains(" / Notes: South canopy / Lamp Color: 5000K / Mounting: Canopy;Wall / Replacement Cost: 1250.00 | Last surveyed: unknown", page);
+
+                // An upload the backend refuses, here for a site it no longer has, waits before it is sent again.
+                ((JArray)backend.Seed["survey_po"]).RemoveAt(4);
+                backend.StopServer();
+                backend.StartServer();
+                phone.Do("online").Do("tap Add New Asset").Do("type 16 CF118-L3").Do("camera " + Repo.Picture).Do("tap 3").Do("tap Submit Asset");
+                phone.Do("wait Thank you!").Do("answer Ok");
+                backend.ExpectLog("-> 400");
+                Thread.Sleep(3000);
+                Assert.Equal(1, backend.CountLog("-> 400"));
             }
         }
 

@@ -214,6 +214,15 @@ namespace RalsaVel.Tests
             throw new Xunit.Sdk.XunitException($"the backend did not log \"{text}\"; it logged:\n{log}");
         }
 
+        /// <summary>How many lines the backend logged that hold the text.</summary>
+        public int CountLog(string text)
+        {
+            lock (log)
+            {
+                return log.ToString().Split('\n').Count(c => c.Contains(text));
+            }
+        }
+
         /// <summary>A call to the backend as the seeded user, as the app makes it.</summary>
         public string Get(string path)
         {

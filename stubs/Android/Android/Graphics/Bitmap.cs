@@ -47,6 +47,12 @@ namespace Android.Graphics
             }
         }
 
+        /// <summary>Frees the pixels; the bitmap is not drawn or encoded again after this.</summary>
+        public void Recycle()
+        {
+            Pixels.Dispose();
+        }
+
         public sealed class CompressFormat
         {
             public static readonly CompressFormat Jpeg = new CompressFormat(SKEncodedImageFormat.Jpeg);
