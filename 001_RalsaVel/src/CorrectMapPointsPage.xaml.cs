@@ -169,6 +169,8 @@ namespace RalsaVel
 				// moved.
 				foreach (var a in map_points)
 				{
+					// A point without coordinates cannot be drawn, so it gets no pin.
+					if (a.lat == null || a.lon == null) { continue; }
 					if (minLat == null || minLat > a.lat) { minLat = a.lat; }
 					if (minLon == null || minLon > a.lon) { minLon = a.lon; }
 					if (maxLat == null || maxLat < a.lat) { maxLat = a.lat; }
