@@ -47,8 +47,8 @@ namespace RalsaVel
 			// Only a start date is set. The end stays null, leaving the range open-ended.
 			range_start = DateTime.Today.AddDays(-30);
 
-			// The "(2)" counts the default technician and start-date filters.
-			btnFilter.Text = "Change Filters (2)";
+			// The count is the default filters set: the start date, and the technician when named.
+			btnFilter.Text = "Change Filters (" + (technician != null ? 2 : 1) + ")";
 
 			// The default filters as FilterPage shows them, one switch each.
 			if (technician != null)

@@ -32,13 +32,13 @@ namespace RalsaVel
             this.pastSurvey = pastSurvey;
             // The date is appended only when the visit has an end time.
             Title = pastSurvey.survey_name + (pastSurvey.end_datetime != null ? " - " + pastSurvey.end_datetime.Value.ToString("M/dd/yyyy") : "");
-            // The page subscribes to the device-wide orientation event in the constructor and
-            // never unsubscribes in the code shown.
-            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
         }
 
         private async void ContentPage_Appearing(object sender, EventArgs e)
         {
+            // The device-wide orientation event is followed only while the page shows, so it does
+            // not keep a closed page alive.
+            CrossDeviceOrientation.Current.OrientationChanged += Current_OrientationChanged;
             // Appearing fires again when the modal change page closes, so loading runs only once
             // per page instance.
             if (!didInit)
@@ -234,6 +234,10 @@ namespace RalsaVel
                 // download keeps failing; declining pops this page.
                 if (await DisplayAlert("Whoops!", "There was an issue getting this checklist. It may be an internet connection issue. Do you want to try again?", "Try Again", "Nevermind") == true)
                 {
+                    // What the failed pass built is cleared, so the retry starts afresh.
+                    innerStack.Children.Clear();
+                    AnswerImageDict.Clear();
+                    AnswerLabelDict.Clear();
                     LoadSurvey();
                 }
                 else
@@ -247,6 +251,7 @@ namespace RalsaVel
         private void ContentPage_Disappearing(object sender, EventArgs e)
         {
             _disappeared = true;
+            CrossDeviceOrientation.Current.OrientationChanged -= Current_OrientationChanged;
         }
 
         private double scrollY;

@@ -390,10 +390,10 @@ namespace RalsaVel
                         // changes too, then rebuilds the preview from the file.
                         string fixedPath = AppSingleton.Instance.FixLibraryPathiOS(sl.PhotoPath);
 
-                        SKBitmap src = SKBitmap.Decode(fixedPath);
-                        src = Rotate(src, 90); //Rotate CW
+                        using SKBitmap src = SKBitmap.Decode(fixedPath);
+                        using SKBitmap rotated = Rotate(src, 90); //Rotate CW
 
-                        AppSingleton.Instance.SaveSKBitmapToPath(src, SKEncodedImageFormat.Jpeg, fixedPath);
+                        AppSingleton.Instance.SaveSKBitmapToPath(rotated, SKEncodedImageFormat.Jpeg, fixedPath);
 
                         byte[] inputFileByte = AppSingleton.Instance.FileToByteArray(sl.PhotoPath);
 

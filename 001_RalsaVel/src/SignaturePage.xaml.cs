@@ -86,7 +86,8 @@ namespace RalsaVel
                 var args = new SketchSavedEventArgs();
                 // The encoded image is bmpOut as last painted, so at least one paint must have run
                 // before saving.
-                using (var data = SKImage.FromBitmap(bmpOut).Encode(SKEncodedImageFormat.Jpeg, 90))
+                using (var image = SKImage.FromBitmap(bmpOut))
+                using (var data = image.Encode(SKEncodedImageFormat.Jpeg, 90))
                 using (var stream = data.AsStream())
                     args.data = StreamUtil.ReadFully(stream);
                 SketchSaved?.Invoke(this, args);

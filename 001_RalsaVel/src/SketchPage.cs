@@ -204,7 +204,8 @@ namespace RalsaVel
                 var evt = new SketchSavedEventArgs();
                 // The output is encoded as JPEG at quality 90. Subscribers get the bytes before
                 // the modal page is popped.
-                using (var dataa = SKImage.FromBitmap(bmpOut).Encode(SKEncodedImageFormat.Jpeg, 90))
+                using (var image = SKImage.FromBitmap(bmpOut))
+                using (var dataa = image.Encode(SKEncodedImageFormat.Jpeg, 90))
                 using (var strm = dataa.AsStream())
                 {
                     evt.data = StreamUtil.ReadFully(strm);

@@ -165,12 +165,22 @@ namespace RalsaVel
             {
                 case IconMenuItemType.Call:
                     {
+                        // Like the tap handlers, the menu dials or mails only when there is a
+                        // number or an address.
+                        if (string.IsNullOrWhiteSpace(_survey_po?.project_manager_phone))
+                        {
+                            break;
+                        }
                         Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
                         break;
                     }
 
                 case IconMenuItemType.Email:
                     {
+                        if (string.IsNullOrWhiteSpace(_survey_po?.project_manager_email))
+                        {
+                            break;
+                        }
                         Launcher.OpenAsync(new Uri(string.Format("mailto:{0}?subject={1}&body={2}",
                             _survey_po.project_manager_email.ToString(),
                             WebUtility.UrlEncode(_survey_po.GetEmailSubject()).Replace("+", "%20"),

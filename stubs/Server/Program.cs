@@ -146,7 +146,7 @@ api.MapGet("surveys/GetSurveyQuestion", (long id) =>                            
     var q = store.Question(id);
     return q == null ? Results.NotFound() : Results.Ok(q);
 });
-// M1: every filter is optional; the dates come as the phone's DateTime.ToString().
+// M1: every filter is optional; the dates come as the phone's invariant-culture DateTime.ToString.
 open.MapGet("surveys/GetAllMapPoints", (HttpRequest req) =>
 {
     string Q(string name) => string.IsNullOrEmpty(req.Query[name]) ? null : req.Query[name].ToString();

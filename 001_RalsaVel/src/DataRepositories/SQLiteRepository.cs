@@ -128,9 +128,13 @@ namespace RalsaVel.DataRepositories
         /// </summary>
         public void UpdateUser(user u)
         {
-            conn.DeleteAll<user>();
-            u.password = AppSingleton.Instance.EncryptString(u.password);
-            conn.InsertSafe(u);
+            // The swap runs under the shared lock, so a reader never finds the table empty.
+            lock (DbLockObject)
+            {
+                conn.DeleteAll<user>();
+                u.password = AppSingleton.Instance.EncryptString(u.password);
+                conn.InsertSafe(u);
+            }
         }
 
         /// <summary>

@@ -112,7 +112,8 @@ namespace RalsaVel.Service
 
         public async Task<NameParts> GetNameForEmail(string token, string email)
         {
-            HttpClient client = new HttpClient(new HttpClientHandler()
+            // The client, its handler and the response are disposed when the call returns.
+            using HttpClient client = new HttpClient(new HttpClientHandler()
             {
                 AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip
             });
@@ -121,7 +122,7 @@ namespace RalsaVel.Service
 
             // The "[UNAME]" placeholder in the route is replaced by the email exactly as given.
             var builder = new UriBuilder(WebServiceConstants.URL + WebServiceConstants.METHOD_GET_NAME_FOR_USER.Replace("[UNAME]", email));
-            var response = await client.GetAsync(builder.Uri);
+            using var response = await client.GetAsync(builder.Uri);
 
             // The body is parsed whatever the status code, so callers get whatever the reply
             // deserializes to.
@@ -137,11 +138,11 @@ namespace RalsaVel.Service
                 // A null email is sent as an empty value, and the address is escaped for use in
                 // the query string.
                 var builder = new UriBuilder(WebServiceConstants.URL + WebServiceConstants.METHOD_REQUEST_PASSWORD + "?email=" + Uri.EscapeDataString(email ?? string.Empty));
-                HttpClient client = new HttpClient(new HttpClientHandler()
+                using HttpClient client = new HttpClient(new HttpClientHandler()
                 {
                     AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip
                 });
-                var response = await client.GetAsync(builder.Uri);
+                using var response = await client.GetAsync(builder.Uri);
 
                 // Only exactly 200 counts as success. Other 2xx codes fall through to ERROR.
                 if (response.StatusCode == HttpStatusCode.OK)

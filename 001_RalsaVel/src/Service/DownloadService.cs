@@ -163,7 +163,7 @@ namespace RalsaVel.Service
             var uriBuilder = new UriBuilder(WebServiceConstants.URL + WebServiceConstants.METHOD_GET_ALL_SURVEYS);
             uriBuilder.Query = qry;
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + authToken);
             client.DefaultRequestHeaders.AcceptEncoding.Add(new StringWithQualityHeaderValue("gzip"));
             // Large survey payloads on slow links need longer than the default timeout.
@@ -306,12 +306,12 @@ namespace RalsaVel.Service
             //first send a request for the token
             string authToken = await AuthService.GetInstance().GetAuthTokenAsync();
 
-            HttpClient client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
+            using HttpClient client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + authToken);
 
             var uriBuilder = new UriBuilder(WebServiceConstants.URL + WebServiceConstants.METHOD_GET_ALL_SURVEY_IDS);
 
-            var response = await client.GetAsync(uriBuilder.Uri);
+            using var response = await client.GetAsync(uriBuilder.Uri);
             // A non-success status becomes an exception with a message the user can read. The
             // other methods here follow the same pattern.
             if (response.IsSuccessStatusCode)
@@ -511,14 +511,14 @@ namespace RalsaVel.Service
 
             if (range_start != null)
             {
-                // The date is written with DateTime.ToString, which uses the device's current
-                // culture format.
-                qry += "&range_start=" + range_start.ToString();
+                // The dates are written in the invariant culture, MM/dd/yyyy HH:mm:ss, whatever
+                // the device's culture.
+                qry += "&range_start=" + range_start.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
 
             if (range_end != null)
             {
-                qry += "&range_end=" + range_end.ToString();
+                qry += "&range_end=" + range_end.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
 
             if (!String.IsNullOrEmpty(qry))
@@ -540,7 +540,7 @@ namespace RalsaVel.Service
             //first send a request for the token
             string authToken = await AuthService.GetInstance().GetAuthTokenAsync();
 
-            var client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
+            using var client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + authToken);
 
             //first, find the max `last_mod_on_ms` time for surveys that exist on the app
@@ -948,7 +948,7 @@ namespace RalsaVel.Service
             //first send a request for the token
             string authToken = await AuthService.GetInstance().GetAuthTokenAsync();
 
-            var client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
+            using var client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + authToken);
 
             //first, find the max `last_mod_on_ms` time for surveys that exist on the app
@@ -1397,7 +1397,7 @@ WHERE l.id is null;
             //first send a request for the token
             string authToken = await AuthService.GetInstance().GetAuthTokenAsync();
 
-            var client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
+            using var client = new HttpClient(new HttpClientHandler() { AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate });
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + authToken);
 
             //first, find the max `last_mod_on_ms` time for surveys that exist on the app

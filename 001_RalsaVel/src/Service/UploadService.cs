@@ -57,10 +57,11 @@ namespace RalsaVel.Service
                         await AppSingleton.Instance.StartAndroidUploadService();
                         break;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // Any exception on Android ends the call quietly, possibly before the
-                        // upload service is started.
+                        // Any exception on Android ends the call, possibly before the upload
+                        // service is started; it is logged.
+                        await IAppSingleton.CreateLog(nameof(StartUploads), ex.ToString(), ex.StackTrace);
                         break;
                     }
 
@@ -127,8 +128,9 @@ namespace RalsaVel.Service
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            await IAppSingleton.CreateLog(nameof(StartUploads), ex.ToString(), ex.StackTrace);
                         }
                         //-----------------------------ralsavelvisitsurvey upload-----------------------------
                     });
@@ -182,8 +184,9 @@ namespace RalsaVel.Service
                                     }
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                await IAppSingleton.CreateLog(nameof(StartUploads), ex.ToString(), ex.StackTrace);
                             }
 
                         //-----------------------------newasset upload-----------------------------
@@ -235,8 +238,9 @@ namespace RalsaVel.Service
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            await IAppSingleton.CreateLog(nameof(StartUploads), ex.ToString(), ex.StackTrace);
                         }
                     });
                     //-----------------------------supportemail upload start-----------------------------
@@ -352,7 +356,8 @@ namespace RalsaVel.Service
             {
                 var token = await AuthService.GetInstance().GetAuthTokenAsync();
                 var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip };
-                var client = new HttpClient(handler);
+                // The client, its handler and the response are disposed when the call returns.
+                using var client = new HttpClient(handler);
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
                 client.Timeout = TimeSpan.FromSeconds(30);
                 string jsonData = JsonConvert.SerializeObject(new Models.AdjustAnswerAndCoordinatesParams()
@@ -369,7 +374,7 @@ namespace RalsaVel.Service
 
                 var uriBuilder = new UriBuilder(WebServiceConstants.URL + @"api/visits/AdjustVisitSurveyAnswerAndCoordinates");
 
-                HttpResponseMessage response = await client.PostAsync(uriBuilder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
+                using HttpResponseMessage response = await client.PostAsync(uriBuilder.Uri, new StringContent(jsonData, Encoding.UTF8, "application/json"));
 
                 string resultData = await response.Content.ReadAsStringAsync();
                 // As above, only a body equal to "true", ignoring case, counts as success.
