@@ -1,5 +1,5 @@
 // Stand-in for the backend web API: the rows it keeps and sends. Member names are the app's
-// (001_RalsaVel/src/Models), because the app reads and writes the JSON by C# member name.
+// (RalsaVel/src/Models), because the app reads and writes the JSON by C# member name.
 namespace RalsaVel.Server
 {
     public class user

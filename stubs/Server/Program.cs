@@ -1,6 +1,6 @@
 // Stand-in for the backend web API that the app calls at WebServiceConstants.URL (shared/GAPS.md §5),
 // and for the job that puts the PO snapshot on the FTP server (the FTP server itself is pyftpdlib,
-// started by stubs/start). It answers exactly what 001_RalsaVel/src/Service/*Service.cs and
+// started by stubs/start). It answers exactly what RalsaVel/src/Service/*Service.cs and
 // 002's UploadNewAssetService send and parse, working on the in-memory Store seeded from seed.json.
 //
 // Settings (command line --Name=value, environment Name / Ftp__User, or appsettings):

@@ -115,7 +115,7 @@ namespace RalsaVel.Tests
             {
                 phone.LogIn();
                 phone.Do("gps 39.7817 -89.6501").Do("row lstPOs 4").Do("tap Site Photo Check");
-                phone.Do("camera " + Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg")).Do("tap Take Photo");
+                phone.Do("camera " + Path.Combine(Repo.Root, "RalsaVel", "src", "ImageResources", "5mb.jpg")).Do("tap Take Photo");
                 phone.Expect("label: Is your position accurate on the map below?");
                 phone.Do("tap Yes");
                 phone.Expect("label: Photo taken at");
@@ -164,7 +164,7 @@ namespace RalsaVel.Tests
                 using (var http = new HttpClient())
                 {
                     var photo = http.GetByteArrayAsync((string)points[0]["image_url"]).Result;
-                    Assert.Equal(File.ReadAllBytes(Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg")), photo);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Repo.Root, "RalsaVel", "src", "ImageResources", "5mb.jpg")), photo);
                 }
             }
         }

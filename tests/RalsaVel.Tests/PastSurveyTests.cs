@@ -147,7 +147,7 @@ namespace RalsaVel.Tests
                 phone.Expect("label: closed for remodel");
 
                 // A 4 x 1 picture from the camera, and the point moved on the map.
-                var header = Path.Combine(Repo.Root, "001_RalsaVel", "src", "ImageResources", "ZalveFen_Header.png");
+                var header = Path.Combine(Repo.Root, "RalsaVel", "src", "ImageResources", "ZalveFen_Header.png");
                 phone.Do("tap Change Photo");
                 phone.Expect("[ChangeAnswerPage, modal]");
                 phone.Do("camera " + header).Do("tap Take Photo").Do("tap Change Location");

@@ -265,7 +265,7 @@ namespace RalsaVel.Tests
         public static readonly string Root = FindRoot();
 
         /// <summary>The picture the tests give the camera and the gallery.</summary>
-        public static readonly string Picture = Path.Combine(Root, "001_RalsaVel", "src", "ImageResources", "5mb.jpg");
+        public static readonly string Picture = Path.Combine(Root, "RalsaVel", "src", "ImageResources", "5mb.jpg");
 
         static string FindRoot()
         {
