@@ -101,7 +101,7 @@ namespace RalsaVel
                 else
                 {
                     ralsavel_visit_survey running_survey = null;
-                    survey_po running_survey_grid_point = null;
+                    survey_po running_survey_po = null;
                     survey survey = null;
                     lock (SQLiteRepository.DbLockObject)
                     {
@@ -113,9 +113,9 @@ namespace RalsaVel
                     if (running_survey != null)
                     {
                         SurveyInProgress = true;
-                        running_survey_grid_point = AppSingleton.Instance.SQLiteDB.conn.Table<survey_po>().Where(c => c.id == running_survey.survey_po_id).FirstOrDefault();
+                        running_survey_po = AppSingleton.Instance.SQLiteDB.conn.Table<survey_po>().Where(c => c.id == running_survey.survey_po_id).FirstOrDefault();
                         survey = AppSingleton.Instance.SQLiteDB.conn.Table<survey>().Where(c => c.id == running_survey.survey_id).FirstOrDefault();
-                        SetMainPage(new NavigationPage(new MainFlyoutPage(new SurveyMenuItemPage(running_survey.uuid), new SurveyPage(new SurveyMenuItemPage(running_survey.uuid), running_survey, survey, running_survey_grid_point), survey.name,"slideout.png")));
+                        SetMainPage(new NavigationPage(new MainFlyoutPage(new SurveyMenuItemPage(running_survey.uuid), new SurveyPage(new SurveyMenuItemPage(running_survey.uuid), running_survey, survey, running_survey_po), survey.name,"slideout.png")));
                     }
                     else
                     {

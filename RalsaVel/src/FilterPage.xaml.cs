@@ -8,7 +8,7 @@ namespace RalsaVel
 {
     public partial class FilterPage : ContentPage
     {
-        public List<FilterColumn> FilterOptions;
+        public List<FilterColumn> FilterColumns;
         public event FiltersSelectedEventHandler FiltersSelected;
         public Dictionary<string, int> colNamesToIntIds = new Dictionary<string, int>();
         public Dictionary<string, bool> colNamesToHideSelectAllOption = new Dictionary<string, bool>();
@@ -17,7 +17,7 @@ namespace RalsaVel
         {
             InitializeComponent();
 
-            FilterOptions = filterColumns;
+            FilterColumns = filterColumns;
 
             bool isFirst = true;
             foreach (FilterColumn col in filterColumns)

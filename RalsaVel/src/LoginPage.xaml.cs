@@ -20,8 +20,8 @@ namespace RalsaVel
 
             LastSyncTimeUtil.SetLastSyncTimeForType("pos", 0);
 
-            var loc = LastSyncTimeUtil.GetLastSyncTimeForType("orig_survey_asset_relationships").Result;
-            LastSyncTimeUtil.SetLastSyncTimeForType("survey_asset_relationships", loc);
+            var lastSyncTime = LastSyncTimeUtil.GetLastSyncTimeForType("orig_survey_asset_relationships").Result;
+            LastSyncTimeUtil.SetLastSyncTimeForType("survey_asset_relationships", lastSyncTime);
 
             //set saved default email if any:
             user u = null;
@@ -58,14 +58,14 @@ namespace RalsaVel
 
         private async void BtnForgotPassword_Clicked(object sender, EventArgs e)
         {
-            var mainPage = new ForgotPasswordPage(txtEmail.Text);
+            var forgotPasswordPage = new ForgotPasswordPage(txtEmail.Text);
 
-            mainPage.PasswordRequested += (s, a) =>
+            forgotPasswordPage.PasswordRequested += (s, a) =>
             {
                 txtEmail.Text = a.email;
             };
 
-            await Navigation.PushAsync(mainPage);
+            await Navigation.PushAsync(forgotPasswordPage);
         }
 
         private async void BtnSubmit_Clicked(object sender, EventArgs e)
@@ -84,7 +84,7 @@ namespace RalsaVel
                 this.lblProgress.Text = "Logging in…";
                 this.lblProgress.FontAttributes = FontAttributes.None;
             });
-            bool preloaded = false;
+            bool needsPreload = false;
             try
             {
                 AuthService authSrv = AuthService.GetInstance();
@@ -99,9 +99,9 @@ namespace RalsaVel
                     password = txtPassword.Text,
                 });
 
-                preloaded = (app_settings.GetValue("PreloadData")?.Length ?? 0) == 0;
+                needsPreload = (app_settings.GetValue("PreloadData")?.Length ?? 0) == 0;
 
-                if (preloaded)
+                if (needsPreload)
                 {
                     this.Navigation.InsertPageBefore(new InitialLoadPage(), this);
                     await this.Navigation.PopAsync();
@@ -232,7 +232,7 @@ namespace RalsaVel
             }
             finally
             {
-                if (!preloaded)
+                if (!needsPreload)
                 {
                     MessagingCenter.Instance.Unsubscribe<PreloadDataProgress>(this, "UploadProgress");
                 }

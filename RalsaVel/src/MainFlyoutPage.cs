@@ -8,7 +8,7 @@ namespace RalsaVel
     /// </summary>
     public class MainFlyoutPage : FlyoutPage
     {
-        public MainFlyoutPage(Page flyoutPage, Page navigationPage, string title, string iconImageSource)
+        public MainFlyoutPage(Page flyoutPage, Page detailPage, string title, string iconImageSource)
         {
             // Title must be set before assigning Flyout, since FlyoutPage rejects a flyout page
             // without a title.
@@ -19,7 +19,7 @@ namespace RalsaVel
 
             NavigationPage.SetHasNavigationBar(this, false);
             // Detail is wrapped in a NavigationPage so survey pages can be pushed onto a stack.
-            Detail = new NavigationPage(navigationPage);
+            Detail = new NavigationPage(detailPage);
         }
         public void OpenPOIfExists(int survey_po_id, bool show_assets_page)
         {

@@ -316,13 +316,13 @@ namespace RalsaVel
                 };
 
                 // Pins the 60-pixel button to the bottom right corner of the image.
-                rl.Children.Add(rotateAction, Constraint.RelativeToView(img, (Parent, sibling) => {
+                rl.Children.Add(rotateAction, Constraint.RelativeToView(img, (parent, sibling) => {
                     return sibling.Width - 60;
-                }), Constraint.RelativeToView(img, (Parent, sibling) => {
+                }), Constraint.RelativeToView(img, (parent, sibling) => {
                     return sibling.Height - 60;
-                }), Constraint.RelativeToView(img, (Parent, sibling) => {
+                }), Constraint.RelativeToView(img, (parent, sibling) => {
                     return 60;
-                }), Constraint.RelativeToView(img, (Parent, sibling) => {
+                }), Constraint.RelativeToView(img, (parent, sibling) => {
                     return 60;
                 }));
 
@@ -1387,11 +1387,11 @@ namespace RalsaVel
                 serialized_new_asset.answers.Add(serialAnswer);
             }
 
-            string serialised_new_asset = Newtonsoft.Json.JsonConvert.SerializeObject(serialized_new_asset);
+            string json = Newtonsoft.Json.JsonConvert.SerializeObject(serialized_new_asset);
 
             string jsonFilePath = System.IO.Path.Combine(AppSingleton.Instance.GetAbsolutePhotoDirectory(UUID.ToString()), UUID.ToString() + ".json");
 
-            AppSingleton.Instance.WriteJsonFile(serialised_new_asset, jsonFilePath);
+            AppSingleton.Instance.WriteJsonFile(json, jsonFilePath);
 
             // The zip is written beside the asset folders, and the same path is stored on the row.
             AppSingleton.Instance.CompressFolder(AppSingleton.Instance.GetAbsolutePhotoDirectory(UUID.ToString()), System.IO.Path.Combine(AppSingleton.Instance.GetAbsolutePhotoDirectory(""), UUID.ToString() + ".zip"));
@@ -1470,7 +1470,7 @@ namespace RalsaVel
         /// uploads are not started here. AssetPage begins a listed asset's checklist through it
         /// with the asset's line number.
         /// </summary>
-        internal static async Task BeginSurvey(Models.survey_po _survey_po, long survey_id, string new_asset_uuid, int? asset_line_no = null)
+        internal static async Task BeginSurvey(Models.survey_po survey_po, long survey_id, string new_asset_uuid, int? asset_line_no = null)
         {
             Models.survey selected_survey = null;
             lock (SQLiteRepository.DbLockObject)
@@ -1481,23 +1481,23 @@ namespace RalsaVel
             //First, create survey 
             Position l = Service.LocationService.LastKnownPosition;
 
-            Models.ralsavel_visit_survey ivs = new Models.ralsavel_visit_survey()
+            Models.ralsavel_visit_survey visitSurvey = new Models.ralsavel_visit_survey()
             {
                 uuid = System.Guid.NewGuid().ToString(),
-                survey_po_id = _survey_po.id,
+                survey_po_id = survey_po.id,
                 survey_id = selected_survey.id.Value,
                 survey_name = selected_survey.name,
 
-                install_city = _survey_po.install_city,
-                install_state = _survey_po.install_state,
-                formatted_address = _survey_po.formatted_address,
+                install_city = survey_po.install_city,
+                install_state = survey_po.install_state,
+                formatted_address = survey_po.formatted_address,
 
                 start_datetime = DateTimeUtil.GetMillisSinceEpoch(),
                 start_lat = (decimal?)l?.Latitude,
                 start_lon = (decimal?)l?.Longitude,
                 total_questions = selected_survey.question_count,
                 is_cancelled = false,
-                location_id = _survey_po.location_id,
+                location_id = survey_po.location_id,
                 new_asset_uuid = new_asset_uuid,
                 asset_line_no = asset_line_no
             };
@@ -1505,15 +1505,15 @@ namespace RalsaVel
             switch (Device.RuntimePlatform)
             {
                 case Device.iOS:
-                    ivs.platform = "iOS";
+                    visitSurvey.platform = "iOS";
                     break;
 
                 case Device.Android:
-                    ivs.platform = "Android";
+                    visitSurvey.platform = "Android";
                     break;
             }
 
-            AppSingleton.Instance.SQLiteDB.conn.InsertSafe(ivs);
+            AppSingleton.Instance.SQLiteDB.conn.InsertSafe(visitSurvey);
 
 
             List<Models.survey_question> selected_questions = null;
@@ -1524,10 +1524,10 @@ namespace RalsaVel
 
             foreach (Models.survey_question sq in selected_questions)
             {
-                Models.ralsavel_visit_survey_answer ivsa = new Models.ralsavel_visit_survey_answer()
+                Models.ralsavel_visit_survey_answer visitAnswer = new Models.ralsavel_visit_survey_answer()
                 {
                     uuid = System.Guid.NewGuid().ToString(),
-                    ralsavel_visit_survey_uuid = ivs.uuid,
+                    ralsavel_visit_survey_uuid = visitSurvey.uuid,
                     survey_question_id = sq.id.Value,
                     seq_num = sq.seq_num,
                     question_text = sq.text,
@@ -1535,22 +1535,22 @@ namespace RalsaVel
 
                 if (sq.format == "DateOnly" && sq.default_answer == "[today]")
                 {
-                    ivsa.answer_string = DateTime.Today.ToString();
+                    visitAnswer.answer_string = DateTime.Today.ToString();
                 }
                 else if (sq.format == "DateTime" && sq.default_answer == "[today]")
                 {
-                    ivsa.answer_string = DateTime.Now.ToString();
+                    visitAnswer.answer_string = DateTime.Now.ToString();
                 }
                 else
                 {
-                    ivsa.answer_string = sq.default_answer ?? "";
+                    visitAnswer.answer_string = sq.default_answer ?? "";
                 }
 
-                AppSingleton.Instance.SQLiteDB.conn.InsertSafe(ivsa);
+                AppSingleton.Instance.SQLiteDB.conn.InsertSafe(visitAnswer);
             }
 
-            var nav = new NavigationPage(new MainFlyoutPage(new SurveyMenuItemPage(ivs.uuid),
-                 new SurveyPage(new SurveyMenuItemPage(ivs.uuid), ivs, selected_survey, _survey_po), selected_survey.name, "slideout.png"));
+            var nav = new NavigationPage(new MainFlyoutPage(new SurveyMenuItemPage(visitSurvey.uuid),
+                 new SurveyPage(new SurveyMenuItemPage(visitSurvey.uuid), visitSurvey, selected_survey, survey_po), selected_survey.name, "slideout.png"));
 
             App.Instance.SetMainPage(nav);
         }

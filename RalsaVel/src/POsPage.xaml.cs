@@ -56,7 +56,7 @@ namespace RalsaVel
                 PopulatePendingUploadsLabel();
             });
 
-            MessagingCenter.Subscribe<po_added_or_deleted_props>(this, "POsUpdatedFromServer", async (paodp) =>
+            MessagingCenter.Subscribe<po_added_or_deleted_props>(this, "POsUpdatedFromServer", async (props) =>
             {
                 Device.BeginInvokeOnMainThread(() => { LoadPOs(); });
             });
@@ -229,7 +229,7 @@ namespace RalsaVel
         
         public async Task RefreshData()
         {
-            var appSingleton = App.Instance;
+            var app = App.Instance;
 
             // The handler is created once and reused so the same delegate instance is subscribed
             // on each refresh. The subscriptions are removed only when a sync reports COMPLETED or
@@ -254,8 +254,8 @@ namespace RalsaVel
             MessagingCenter.Subscribe<download_sync>(this, "SyncCompletedWithError", SyncStatusChanged);
             // If a sync is already running, no new one starts. The spinner waits for that sync's
             // completion message instead.
-            if (!appSingleton.Syncing)
-                await appSingleton.SyncNow();
+            if (!app.Syncing)
+                await app.SyncNow();
         }
 
         private Action<download_sync> SyncStatusChanged;

@@ -13,14 +13,14 @@ namespace RalsaVel
         public SettingsPage()
         {
             InitializeComponent();
-            SavePhotosInPublicStorae();
+            SetUpSavePhotosSetting();
         }
 
         /// <summary>
         /// Adds the tap explanation to the label and builds the picker in code, appending it below
         /// the label in layoutSettings.
         /// </summary>
-        void SavePhotosInPublicStorae()
+        void SetUpSavePhotosSetting()
         {
             this.lblSavePhotos.GestureRecognizers.Add(new TapGestureRecognizer()
             {

@@ -106,8 +106,8 @@ namespace RalsaVel
                 inputPath = AppSingleton.Instance.FixLibraryPathiOS(inputPath);
 
                 initOrientation = AppSingleton.Instance.GetImageOrientation(inputPath);
-                byte[] imgb = AppSingleton.Instance.FileToByteArray(inputPath);
-                bgImg = SKBitmap.Decode(imgb);
+                byte[] imageBytes = AppSingleton.Instance.FileToByteArray(inputPath);
+                bgImg = SKBitmap.Decode(imageBytes);
             }
 
             InitSketchPage();
@@ -191,11 +191,11 @@ namespace RalsaVel
             var col = RalsaVel.Models.app_settings.GetValue("sketchColor") ?? "1";
             var colNum = int.Parse(col);
             currentColor = (ColorPickerColors)colNum;
-            Color ncol = ColorPickerPage.GetColorForColorPickerColor(currentColor);
+            Color color = ColorPickerPage.GetColorForColorPickerColor(currentColor);
             // Forms Color channels are 0..1. Multiplying by 0xFF maps 1.0 to 255 and 0.5 to 127.5,
             // which Convert.ToByte rounds to 128. Alpha is left at the SKColor default.
-            currentPaint.Color = new SKColor(Convert.ToByte(ncol.R * 0xFF), Convert.ToByte(ncol.G * 0xFF), Convert.ToByte(ncol.B * 0xFF));
-            lblPalette.TextColor = ncol;
+            currentPaint.Color = new SKColor(Convert.ToByte(color.R * 0xFF), Convert.ToByte(color.G * 0xFF), Convert.ToByte(color.B * 0xFF));
+            lblPalette.TextColor = color;
         }
         async Task SaveChanges()
         {
@@ -205,8 +205,8 @@ namespace RalsaVel
                 // The output is encoded as JPEG at quality 90. Subscribers get the bytes before
                 // the modal page is popped.
                 using (var image = SKImage.FromBitmap(bmpOut))
-                using (var dataa = image.Encode(SKEncodedImageFormat.Jpeg, 90))
-                using (var strm = dataa.AsStream())
+                using (var data = image.Encode(SKEncodedImageFormat.Jpeg, 90))
+                using (var strm = data.AsStream())
                 {
                     evt.data = StreamUtil.ReadFully(strm);
                 }
@@ -262,9 +262,9 @@ namespace RalsaVel
             cpp.ColorPicked += (se, ar) =>
             {
                 currentColor = ar.Color;
-                Color mycol = ColorPickerPage.GetColorForColorPickerColor(ar.Color);
-                currentPaint.Color = new SKColor(Convert.ToByte(mycol.R * 0xFF), Convert.ToByte(mycol.G * 0xFF), Convert.ToByte(mycol.B * 0xFF));
-                lblPalette.TextColor = mycol;
+                Color color = ColorPickerPage.GetColorForColorPickerColor(ar.Color);
+                currentPaint.Color = new SKColor(Convert.ToByte(color.R * 0xFF), Convert.ToByte(color.G * 0xFF), Convert.ToByte(color.B * 0xFF));
+                lblPalette.TextColor = color;
             };
 
             Navigation.PushModalAsync(cpp);

@@ -22,7 +22,7 @@ namespace RalsaVel {
         private survey_po _survey_po;
         private POsPage _root_page;
         private double _distance_away = 0;
-        private bool _survey_asset_map = false;
+        private bool _has_asset_survey_map = false;
         private bool _stopUpdatingLocation = false;
 
         public ObservableCollection<survey> Surveys = new ObservableCollection<survey>(new List<survey> {});
@@ -54,7 +54,7 @@ namespace RalsaVel {
             if (project_asset_map_list != null && project_asset_map_list.Count > 0) {
                 foreach (projects_for_asset_survey_map p in project_asset_map_list) {
                     if (_survey_po.project_id == p.project_id) {
-                        _survey_asset_map = true;
+                        _has_asset_survey_map = true;
                         break;
                     }
                 }
@@ -257,7 +257,7 @@ namespace RalsaVel {
             Surveys.Clear();
             // Asset-based projects list only arrival and departure surveys, followed by the asset
             // entry.
-            if (_survey_asset_map) {
+            if (_has_asset_survey_map) {
                 //only arrival and departure surveys, followed by the asset page
                 List<survey> surveys = null;
                 lock (SQLiteRepository.DbLockObject) {

@@ -164,11 +164,11 @@ namespace RalsaVel
                 scrollAll.Scrolled -= scrollAll_Scrolled;
                 // If both constants are integers this is integer division, so a fractional ratio
                 // is truncated. A ratio below 1 would become 0 and make the next divisions throw.
-                var aa = SurveyPage.MAX_IMG_DIM / SurveyPage.MAX_IMG_VIEW_DIM;
-                grd.WidthRequest = w / aa;
-                grd.HeightRequest = h / aa;
-                img.WidthRequest = w / aa;
-                img.HeightRequest = h / aa;
+                var divisor = SurveyPage.MAX_IMG_DIM / SurveyPage.MAX_IMG_VIEW_DIM;
+                grd.WidthRequest = w / divisor;
+                grd.HeightRequest = h / divisor;
+                img.WidthRequest = w / divisor;
+                img.HeightRequest = h / divisor;
                 await Task.Delay(100);
                 await scrollAll.ScrollToAsync(0, _scrollY, false);
                 scrollAll.Scrolled += scrollAll_Scrolled;
@@ -202,10 +202,10 @@ namespace RalsaVel
                     // before decoding and saving.
                     if (string.IsNullOrEmpty(_photoPath)) return;
                     string photoFullPath = AppSingleton.Instance.FixLibraryPathiOS(_photoPath);
-                    var bitmap1 = SKBitmap.Decode(photoFullPath);
-                    bitmap1 = SurveyPage.Rotate(bitmap1, 90);
+                    var bitmap = SKBitmap.Decode(photoFullPath);
+                    bitmap = SurveyPage.Rotate(bitmap, 90);
 
-                    AppSingleton.Instance.SaveSKBitmapToPath(bitmap1, SKEncodedImageFormat.Jpeg, photoFullPath);
+                    AppSingleton.Instance.SaveSKBitmapToPath(bitmap, SKEncodedImageFormat.Jpeg, photoFullPath);
 
                     var photoBytes = AppSingleton.Instance.FileToByteArray(_photoPath);
                     var compressedImg = AppSingleton.Instance.ResizeImage(photoBytes, SurveyPage.MAX_IMG_DIM);

@@ -268,10 +268,10 @@ namespace RalsaVel
             {
                 pendingUploads = new Dictionary<string, ralsavel_visit_survey>();
             }
-            var pendingNasUploads = App.Instance.GetPendingNewAssetUploads();
-            if (pendingNasUploads == null)
+            var pendingNewAssetUploads = App.Instance.GetPendingNewAssetUploads();
+            if (pendingNewAssetUploads == null)
             {
-                pendingNasUploads = new Dictionary<string, new_asset>();
+                pendingNewAssetUploads = new Dictionary<string, new_asset>();
             }
             var pendingEmails = App.Instance.GetPendingSupportEmailUploads();
             if (pendingEmails == null)
@@ -280,7 +280,7 @@ namespace RalsaVel
             }
 
             // The notice appears only when all three collections are empty.
-            if (pendingUploads.Count == 0 && pendingNasUploads.Count == 0 && pendingEmails.Count == 0)
+            if (pendingUploads.Count == 0 && pendingNewAssetUploads.Count == 0 && pendingEmails.Count == 0)
             {
                 Label label = new Label();
 
@@ -297,27 +297,27 @@ namespace RalsaVel
 
                 var sb = new StringBuilder();
 
-                var assetVisit = item.Value;
+                var visitSurvey = item.Value;
 
                 // add in display label
-                sb.AppendLine(assetVisit.survey_name);
+                sb.AppendLine(visitSurvey.survey_name);
 
                 // add start date time label
-                if (assetVisit.start_datetime != null)
+                if (visitSurvey.start_datetime != null)
                 {
-                    DateTime startDatetime = Util.DateTimeUtil.convertMillisToUTCDatetime(assetVisit.start_datetime.Value);
+                    DateTime startDatetime = Util.DateTimeUtil.convertMillisToUTCDatetime(visitSurvey.start_datetime.Value);
                     DateTime startDatetimeLocal = startDatetime.ToLocalTime();
                     sb.AppendLine(startDatetimeLocal.ToString());
                 }
 
                 // add address label
-                sb.AppendLine(assetVisit.formatted_address);
+                sb.AppendLine(visitSurvey.formatted_address);
 
                 // add error text
-                if (!string.IsNullOrEmpty(assetVisit.error_message))
+                if (!string.IsNullOrEmpty(visitSurvey.error_message))
                 {
                     label.TextColor = Color.DarkRed;
-                    sb.AppendLine(assetVisit.error_message);
+                    sb.AppendLine(visitSurvey.error_message);
                 }
                     else if(item.Value.total_bytes_expected_to_send > 0)
                     {
@@ -352,7 +352,7 @@ namespace RalsaVel
                 }
             }
 
-            foreach (var item in pendingNasUploads)
+            foreach (var item in pendingNewAssetUploads)
             {
                 Label label = new Label();
 

@@ -48,13 +48,13 @@ namespace RalsaVel.Behaviors
                 return;
             }
             Dictionary<int, char> dictionary = new Dictionary<int, char>();
-            for (int num = 0; num < Mask.Length; num++)
+            for (int i = 0; i < Mask.Length; i++)
             {
-                if (Mask[num] != 'X')
+                if (Mask[i] != 'X')
                 {
                     // Every character other than 'X' is a literal kept at its index, e.g. mask
                     // "XXX-XX" stores {3:'-'}.
-                    dictionary.Add(num, Mask[num]);
+                    dictionary.Add(i, Mask[i]);
                 }
             }
             _positions = dictionary;
@@ -76,15 +76,15 @@ namespace RalsaVel.Behaviors
 
             // Literals are inserted in ascending index order, so earlier insertions shift later
             // text into place.
-            foreach (var key in _positions)
+            foreach (var position in _positions)
             {
-                if (text.Length >= key.Key + 1)
+                if (text.Length >= position.Key + 1)
                 {
-                    string maskChar = key.Value.ToString();
+                    string maskChar = position.Value.ToString();
 
-                    if (text.Substring(key.Key, 1) != maskChar)
+                    if (text.Substring(position.Key, 1) != maskChar)
                     {
-                        text = text.Insert(key.Key, maskChar);
+                        text = text.Insert(position.Key, maskChar);
                     }
                 }
             }

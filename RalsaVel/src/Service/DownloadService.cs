@@ -1231,9 +1231,9 @@ WHERE l.id is null;
                 // The tuple order is (location_id, location_asset_line_no,
                 // customer_group_asset_property_line_no, customer_group_id). The RemoveAll above
                 // and the Delete below both depend on this order.
-                var del_cust_group_asset_props = result.LocationAssetProperties.Where(c => c.is_deleted == true).Select(c => Tuple.Create(c.location_id, c.location_asset_line_no, c.customer_group_asset_property_line_no, c.customer_group_id)).ToList();
+                var del_location_asset_props = result.LocationAssetProperties.Where(c => c.is_deleted == true).Select(c => Tuple.Create(c.location_id, c.location_asset_line_no, c.customer_group_asset_property_line_no, c.customer_group_id)).ToList();
                 // The total counts both kinds of delete and is used only in the progress text.
-                var total_count = del_cust_group_asset_props.Count + newlyDeletedCustomerGroupAssetProperties.Count;
+                var total_count = del_location_asset_props.Count + newlyDeletedCustomerGroupAssetProperties.Count;
 
 
                 //now, if any cust asset property rows were deleted above, we need to delete the corresponding rows in the local
@@ -1251,13 +1251,13 @@ WHERE l.id is null;
                     AppSingleton.Instance.SQLiteDB.conn.ExecuteSafe("delete from location_asset_property where customer_group_id = ? and customer_group_asset_property_line_no = ?", id.Item1, id.Item2);
 
                     //delete this from the main list
-                    del_cust_group_asset_props.RemoveAll(c => c.Item4 == id.Item1 && c.Item3 == id.Item2);
+                    del_location_asset_props.RemoveAll(c => c.Item4 == id.Item1 && c.Item3 == id.Item2);
                 }
 
-                for (var i = 0; i < del_cust_group_asset_props.Count; i++)
+                for (var i = 0; i < del_location_asset_props.Count; i++)
                 {
                     MessagingCenter.Send(new PreloadDataProgress(String.Format("Deleting Location Asset Property {0} out of {1}", (i + 1), total_count)), "UploadProgress");
-                    var id = del_cust_group_asset_props[i];
+                    var id = del_location_asset_props[i];
                     lock (SQLiteRepository.DbLockObject)
                     {
                         AppSingleton.Instance.SQLiteDB.conn.Table<location_asset_property>().Delete(c => c.location_id == id.Item1 && c.location_asset_line_no == id.Item2 && c.customer_group_asset_property_line_no == id.Item3);

@@ -109,12 +109,12 @@ namespace RalsaVel.Service
                                         // A token is requested for each item, so a failure here
                                         // affects only this item and the loop continues.
                                         var token = await AuthService.GetInstance().GetAuthTokenAsync();
-                                        var answer = new ralsavel_visit_survey_with_token
+                                        var surveyWithToken = new ralsavel_visit_survey_with_token
                                             { survey = survey, access_token = token };
                                         // The "Upload" message name and the payload type must
                                         // match the subscriber's registration, or the survey is
                                         // silently not sent.
-                                        MessagingCenter.Send(answer, "Upload");
+                                        MessagingCenter.Send(surveyWithToken, "Upload");
                                     }
                                     catch (Exception ex)
                                     {
@@ -169,10 +169,10 @@ namespace RalsaVel.Service
                                     try
                                     {
                                         var token = await AuthService.GetInstance().GetAuthTokenAsync();
-                                        var answer = new new_asset_with_token() { asset = na, access_token = token };
+                                        var assetWithToken = new new_asset_with_token() { asset = na, access_token = token };
                                         // The "UploadNewAsset" message name and
                                         // new_asset_with_token type must match the subscriber.
-                                        MessagingCenter.Send(answer, "UploadNewAsset");
+                                        MessagingCenter.Send(assetWithToken, "UploadNewAsset");
                                     }
                                     catch (Exception ex)
                                     {
@@ -222,11 +222,11 @@ namespace RalsaVel.Service
                                 try
                                 {
                                     var token = await AuthService.GetInstance().GetAuthTokenAsync();
-                                    var answer = new support_email_with_token
+                                    var emailWithToken = new support_email_with_token
                                         { se = se, access_token = token };
                                     // The "UploadSupportEmail" message name and
                                     // support_email_with_token type must match the subscriber.
-                                    MessagingCenter.Send(answer, "UploadSupportEmail");
+                                    MessagingCenter.Send(emailWithToken, "UploadSupportEmail");
                                 }
                                 catch (Exception ex)
                                 {

@@ -186,9 +186,9 @@ namespace RalsaVel.Util
                     string jsonText = JsonConvert.SerializeObject(serializable);
                     // The JSON goes into the survey folder so the zip below includes it next to
                     // the photo.
-                    var txtFilePath = System.IO.Path.Combine(
+                    var jsonFilePath = System.IO.Path.Combine(
                             AppSingleton.Instance.GetAbsolutePhotoDirectory(mobileSurvey.uuid), mobileSurvey.uuid + ".json");
-                    AppSingleton.Instance.WriteJsonFile(jsonText, txtFilePath);
+                    AppSingleton.Instance.WriteJsonFile(jsonText, jsonFilePath);
 
                     // The zip is written to the photo root, outside the folder it compresses, so
                     // it does not try to include itself.
@@ -367,9 +367,9 @@ namespace RalsaVel.Util
                     serializable.answers.Add(surveyAnswer);
 
                     string jsonText = JsonConvert.SerializeObject(serializable);
-                    var txtFilePath = System.IO.Path.Combine(
+                    var jsonFilePath = System.IO.Path.Combine(
                             AppSingleton.Instance.GetAbsolutePhotoDirectory(mobileSurvey.uuid), mobileSurvey.uuid + ".json");
-                    AppSingleton.Instance.WriteJsonFile(jsonText, txtFilePath);
+                    AppSingleton.Instance.WriteJsonFile(jsonText, jsonFilePath);
 
                     // The zip holds only the JSON summary, since there is no photo.
                     AppSingleton.Instance.CompressFolder(
