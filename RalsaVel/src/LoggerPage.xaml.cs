@@ -59,7 +59,7 @@ namespace RalsaVel
                 foreach (var item in AllItems.Where(c => (c.stacktrace?.IndexOf(txt, StringComparison.OrdinalIgnoreCase) ?? -1) > -1 ||
                                                             (c.section?.IndexOf(txt, StringComparison.OrdinalIgnoreCase) ?? -1) > -1 ||
                                                             (c.message?.IndexOf(txt, StringComparison.OrdinalIgnoreCase) ?? -1) > -1 ||
-                                                            (c.DateTimeString?.ToString().IndexOf(txt, StringComparison.OrdinalIgnoreCase) ?? -1) > -1
+                                                            (c.DateTimeString?.IndexOf(txt, StringComparison.OrdinalIgnoreCase) ?? -1) > -1
                                                             ))
                 {
                     Items.Add(item);

@@ -144,10 +144,6 @@ namespace RalsaVel
 
                         setAnswerButton.Clicked += async (s, e) =>
                         {
-                            // This local is not used; the restore relies on the scrollY field kept
-                            // by scrollAll_Scrolled.
-                            var y = scrollAll.ScrollY;
-
                             var pageToGo = new ChangeAnswerPage(ms, a);
                             pageToGo.OnAnswerUpdated += (se, ar) =>
                             {

@@ -441,8 +441,6 @@ namespace RalsaVel
                                     AppSingleton.Instance.DeleteFile(file.Path);
                                 }
 
-                                Position l = Service.LocationService.LastKnownPosition;
-
                                 sl.PhotoPath = photoPath;
                                 // Orientation is read from the stored file and sent with the
                                 // answer.
@@ -504,8 +502,6 @@ namespace RalsaVel
                             AppSingleton.Instance.DeleteFile(absPath);
                             AppSingleton.Instance.SaveBytesToPath(a.data, absPath);
 
-                            Position l = Service.LocationService.LastKnownPosition;
-
                             string photoPath = absPath;
 
                             sl.PhotoPath = photoPath;
@@ -557,8 +553,6 @@ namespace RalsaVel
 
                                 AppSingleton.Instance.DeleteFile(absPath);
                                 AppSingleton.Instance.CopyFile(file.Path, absPath);
-
-                                Position l = Service.LocationService.LastKnownPosition;
 
                                 string photoPath = absPath;
 
@@ -858,9 +852,7 @@ namespace RalsaVel
                 sl.Answer = d.ToString();
                 sl.Answered = true;
 
-                DateTime initialDt = d;
-                
-                dp.Date = initialDt.Date;
+                dp.Date = d.Date;
                 
                 dp.DateSelected += (s, a) =>
                 {
@@ -1137,7 +1129,7 @@ namespace RalsaVel
                     name = "Photo #" + j,
                     customer_group_id = _survey_po.customer_group_id,
                     property_type_id = (int?)PropertyType.IMAGE,
-                    required_to_save = (i == -4) ? true : false
+                    required_to_save = i == -4
                 });
 
                 j++;

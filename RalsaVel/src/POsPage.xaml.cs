@@ -513,7 +513,7 @@ namespace RalsaVel
                         uuid = Guid.NewGuid().ToString(),
                         ralsavel_visit_survey_uuid = Survey.uuid,
                         survey_question_id = 12516 + i, //magic number from old question mappings
-                        seq_num = (int)i,
+                        seq_num = i,
                         question_text = "Photo " + i
                     };
 
@@ -553,8 +553,7 @@ namespace RalsaVel
                 // does not stop packaging.
                 try
                 {
-                    var app_version = CrossDeviceInfo.Current.AppVersion;
-                    Survey.app_version = app_version;
+                    Survey.app_version = CrossDeviceInfo.Current.AppVersion;
                 }
                 catch (Exception ex)
                 {
@@ -616,7 +615,7 @@ namespace RalsaVel
                     idiom = Survey.idiom,
                     answers = new List<ralsavel_visit_survey_answer>()
                 };
-                serialized_survey.answers.AddRange(Answers.ToList());
+                serialized_survey.answers.AddRange(Answers);
                 var serializedContent = JsonConvert.SerializeObject(serialized_survey);
 
                 // The JSON must be written into the survey folder before compressing, so that it

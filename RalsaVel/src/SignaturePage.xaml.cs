@@ -295,14 +295,14 @@ namespace RalsaVel
                         height_diff / 2,
                         info.Width,
                         info.Height - height_diff / 2
-                    ),(SKPaint)null);
+                    ),null);
                 canvasOut.DrawBitmap(bgImg,
                     new SKRect(
                         0,
                         height_diff / 2,
                         info.Width,
                         info.Height - height_diff / 2
-                    ), (SKPaint)null);
+                    ), null);
             }
 
             foreach (var item in this.drawingStack.OrderBy(c => c.Index))

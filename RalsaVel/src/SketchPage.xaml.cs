@@ -189,8 +189,7 @@ namespace RalsaVel
             lblTool.Text = ToolPickerPage.GetToolButtonText(currentTool);
 
             var col = RalsaVel.Models.app_settings.GetValue("sketchColor") ?? "1";
-            var colNum = int.Parse(col);
-            currentColor = (ColorPickerColors)colNum;
+            currentColor = (ColorPickerColors)int.Parse(col);
             Color color = ColorPickerPage.GetColorForColorPickerColor(currentColor);
             // Forms Color channels are 0..1. Multiplying by 0xFF maps 1.0 to 255 and 0.5 to 127.5,
             // which Convert.ToByte rounds to 128. Alpha is left at the SKColor default.
@@ -626,8 +625,8 @@ namespace RalsaVel
                 // For a 4000x3000 photo on a 1080x1920 canvas, the scaled height is 1080/4000*3000
                 // = 810, so height_diff = 1110 and the image spans y = 555 to 1365. The same rect
                 // goes to both canvases so the saved JPEG matches the screen.
-                canvas.DrawBitmap(bgImg, new SKRect(0, height_diff / 2, (float)info.Width, info.Height - height_diff / 2));
-                canvasOut.DrawBitmap(bgImg, new SKRect(0, height_diff / 2, (float)info.Width, info.Height - height_diff / 2));
+                canvas.DrawBitmap(bgImg, new SKRect(0, height_diff / 2, info.Width, info.Height - height_diff / 2));
+                canvasOut.DrawBitmap(bgImg, new SKRect(0, height_diff / 2, info.Width, info.Height - height_diff / 2));
             }
 
             // Enumerating a Stack yields the newest item first. Ordering by Index paints the

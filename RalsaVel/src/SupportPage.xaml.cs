@@ -38,8 +38,7 @@ namespace RalsaVel
         /// </summary>
         public SupportPage(survey_po surveyPO = null, string email = null)
         {
-            Guid id = Guid.NewGuid();
-            _uuid = id.ToString();
+            _uuid = Guid.NewGuid().ToString();
             _formOpenedOn = DateTimeUtil.GetMillisSinceEpoch();
 
             InitializeComponent();
@@ -347,9 +346,6 @@ namespace RalsaVel
                 string path = Path.Combine(AppSingleton.Instance.GetAbsolutePhotoDirectory(_uuid), _uuid + ".jpg");
                 AppSingleton.Instance.DeleteFile(path);
                 AppSingleton.Instance.SaveBytesToPath(a.data, path);
-
-                var loc = Service.LocationService.LastKnownPosition;
-                var locTime = Service.LocationService.LastKnownPositionUpdatedOn;
 
                 var photoBytes = AppSingleton.Instance.FileToByteArray(path);
                 var compressedImg = AppSingleton.Instance.ResizeImage(photoBytes, SurveyPage.MAX_IMG_DIM);

@@ -67,7 +67,7 @@ namespace RalsaVel
                     {
                         // Launcher.OpenAsync is not awaited, so a failure to open the dialer is not
                         // observed here.
-                        Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
+                        Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone)));
                     }),
                 });
 
@@ -75,7 +75,7 @@ namespace RalsaVel
                 {
                     Command = new Command(() =>
                     {
-                        Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
+                        Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone)));
                     }),
                 });
             }
@@ -92,7 +92,7 @@ namespace RalsaVel
                         // For example "Site 4 check" becomes "Site%204%20check". A literal plus in
                         // the text is already encoded as "%2B", so it is unaffected.
                         Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("mailto:{0}?subject={1}&body={2}",
-                            _survey_po.project_manager_email.ToString(),
+                            _survey_po.project_manager_email,
                             WebUtility.UrlEncode(_survey_po.GetEmailSubject()).Replace("+", "%20"),
                             WebUtility.UrlEncode(_survey_po.GetEmailBody()).Replace("+", "%20"))));
                     }),
@@ -103,7 +103,7 @@ namespace RalsaVel
                     Command = new Command(() =>
                     {
                         Xamarin.Essentials.Launcher.OpenAsync(new Uri(string.Format("mailto:{0}?subject={1}&body={2}",
-                            _survey_po.project_manager_email.ToString(),
+                            _survey_po.project_manager_email,
                             WebUtility.UrlEncode(_survey_po.GetEmailSubject()).Replace("+", "%20"),
                             WebUtility.UrlEncode(_survey_po.GetEmailBody()).Replace("+", "%20"))));
                     }),
@@ -171,7 +171,7 @@ namespace RalsaVel
                         {
                             break;
                         }
-                        Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone.ToString())));
+                        Launcher.OpenAsync(new Uri(string.Format("tel:{0}", _survey_po.project_manager_phone)));
                         break;
                     }
 
@@ -182,7 +182,7 @@ namespace RalsaVel
                             break;
                         }
                         Launcher.OpenAsync(new Uri(string.Format("mailto:{0}?subject={1}&body={2}",
-                            _survey_po.project_manager_email.ToString(),
+                            _survey_po.project_manager_email,
                             WebUtility.UrlEncode(_survey_po.GetEmailSubject()).Replace("+", "%20"),
                             WebUtility.UrlEncode(_survey_po.GetEmailBody()).Replace("+", "%20"))));
                         break;
@@ -215,7 +215,7 @@ namespace RalsaVel
 
             AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(_visit_survey);
 
-            Page pageToReload = new POsPage();
+            POsPage pageToReload = new POsPage();
             App.Instance.SetMainPage(new NavigationPage(new MainFlyoutPage(new POMenuItemPage(), pageToReload, "Vantage Point - Site List", "slideout.png")));
 
             if (_survey_po != null)
@@ -223,7 +223,7 @@ namespace RalsaVel
                 // An asset counts as identified when it has a positive line number or a new asset
                 // uuid; for example asset_line_no 0 with no uuid counts as not identified.
                 var hasAssetIdentified = (_visit_survey.asset_line_no != null && _visit_survey.asset_line_no > 0) || !string.IsNullOrEmpty(_visit_survey.new_asset_uuid);
-                ((POsPage)pageToReload).OpenPOIfExists(_survey_po.id, hasAssetIdentified);
+                pageToReload.OpenPOIfExists(_survey_po.id, hasAssetIdentified);
             }
         }
 
@@ -261,13 +261,13 @@ namespace RalsaVel
 
             // The site list is rebuilt only after the photos are deleted, so navigation always
             // happens after that step.
-            Page pageToReload = new POsPage();
+            POsPage pageToReload = new POsPage();
             App.Instance.SetMainPage(new NavigationPage(new MainFlyoutPage(new POMenuItemPage(), pageToReload, "Vantage Point - Site List", "slideout.png")));
 
             if (_survey_po != null)
             {
                 var hasAssetIdentified = (_visit_survey.asset_line_no != null && _visit_survey.asset_line_no > 0) || !string.IsNullOrEmpty(_visit_survey.new_asset_uuid);
-                ((POsPage)pageToReload).OpenPOIfExists(_survey_po.id, hasAssetIdentified);
+                pageToReload.OpenPOIfExists(_survey_po.id, hasAssetIdentified);
             }
         }
 

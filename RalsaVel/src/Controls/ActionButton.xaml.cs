@@ -20,7 +20,7 @@ namespace RalsaVel.Controls
         /// is then fixed for the process.
         /// </summary>
         public static readonly BindableProperty FontSizeProperty =
-            BindableProperty.Create(nameof(FontSize), typeof(double), typeof(ActionButton), (double)RalsaVel.Converters.FontSizeConverter.FromNamedSize(NamedSize.Medium));
+            BindableProperty.Create(nameof(FontSize), typeof(double), typeof(ActionButton), RalsaVel.Converters.FontSizeConverter.FromNamedSize(NamedSize.Medium));
         public static readonly BindableProperty RoundedCornerRadiusProperty =
             BindableProperty.Create(nameof(RoundedCornerRadius), typeof(double), typeof(ActionButton), null);
         /// <summary>

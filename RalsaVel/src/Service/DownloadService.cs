@@ -506,7 +506,7 @@ namespace RalsaVel.Service
 
             if (technician != null)
             {
-                qry += "&technician=" + technician.ToString();
+                qry += "&technician=" + technician;
             }
 
             if (range_start != null)

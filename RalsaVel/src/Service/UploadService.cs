@@ -98,7 +98,7 @@ namespace RalsaVel.Service
                                 if (AppSingleton.Instance.FileExists(survey.zip_path) == false)
                                 {
                                     survey.ws_end_ts = DateTimeUtil.GetMillisSinceEpoch();
-                                    ExtensionMethods.UpdateSafe(AppSingleton.Instance.SQLiteDB.conn, survey);
+                                    AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(survey);
                                 }
                                 else
                                 {
@@ -159,7 +159,7 @@ namespace RalsaVel.Service
                                         // As with surveys, a missing zip sets ws_sync_on, which
                                         // excludes this asset from every later pass.
                                         na.ws_sync_on = DateTimeUtil.GetMillisSinceEpoch();
-                                        ExtensionMethods.UpdateSafe(AppSingleton.Instance.SQLiteDB.conn, na);
+                                        AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(na);
                                         continue;
                                     }
 
@@ -214,7 +214,7 @@ namespace RalsaVel.Service
                                     // A missing zip sets ws_end_ts, which excludes this e-mail
                                     // from every later pass.
                                     se.ws_end_ts = DateTimeUtil.GetMillisSinceEpoch();
-                                    ExtensionMethods.UpdateSafe(AppSingleton.Instance.SQLiteDB.conn, se);
+                                    AppSingleton.Instance.SQLiteDB.conn.UpdateSafe(se);
                                     continue;
                                 }
 

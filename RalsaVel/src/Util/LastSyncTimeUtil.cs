@@ -29,7 +29,7 @@ namespace RalsaVel.Util
             {
                 obj = new last_sync_time() { key = key, last_sync_ms = 0L, 
                     utc_date_str = DateTimeUtil.convertMillisToUTCDatetime(0).ToString() };
-                (AppSingleton.Instance.SQLiteDB.conn).InsertSafe(obj);
+                AppSingleton.Instance.SQLiteDB.conn.InsertSafe(obj);
             }
             return obj.last_sync_ms;
         }

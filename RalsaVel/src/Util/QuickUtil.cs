@@ -136,7 +136,7 @@ namespace RalsaVel.Util
                         answered_on = DateTimeUtil.GetMillisSinceEpoch(),
                         lat = pos == null ? (decimal?)null : (decimal)pos.Latitude,
                         lon = pos == null ? (decimal?)null : (decimal)pos.Longitude,
-                        accuracy = pos == null ? (double?)null : (double)pos.Accuracy,
+                        accuracy = pos == null ? (double?)null : pos.Accuracy,
                         loc_last_upd_on = posUpdatedOn,
                         photo_orientation = AppSingleton.Instance.GetImageOrientation(relativePath),
                         heading_magnetic_north = CompassService.LastKnownHeading,
@@ -313,7 +313,7 @@ namespace RalsaVel.Util
                     // to delete.
                     ralsavel_visit_survey_answer surveyAnswer = new ralsavel_visit_survey_answer()
                     {
-                        uuid = answerGuid.ToString(),
+                        uuid = answerGuid,
                         ralsavel_visit_survey_uuid = mobileSurvey.uuid,
                         survey_question_id = -200,
                         seq_num = 1,
@@ -321,7 +321,7 @@ namespace RalsaVel.Util
                         answered_on = DateTimeUtil.GetMillisSinceEpoch(),
                         lat = pos == null ? (decimal?)null : (decimal)pos.Latitude,
                         lon = pos == null ? (decimal?)null : (decimal)pos.Longitude,
-                        accuracy = pos == null ? (double?)null : (double)pos.Accuracy,
+                        accuracy = pos == null ? (double?)null : pos.Accuracy,
                         loc_last_upd_on = posUpdatedOn,
                         answer_string = note,
                         heading_magnetic_north = CompassService.LastKnownHeading,
