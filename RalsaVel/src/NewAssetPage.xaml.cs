@@ -65,8 +65,7 @@ namespace RalsaVel
         private const int MAX_IMG_DIM = 800;
         private const int MAX_IMG_VIEW_DIM = 400;
         /// <summary>
-        /// The size of the rotate button over the preview. The constraints below use the literal
-        /// 60, so change both together.
+        /// The size of the rotate button over the preview.
         /// </summary>
         private const int ROTATE_DIM = 60;
 
@@ -287,8 +286,8 @@ namespace RalsaVel
                 // Starts at 400x400 and is resized to half the preview size after each photo.
                 RelativeLayout rl = new RelativeLayout
                 {
-                    WidthRequest = 400,
-                    HeightRequest = 400
+                    WidthRequest = MAX_IMG_VIEW_DIM,
+                    HeightRequest = MAX_IMG_VIEW_DIM
                 };
 
                 Image img = new Image
@@ -317,13 +316,13 @@ namespace RalsaVel
 
                 // Pins the 60-pixel button to the bottom right corner of the image.
                 rl.Children.Add(rotateAction, Constraint.RelativeToView(img, (parent, sibling) => {
-                    return sibling.Width - 60;
+                    return sibling.Width - ROTATE_DIM;
                 }), Constraint.RelativeToView(img, (parent, sibling) => {
-                    return sibling.Height - 60;
+                    return sibling.Height - ROTATE_DIM;
                 }), Constraint.RelativeToView(img, (parent, sibling) => {
-                    return 60;
+                    return ROTATE_DIM;
                 }), Constraint.RelativeToView(img, (parent, sibling) => {
-                    return 60;
+                    return ROTATE_DIM;
                 }));
 
 

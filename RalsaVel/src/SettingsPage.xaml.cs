@@ -49,8 +49,8 @@ namespace RalsaVel
             // persisted before the user touches the picker.
             if (savePhotosSetting == null)
             {
-                app_settings.SetValue("SavePhotosInPublicStorage", 1);
-                savePhotosSetting = 1;
+                app_settings.SetValue("SavePhotosInPublicStorage", (int)SecondsInPublicStorage.Week);
+                savePhotosSetting = (int)SecondsInPublicStorage.Week;
             }
 
             if (savePhotosSetting != null)
@@ -59,28 +59,28 @@ namespace RalsaVel
                 // keeps its default font and colour.
                 switch ((int)savePhotosSetting)
                 {
-                    case 0:
+                    case (int)SecondsInPublicStorage.Never:
                         pickSavePhotos.SelectedIndex = 0;
                         pickSavePhotos.FontFamily = "GalanoGrotesque";
                         pickSavePhotos.TextColor = Color.FromHex("#ff6249");
                         pickSavePhotos.FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
                         break;
 
-                    case 1:
+                    case (int)SecondsInPublicStorage.Week:
                         pickSavePhotos.SelectedIndex = 1;
                         pickSavePhotos.FontFamily = "GalanoGrotesque";
                         pickSavePhotos.TextColor = Color.FromHex("#ff6249");
                         pickSavePhotos.FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
                         break;
 
-                    case 2:
+                    case (int)SecondsInPublicStorage.Month:
                         pickSavePhotos.SelectedIndex = 2;
                         pickSavePhotos.FontFamily = "GalanoGrotesque";
                         pickSavePhotos.TextColor = Color.FromHex("#ff6249");
                         pickSavePhotos.FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
                         break;
 
-                    case 3:
+                    case (int)SecondsInPublicStorage.Forever:
                         pickSavePhotos.SelectedIndex = 3;
                         pickSavePhotos.FontFamily = "GalanoGrotesque";
                         pickSavePhotos.TextColor = Color.FromHex("#ff6249");
