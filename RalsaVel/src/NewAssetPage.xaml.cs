@@ -50,7 +50,7 @@ namespace RalsaVel
             public string child_value { get; set; }
         }
 
-        //For cascading choices
+        //For defaults set from another answer
         Dictionary<int, List<DefaultValueParentChild>> defaultValueDict = new Dictionary<int, List<DefaultValueParentChild>>();
         /// <summary>
         /// Pairs of child property name and parent property name, for cascading choices.
@@ -76,8 +76,8 @@ namespace RalsaVel
         /// </summary>
         double scrollY;
         /// <summary>
-        /// These values match property_type_id. Any id not listed here, including integer, decimal
-        /// and currency, falls to the numeric entry.
+        /// These values match property_type_id. Any id without a layout of its own, including
+        /// integer, decimal and currency, falls to the numeric entry.
         /// </summary>
         public enum PropertyType
         {
@@ -1024,7 +1024,7 @@ namespace RalsaVel
         {
             if (childCascadedRelationships.Any(c => c.Item2 == parent_property_name))
             {
-                //This is a prent cascadable
+                //This is a parent cascadable
                 var childProperties = new List<string>();
 
                 foreach (var r in childCascadedRelationships.Where(c => c.Item2 == parent_property_name).ToList())
@@ -1193,7 +1193,7 @@ namespace RalsaVel
                 // value.
                 if (propertyDefaultValue.default_value.Contains("{") || propertyDefaultValue.default_value.Contains("}") || propertyDefaultValue.default_value.Contains("|"))
                 {
-                    //Has cascadable choices!
+                    //Has default rules!
                     foreach (var dv in propertyDefaultValue.default_value.Split(';'))
                     {
                         if (dv.Contains("{") && dv.Contains("}") && dv.Contains("|"))
@@ -1270,7 +1270,7 @@ namespace RalsaVel
         /// </summary>
         private static SKBitmap Rotate(SKBitmap bmp, int degrees)
         {
-            // Create two images that will draw the source and scaled images
+            // The bitmap that the rotated source is drawn into
             SKBitmap rotatedBitmap = null;
 
             // Code to account for 90/270 degrees being orthogonal

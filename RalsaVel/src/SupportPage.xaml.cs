@@ -161,7 +161,7 @@ namespace RalsaVel
             // Define a helper function
             Action<int, int> resizeContainers = async (w, h) => {
                 scrollAll.Scrolled -= scrollAll_Scrolled;
-                // If both constants are integers this is integer division, so a fractional ratio
+                // Both constants are integers, so this is integer division and a fractional ratio
                 // is truncated. A ratio below 1 would become 0 and make the next divisions throw.
                 var divisor = SurveyPage.MAX_IMG_DIM / SurveyPage.MAX_IMG_VIEW_DIM;
                 grd.WidthRequest = w / divisor;
@@ -173,7 +173,7 @@ namespace RalsaVel
                 scrollAll.Scrolled += scrollAll_Scrolled;
             };
 
-            // Load image from file if we already have a url
+            // Load image from file if we already have a path
             if (_photoPath != null)
             {
                 try

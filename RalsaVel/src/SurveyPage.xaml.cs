@@ -130,8 +130,7 @@ namespace RalsaVel
         #region Question kinds
 
         /// <summary>
-        /// No other code names the signature type; "signature" is the value the survey data must
-        /// use for it.
+        /// A question whose type is "signature" (in any case, trimmed) is answered by signing.
         /// </summary>
         private static bool IsSignature(survey_question q)
         {

@@ -187,7 +187,7 @@ namespace RalsaVel.Service
                 surveys = new List<survey>();
             }
 
-            //remove any survey_ids in deletedSurveyIds from newSurveys
+            //remove the ids of surveys already received from newSurveys
             foreach (var s in surveys)
             {
                 if (newSurveys.Contains(s.id.Value))
@@ -865,7 +865,7 @@ namespace RalsaVel.Service
                 {
                     var p = missing_open_pos_to_update[i];
 
-                    //and now if it does exist, UPDATE instead of INSERT
+                    //and insert it only if it does not exist yet
                     var p_from_db = db_pos.Where(c => c.id == p.id).FirstOrDefault();
                     if (p_from_db == null)
                     {
@@ -995,7 +995,7 @@ namespace RalsaVel.Service
                     AppSingleton.Instance.SQLiteDB.conn.InsertSafe(p_from_db);
                 }
 
-                //...and now encure everything is up to date
+                //...and now ensure everything is up to date
                 if (p_from_db.default_survey_id != p.default_survey_id)
                 {
                     p_from_db.default_survey_id = p.default_survey_id;
@@ -1229,8 +1229,8 @@ WHERE l.id is null;
 
 
                 // The tuple order is (location_id, location_asset_line_no,
-                // customer_group_asset_property_line_no, customer_group_id). The RemoveAll above
-                // and the Delete below both depend on this order.
+                // customer_group_asset_property_line_no, customer_group_id). The RemoveAll and
+                // the Delete below both depend on this order.
                 var del_location_asset_props = result.LocationAssetProperties.Where(c => c.is_deleted == true).Select(c => Tuple.Create(c.location_id, c.location_asset_line_no, c.customer_group_asset_property_line_no, c.customer_group_id)).ToList();
                 // The total counts both kinds of delete and is used only in the progress text.
                 var total_count = del_location_asset_props.Count + newlyDeletedCustomerGroupAssetProperties.Count;
@@ -1440,7 +1440,7 @@ WHERE l.id is null;
                     AppSingleton.Instance.SQLiteDB.conn.InsertSafe(p_from_db);
                 }
 
-                //...and now encure everything is up to date
+                //...and now ensure everything is up to date
                 if (p_from_db.default_survey_id != p.default_survey_id)
                 {
                     MessagingCenter.Send(new PreloadDataProgress(String.Format("Updating existing Project for Asset Survey Map record {0} out of {1}", (i + 1), result.ProjectsForAssetSurveyMap.Count)), "UploadProgress");

@@ -163,7 +163,7 @@ namespace RalsaVel.Service
                                         continue;
                                     }
 
-                                    // Notify user upload of survey has begun
+                                    // Notify user upload of new asset has begun
                                     App.Instance.NotifyNewAssetUploadBegan(na.uuid, na);
 
                                     try
