@@ -1,10 +1,4 @@
 using System;
-using Microsoft.AppCenter;
-using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
-using Plugin.Connectivity;
-using Xamarin.Essentials;
-using Xamarin.Forms;
 
 namespace RalsaVel
 {

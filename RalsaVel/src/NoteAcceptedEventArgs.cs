@@ -1,8 +1,4 @@
-using Rg.Plugins.Popup.Pages;
 using System;
-using Xamarin.Essentials;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace RalsaVel
 {

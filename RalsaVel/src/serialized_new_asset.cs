@@ -1,10 +1,4 @@
-using Microsoft.AppCenter.Crashes;
-using Newtonsoft.Json;
-using SkiaSharp;
 using System.Collections.Generic;
-using Xamarin.Essentials;
-using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 
 namespace RalsaVel
 {
