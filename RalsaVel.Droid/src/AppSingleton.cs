@@ -233,7 +233,7 @@ namespace RalsaVel.Droid
             {
                 // This re-encodes as JPEG at quality 100 whatever the input format was.
                 resizedImage.Compress(Bitmap.CompressFormat.Jpeg, 100, stream);
-                var result = new ResizeImageResult() { data = stream.ToArray(), width = (int)resizedImage.Width, height = (int)resizedImage.Height };
+                var result = new ResizeImageResult() { data = stream.ToArray(), width = resizedImage.Width, height = resizedImage.Height };
                 // Both bitmaps' pixels are freed at once rather than left to the collector.
                 resizedImage.Recycle();
                 originalImage.Recycle();
@@ -321,7 +321,7 @@ namespace RalsaVel.Droid
                 MessagingCenter.Send(status, "FtpDownloadStatus");
                 using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
                 using (Stream responseStream = response.GetResponseStream())
-                using (FileStream reader = new FileStream(destPath, FileMode.Create))
+                using (FileStream fileStream = new FileStream(destPath, FileMode.Create))
                 {
                     var buffer = new byte[16384];
                     // Each chunk's byte count is added once it is written, so the total counts
@@ -330,7 +330,7 @@ namespace RalsaVel.Droid
                     int count = 0;
                     while (bytesRead > 0)
                     {
-                        reader.Write(buffer, 0, bytesRead);
+                        fileStream.Write(buffer, 0, bytesRead);
                         bytesDownloaded += bytesRead;
                         bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                         count++;
@@ -348,7 +348,7 @@ namespace RalsaVel.Droid
                         }
                     }
                     result = response.StatusDescription;
-                    reader.Close();
+                    fileStream.Close();
                     responseStream.Close();
                 }
 
@@ -409,13 +409,10 @@ namespace RalsaVel.Droid
                 using (var battery = Android.App.Application.Context.RegisterReceiver(null, filter))
                 {
                     var status = battery.GetIntExtra(BatteryManager.ExtraStatus, -1);
-                    var isCharging = status == (int)Android.OS.BatteryStatus.Charging || status == (int)Android.OS.BatteryStatus.Full;
                     var chargePlug = battery.GetIntExtra(BatteryManager.ExtraPlugged, -1);
                     var usbCharge = chargePlug == (int)BatteryPlugged.Usb;
                     var acCharge = chargePlug == (int)BatteryPlugged.Ac;
-                    var wirelessCharge = false;
-
-                    wirelessCharge = chargePlug == (int)BatteryPlugged.Wireless;
+                    var wirelessCharge = chargePlug == (int)BatteryPlugged.Wireless;
 
                     var isPluggedIn = usbCharge || acCharge || wirelessCharge;
 
@@ -454,16 +451,10 @@ namespace RalsaVel.Droid
                 using (var battery = Android.App.Application.Context.RegisterReceiver(null, filter))
                 {
                     var status = battery.GetIntExtra(BatteryManager.ExtraStatus, -1);
-                    // This compares against the app's own BatteryStatus enum, not
-                    // Android.OS.BatteryStatus as in GetBatteryStatus. The value is not used
-                    // below.
-                    var isCharging = status == (int)BatteryStatus.Charging || status == (int)BatteryStatus.Full;
                     var chargePlug = battery.GetIntExtra(BatteryManager.ExtraPlugged, -1);
                     var usbCharge = chargePlug == (int)BatteryPlugged.Usb;
                     var acCharge = chargePlug == (int)BatteryPlugged.Ac;
-                    var wirelessCharge = false;
-
-                    wirelessCharge = chargePlug == (int)BatteryPlugged.Wireless;
+                    var wirelessCharge = chargePlug == (int)BatteryPlugged.Wireless;
 
                     var isPluggedIn = usbCharge || acCharge || wirelessCharge;
 
@@ -493,9 +484,7 @@ namespace RalsaVel.Droid
 
         public override AppDeviceInfo GetDeviceInfo()
         {
-
-
-            var di = new AppDeviceInfo
+            return new AppDeviceInfo
             {
                 Email = SQLiteDB.GetUser()?.email,
                 BatteryLevel = GetRemainingChargePercent(),
@@ -511,7 +500,6 @@ namespace RalsaVel.Droid
                 Platform = Enum.GetName(typeof(Plugin.DeviceInfo.Abstractions.Platform), Plugin.DeviceInfo.CrossDeviceInfo.Current.Platform),
                 Idiom = Enum.GetName(typeof(Plugin.DeviceInfo.Abstractions.Idiom), Plugin.DeviceInfo.CrossDeviceInfo.Current.Idiom)
             };
-            return di;
         }
         public override string SaveTroubleshootingJsonFile()
         {
@@ -550,7 +538,7 @@ namespace RalsaVel.Droid
                 int pending_survey_uploads = 0;
                 // A new repository is opened on each call. Reads are still serialized through the
                 // shared static lock.
-                var conn = new SQLiteRepository(FileAccessHelper.GetDatabasePath());
+                var repo = new SQLiteRepository(FileAccessHelper.GetDatabasePath());
                 bool gotValue = false;
                 // This loops until the query succeeds, waiting 100 ms after each failure, so a
                 // database that is busy or throws every time keeps this method running
@@ -567,7 +555,7 @@ namespace RalsaVel.Droid
                                 // no upload-end timestamp, has ended (end_datetime > 0) and
                                 // already has a zip built. GetPendingSurveyUploads and
                                 // GetSurveysToUploadAsync use the same filter.
-                                pending_survey_uploads = conn.conn.Table<ralsavel_visit_survey>().Where(c => c.is_cancelled == false && c.ws_end_ts == null && c.end_datetime > 0 && c.zip_path != null).ToList().Count;
+                                pending_survey_uploads = repo.conn.Table<ralsavel_visit_survey>().Where(c => c.is_cancelled == false && c.ws_end_ts == null && c.end_datetime > 0 && c.zip_path != null).ToList().Count;
                                 gotValue = true;
                             }
                         });
@@ -627,8 +615,8 @@ namespace RalsaVel.Droid
             // GetUriForFile throws.
             Android.Net.Uri photoURI = AndroidX.Core.Content.FileProvider.GetUriForFile(MainActivity.Instance, Android.App.Application.Context.PackageName + ".fileprovider", temp);
             share.PutExtra(Android.Content.Intent.ExtraStream, photoURI);
-            // This grants the receiving app read access to the content URI, because the file is in
-            // app-controlled storage.
+            // This grants the receiving app read access to the content URI, which comes from the
+            // app's FileProvider and is not readable by other apps without it.
             share.SetFlags(ActivityFlags.GrantReadUriPermission);
 
             // Show the share sheet.
@@ -848,7 +836,7 @@ namespace RalsaVel.Droid
 
         public override async Task RequestFileWritePermissions()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 // The subscription resets the wait flag whenever any permission result is
                 // published. Read and write requests share this flag and message name.
@@ -871,7 +859,7 @@ namespace RalsaVel.Droid
         }
         private async Task RequestFileReadPermissions()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 MessagingCenter.Subscribe<PermissionRequestResult>(this, "PermissionRequested", (pr) =>
                 {
@@ -891,7 +879,7 @@ namespace RalsaVel.Droid
         public static async Task<List<ralsavel_visit_survey>> GetPendingSurveyUploads()
         {
             var pendingSurveyUploads = new List<ralsavel_visit_survey>();
-            var conn = new SQLiteRepository(FileAccessHelper.GetDatabasePath());
+            var repo = new SQLiteRepository(FileAccessHelper.GetDatabasePath());
 
             bool gotValue = false;
             while (!gotValue)
@@ -902,7 +890,7 @@ namespace RalsaVel.Droid
                     {
                         lock (SQLiteRepository.DbLockObject)
                         {
-                            pendingSurveyUploads = conn.conn.Table<ralsavel_visit_survey>()
+                            pendingSurveyUploads = repo.conn.Table<ralsavel_visit_survey>()
                             .Where(c => c.is_cancelled == false
                             && c.ws_end_ts == null
                             && c.end_datetime > 0
@@ -924,7 +912,7 @@ namespace RalsaVel.Droid
         public static async Task<List<ralsavel_visit_survey>> GetSurveysToUploadAsync()
         {
             var pendingSurveyUploads = new List<ralsavel_visit_survey>();
-            var conn = new SQLiteRepository(FileAccessHelper.GetDatabasePath());
+            var repo = new SQLiteRepository(FileAccessHelper.GetDatabasePath());
 
             bool gotValue = false;
             while (!gotValue)
@@ -935,7 +923,7 @@ namespace RalsaVel.Droid
                     {
                         lock (SQLiteRepository.DbLockObject)
                         {
-                            pendingSurveyUploads = conn.conn.Table<ralsavel_visit_survey>()
+                            pendingSurveyUploads = repo.conn.Table<ralsavel_visit_survey>()
                             .Where(c => c.is_cancelled == false
                             && c.ws_end_ts == null
                             && c.end_datetime > 0
